@@ -625,7 +625,7 @@ internal static class LNE_DarkElfVfx
             LNE_DarkElfRoots.Create(target, seconds, height, VineMaterial());
 
         // Cue first so the eruption does not bury it in the mix.
-        LNE_BundleSfx.Play("LNE_DarkElfRootsSfx", target.position, volume: 1.0f, minDist: 3f, maxDist: 30f);
+        LNE_BundleSfx.Play("LNE_DarkElfRootsSfx", target.position, volume: 1.0f, minDistance: 3f, maxDistance: 30f);
 
         var ground = LNE_RaceVfxKit.GroundPoint(target.position);
         // A dark fissure with a green leaking edge, growing outward as the vines crack

@@ -133,7 +133,7 @@ namespace ObleTo
         }
 
         /// <summary>Soft centered glow: white core, fading halo.</summary>
-        private static Texture2D Glow()
+        internal static Texture2D Glow()
         {
             if (_glow != null) return _glow;
             _glow = NewTexture(RuneCell, RuneCell, "LNE_ArcaneGlow");
@@ -158,7 +158,7 @@ namespace ObleTo
         }
 
         /// <summary>Energy ring: bright band, soft inner band, twenty-four notches.</summary>
-        private static Texture2D Ring()
+        internal static Texture2D Ring()
         {
             if (_ring != null) return _ring;
             const int size = 128;

@@ -15,9 +15,9 @@ namespace ObleTo
             OrcovilFelEnabled = plugin.SyncedConfig("Race Special - Vile Orc Fel Corruption", "Enable Fel Corruption", true,
                 "Enables the Vile Orc resource, overload, Corruption Absorption and Fel Eruption.");
             OrcovilFelHealKey = plugin.SyncedConfig("Race Special - Vile Orc Fel Corruption", "Corruption Absorption Key", new KeyboardShortcut(KeyCode.V),
-                "Local key used to consume fel energy and recover health.", localOnly: false);
+                "Local key used to consume fel energy and recover health.", synced: false);
             OrcovilFelEruptionKey = plugin.SyncedConfig("Race Special - Vile Orc Fel Corruption", "Fel Eruption Key", new KeyboardShortcut(KeyCode.H),
-                "Local key used to release a full fel-energy bar as a circular burning eruption around the player.", localOnly: false);
+                "Local key used to release a full fel-energy bar as a circular burning eruption around the player.", synced: false);
             // This is separate from the Undead Boss Credit Range, which has a different allowed
             // range of 10 to 300.
             OrcovilFelBossCreditRange = plugin.SyncedConfig("Race Special - Vile Orc Fel Corruption", "Boss Credit Range", 100f,
@@ -127,13 +127,13 @@ namespace ObleTo
             OrcovilFelOverloadCollapseEnergy = plugin.SyncedConfig("Race Special - Vile Orc Fel Corruption", "Overload Collapse Energy", 50f,
                 new ConfigDescription("Energy retained when overload reaches one health, preventing a permanent free damage bonus.", new AcceptableValueRange<float>(0f, 1000f)));
             OrcovilFelHudEnabled = plugin.SyncedConfig("Race Special - Vile Orc Fel Corruption", "Show Fel Corruption HUD", true,
-                "Shows the compact local corruption and ability HUD.", localOnly: false);
+                "Shows the compact local corruption and ability HUD.", synced: false);
             OrcovilFelHudScale = plugin.SyncedConfig("Race Special - Vile Orc Fel Corruption", "Fel Corruption HUD Scale", 1f,
-                new ConfigDescription("Local HUD scale.", new AcceptableValueRange<float>(0.5f, 2f)), localOnly: false);
+                new ConfigDescription("Local HUD scale.", new AcceptableValueRange<float>(0.5f, 2f)), synced: false);
             OrcovilFelVisualScale = plugin.SyncedConfig("Race Special - Vile Orc Fel Corruption", "Fel Effect Visual Scale", 0.65f,
-                new ConfigDescription("Local size multiplier for cosmetic fel particles. It does not change hit range.", new AcceptableValueRange<float>(0.1f, 2f)), localOnly: false);
+                new ConfigDescription("Local size multiplier for cosmetic fel particles. It does not change hit range.", new AcceptableValueRange<float>(0.1f, 2f)), synced: false);
             OrcovilFelEruptionVisualDuration = plugin.SyncedConfig("Race Special - Vile Orc Fel Corruption", "Fel Eruption Visual Duration", 3.8f,
-                new ConfigDescription("Local duration in seconds of the cosmetic flames and rune left by Fel Eruption. It does not change damage.", new AcceptableValueRange<float>(1f, 8f)), localOnly: false);
+                new ConfigDescription("Local duration in seconds of the cosmetic flames and rune left by Fel Eruption. It does not change damage.", new AcceptableValueRange<float>(1f, 8f)), synced: false);
         }
         /// <summary>
         /// All creature tiers share this description and a 0 to 1000 range; a value of 0 awards no
@@ -195,7 +195,7 @@ namespace ObleTo
             UndeadCorpsePermanentEitrMultiplier = plugin.SyncedConfig("Race Progression - Undead Corrupted Flesh", "Permanent Eitr Multiplier", 1f,
                 new ConfigDescription("Multiplier applied to permanent Corrupted Flesh eitr (3 to 25 total by completed stage).", new AcceptableValueRange<float>(0f, 5f)));
             UndeadCorpseProgressHudEnabled = plugin.SyncedConfig("Race Progression - Undead Corrupted Flesh", "Show Progress HUD", true,
-                "Shows the compact Corrupted Flesh progress panel while playing an Undead character.", localOnly: false);
+                "Shows the compact Corrupted Flesh progress panel while playing an Undead character.", synced: false);
         }
     }
 }

@@ -1316,11 +1316,11 @@ namespace ObleTo
         /// This lets other systems bind synced entries with the same section aliasing and
         /// description suffix as the plugin's own entries.
         /// </summary>
-        internal ConfigEntry<T> SyncedConfig<T>(string group, string name, T value, string description, bool synchronizedSetting = true) =>
-            config(group, name, value, description, synchronizedSetting);
+        internal ConfigEntry<T> SyncedConfig<T>(string group, string name, T defaultValue, string description, bool synced = true) =>
+            config(group, name, defaultValue, description, synced);
 
-        internal ConfigEntry<T> SyncedConfig<T>(string group, string name, T value, ConfigDescription description, bool synchronizedSetting = true) =>
-            config(group, name, value, description, synchronizedSetting);
+        internal ConfigEntry<T> SyncedConfig<T>(string group, string name, T defaultValue, ConfigDescription description, bool synced = true) =>
+            config(group, name, defaultValue, description, synced);
 
         /// <summary>
         /// This exposes the same file that holds every synced entry. Other code binding through it

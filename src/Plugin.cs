@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Object = UnityEngine.Object;
 using GUIFramework;
 using Splatform;
 using SoftReferenceableAssets;

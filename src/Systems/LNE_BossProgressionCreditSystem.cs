@@ -222,6 +222,25 @@ namespace ObleTo.Systems
             return false;
         }
 
+        /// <summary>
+        /// Personal boss tier of a race prefix such as "Tauren": one bit per boss credited under
+        /// "LNE_&lt;prefix&gt;_&lt;boss&gt;" or its private key, read through TierFromMask.
+        /// </summary>
+        internal static int RaceBossTier(Player player, string prefix)
+        {
+            int mask = 0;
+            for (int i = 0; i < Bosses.Length; i++)
+                if (HasProgress(player, "LNE_" + prefix + "_" + Bosses[i].Token, GetVentureKey(Bosses[i].Token))) mask |= LNE_RaceProgression.MaskBit(i + 1);
+            return LNE_RaceProgression.TierFromMask(mask);
+        }
+
+        /// <summary>Credits a boss death to the local player at once, as the credit RPC does.</summary>
+        internal static void CreditLocal(Character boss)
+        {
+            BossDefinition def = boss != null ? FindBoss(boss) : null;
+            if (def != null) GrantLocalCredit(def.Token, boss.transform.position, true);
+        }
+
         private static string GetVentureKey(string token)
         {
             switch (token)

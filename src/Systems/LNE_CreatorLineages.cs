@@ -88,7 +88,7 @@ namespace ObleTo.Systems
                 // Args[0] is the command itself. Only a bare "eternaladmin" or "eternaladmin me"
                 // is accepted, and anything else prints the usage.
                 if (args.Args.Length > 2 || (args.Args.Length == 2 && !string.Equals(args.Args[1], "me", StringComparison.OrdinalIgnoreCase))) { args.Context.AddString("eternaladmin me"); return; }
-                bool changed = LNE_RaceLockSystem.AdminForceSetLocalRace(Player.m_localPlayer, EternalAdmin, announce: true);
+                bool changed = LNE_RaceLockSystem.AdminForceSetLocalRace(Player.m_localPlayer, EternalAdmin, showMessage: true);
                 if (!changed) args.Context.AddString(UnavailableMessage);
             });
         }

@@ -4,7 +4,6 @@ using UnityEngine;
 
 namespace ObleTo.Systems
 {
-    [DefaultExecutionOrder(-10000)]
     internal sealed partial class LNE_RaceBonePositions : MonoBehaviour
     {
         #region Built-in race data

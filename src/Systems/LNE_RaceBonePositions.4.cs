@@ -8,7 +8,6 @@ using HarmonyLib;
 using UnityEngine;
 
 namespace ObleTo.Systems {
-    [DefaultExecutionOrder(-10000)]
     internal sealed partial class LNE_RaceBonePositions : MonoBehaviour {
         /// <summary>
         /// Builds a fit report for one equipment slot and returns a short message. slot[0] is the

@@ -501,8 +501,8 @@ internal sealed partial class LNE_RaceBonePositions : MonoBehaviour
     private void RestoreBackItemOffsets()
     {
         if (_vis == null) return;
-        bak(_vis.m_rightBackItemInstance);
-        bak(_vis.m_leftBackItemInstance);
+        RestoreBackItemOffset(_vis.m_rightBackItemInstance);
+        RestoreBackItemOffset(_vis.m_leftBackItemInstance);
     }
 
     internal static string BackItemTypeOffsetStatus(System.Globalization.CultureInfo ci)

@@ -672,7 +672,7 @@ namespace ObleTo.Systems
             if (player == null)
                 return false;
 
-            bool ok = LNE_RaceLockSystem.AdminUnlockLocalRace(player, removeRaceInventoryItems: true, saveLocalCopy: false);
+            bool ok = LNE_RaceLockSystem.AdminUnlockLocalRace(player, removeRaceItem: true, showMessage: false);
             player.Message(MessageHud.MessageType.Center,
                 ok ? L(LocMessageRaceRemoved, "Tu raza fue eliminada. Ya puedes elegir otra.") : L(LocMessageRaceRemoveFailed, "No se pudo eliminar tu raza."),
                 0, null);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using System.Globalization;
 using HarmonyLib;
-using ObleTo.Assets;
 using UnityEngine;
 
 namespace ObleTo.Systems

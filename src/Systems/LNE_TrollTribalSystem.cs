@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using Random = UnityEngine.Random;
 
 namespace ObleTo.Systems;
 

@@ -14,6 +14,9 @@ global using BepInEx.Bootstrap;
 global using BepInEx.Configuration;
 global using HarmonyLib;
 global using UnityEngine;
+global using Debug = UnityEngine.Debug;
+global using Object = UnityEngine.Object;
+global using Random = UnityEngine.Random;
 
 namespace ObleTo.Systems;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using ObleTo.Features;
 using UnityEngine;
 
 namespace ObleTo.Systems

@@ -257,7 +257,7 @@ public static class VisEquipmentPatches
             cache.HairCloth.Clear();
         }
 
-        private static bool IsClothComponent(Component c)
+        internal static bool IsClothComponent(Component c)
         {
             if (c == null)
             {
@@ -317,7 +317,7 @@ public static class VisEquipmentPatches
             }
         }
 
-        private static void ClearClothMotion(Transform t)
+        internal static void ClearClothMotion(Transform t)
         {
             // Only a "Cloth" on this same transform is cleared; child transforms are not searched.
             Component cloth = t != null ? t.GetComponent("Cloth") : null;

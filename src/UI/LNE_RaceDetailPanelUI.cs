@@ -533,7 +533,7 @@ namespace ObleTo.UI
 
         private static readonly Dictionary<string, Sprite> SpriteCache = new Dictionary<string, Sprite>();
 
-        private static Sprite LoadEmbeddedSprite(string fileName)
+        internal static Sprite LoadEmbeddedSprite(string fileName)
         {
             // Only successful loads are cached, so a missing or broken resource is tried again on
             // each call.

@@ -1,0 +1,43 @@
+// Stand-in for the game's PlayerController (turns local input into Player controls); a plain stand-in, not the real thing.
+using UnityEngine;
+
+public class PlayerController : MonoBehaviour
+{
+    public Player m_character;
+    public ZNetView m_nview;
+
+    public virtual void Awake()
+    {
+        m_character = GetComponent<Player>();
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public void FixedUpdate()
+    {
+        if (m_character == null || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
+        {
+            return;
+        }
+        if (!TakeInput())
+        {
+            m_character.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
+            return;
+        }
+        Vector3 move = Vector3.zero;
+        if (Input.GetKey(KeyCode.UpArrow)) move += Vector3.forward;
+        if (Input.GetKey(KeyCode.DownArrow)) move -= Vector3.forward;
+        if (Input.GetKey(KeyCode.LeftArrow)) move -= Vector3.right;
+        if (Input.GetKey(KeyCode.RightArrow)) move += Vector3.right;
+        bool attack = Input.GetMouseButtonDown(0);
+        bool secondary = Input.GetMouseButtonDown(2);
+        bool block = Input.GetMouseButton(1);
+        bool jump = Input.GetKeyDown(KeyCode.Space);
+        bool run = Input.GetKey(KeyCode.LeftShift);
+        m_character.SetControls(move, attack, false, secondary, false, block, block, jump, false, run, false, false);
+    }
+
+    public bool TakeInput()
+    {
+        return m_character != null && m_character.TakeInput();
+    }
+}

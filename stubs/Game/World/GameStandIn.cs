@@ -1,0 +1,173 @@
+// Has no counterpart in the game (stand-in only): it does the game's own start — the start screen with the player prefab, then the
+// world of a local server (this process is the server, its player an admin) in the game's order — spawns the local player and
+// other peers' players, types console lines, and keeps the messages the game shows (message HUD, console, chat) for the host and tests.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class GameStandIn
+{
+    public static readonly List<string> Messages = new List<string>();
+
+    public static event Action<string> Shown;
+
+    private const float SeaLevel = -30f;
+
+    private static GameObject s_playerPrefab;
+
+    public static void StartLocalServer()
+    {
+        var prefabs = new GameObject("_Prefabs");
+        prefabs.SetActive(false);
+        s_playerPrefab = BuildPlayerPrefab(prefabs.transform);
+
+        GameObject start = Inactive("_StartScreen");
+        start.AddComponent<FejdStartup>().m_playerPrefab = s_playerPrefab;
+        start.SetActive(true);
+        UnityEngine.Object.Destroy(start);
+
+        var main = new GameObject("_GameMain");
+        AddTo<ZNet>(main, "_NetworkManager");
+        GameObject sceneObject = Inactive("_ZNetScene");
+        sceneObject.transform.SetParent(main.transform, false);
+        sceneObject.AddComponent<ZNetScene>().m_prefabs.Add(s_playerPrefab);
+        sceneObject.SetActive(true);
+        AddTo<ObjectDB>(main, "_ObjectDB");
+        AddTo<MaterialMan>(main, "_MaterialMan");
+        Localization.instance.SetLanguage("English");
+        GameObject gameObject = Inactive("_Game");
+        gameObject.transform.SetParent(main.transform, false);
+        Game game = gameObject.AddComponent<Game>();
+        game.m_playerPrefab = s_playerPrefab;
+        game.m_playerProfile = new PlayerProfile();
+        gameObject.SetActive(true);
+        AddTo<EnvMan>(main, "_EnvMan");
+        // The stand-in world is dry, flat land at y = 0 with the sea below it (tests that need water raise the level).
+        AddTo<ZoneSystem>(main, "_ZoneSystem").m_waterLevel = SeaLevel;
+        Floating.s_waterLevel = SeaLevel;
+
+        var gui = new GameObject("GUI");
+        gui.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+        AddUi<Hud>(gui, "hud");
+        AddUi<EnemyHud>(gui, "EnemyHud");
+        AddUi<DamageText>(gui, "DamageText");
+        AddUi<MessageHud>(gui, "MessageHud");
+        AddUi<Chat>(gui, "Chat");
+        AddUi<Console>(gui, "Console");
+        AddUi<InventoryGui>(gui, "Inventory_screen");
+        AddUi<StoreGui>(gui, "Store_Screen");
+        AddUi<Minimap>(gui, "Minimap");
+        AddUi<Menu>(gui, "Menu");
+        AddUi<TextInput>(gui, "TextInput");
+
+        var camera = new GameObject("Main Camera");
+        camera.transform.SetParent(main.transform, false);
+        camera.AddComponent<Camera>();
+        camera.AddComponent<GameCamera>();
+    }
+
+    public static Player SpawnLocalPlayer(string name = "Player")
+    {
+        Player player = SpawnPlayer(name, ZNet.GetUID());
+        ZNet.instance.SetCharacterID(player.GetZDOID());
+        player.OnSpawned(false);
+        return player;
+    }
+
+    public static Player AddRemotePlayer(string name, long peerId)
+    {
+        Player player = SpawnPlayer(name, peerId);
+        var peer = new ZNetPeer(new ZSocket2(name), false)
+        {
+            m_uid = peerId,
+            m_playerName = name,
+            m_characterID = player.GetZDOID(),
+            m_refPos = player.transform.position
+        };
+        ZNet.instance.AddPeer(peer);
+        return player;
+    }
+
+    public static void RunConsole(string line)
+    {
+        Console.instance.TryRunCommand(line);
+    }
+
+    // Types a line into the chat's input field and sends it, as pressing Enter in the chat does.
+    public static void SendChat(string line)
+    {
+        Chat.instance.m_input.text = line;
+        Chat.instance.InputText();
+        Chat.instance.m_input.text = "";
+    }
+
+    // An RPC as another peer would send it: the handler sees that peer's id as sender.
+    public static void InvokeRoutedRPCFrom(long sender, string methodName, params object[] parameters)
+    {
+        ZRoutedRpc.instance.Deliver(sender, methodName, parameters);
+    }
+
+    public static void InvokeRPCFrom(ZNetView view, long sender, string method, params object[] parameters)
+    {
+        view.Deliver(sender, method, parameters);
+    }
+
+    internal static void Show(string channel, string text)
+    {
+        string line = "[" + channel + "] " + text;
+        Messages.Add(line);
+        Shown?.Invoke(line);
+    }
+
+    private static Player SpawnPlayer(string name, long owner)
+    {
+        Vector3 position = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
+        GameObject go = UnityEngine.Object.Instantiate(s_playerPrefab, position, Quaternion.identity);
+        Player player = go.GetComponent<Player>();
+        ZDO zdo = player.m_nview.GetZDO();
+        zdo.SetOwner(owner);
+        player.m_name = name;
+        player.m_playerName = name;
+        player.m_playerID = owner * 1000 + Player.s_players.Count;
+        zdo.Set("playerName", name);
+        zdo.Set(ZDOVars.s_playerID, player.m_playerID);
+        return player;
+    }
+
+    // The game loads its player prefab from its assets; here it is a copy of the rig, kept under an inactive holder so it never wakes.
+    private static GameObject BuildPlayerPrefab(Transform holder)
+    {
+        Player rig = PlayerRig.Create("Player", 0L);
+        GameObject prefab = UnityEngine.Object.Instantiate(rig.gameObject, holder);
+        prefab.name = "Player";
+        UnityEngine.Object.DestroyImmediate(rig.gameObject);
+        return prefab;
+    }
+
+    private static GameObject Inactive(string name)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        return go;
+    }
+
+    private static T AddTo<T>(GameObject parent, string name) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return go.AddComponent<T>();
+    }
+
+    private static T AddUi<T>(GameObject gui, string name) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(gui.transform, false);
+        RectTransform rect = go.AddComponent<RectTransform>();
+        rect.anchorMin = Vector2.zero;
+        rect.anchorMax = Vector2.one;
+        rect.offsetMin = Vector2.zero;
+        rect.offsetMax = Vector2.zero;
+        return go.AddComponent<T>();
+    }
+}

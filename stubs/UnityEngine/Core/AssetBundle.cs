@@ -1,0 +1,139 @@
+// Stand-in for UnityEngine.AssetBundle (plain stand-in, not the real engine). A "bundle" here is a plain-text manifest, one asset a line:
+//   prefab <Name> [ComponentType ...]   |   clip <Name>   |   audio <Name>   |   texture <Name>   |   bundle <BundleName>
+// Blank lines and '#' comments are ignored. Prefabs are template GameObjects kept under an inactive holder (so they never wake);
+// component types are found by simple name among the loaded assemblies. Clips, sounds and textures are empty objects with that name.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class AssetBundle : Object
+    {
+        private static readonly List<AssetBundle> s_loaded = new List<AssetBundle>();
+        private readonly List<KeyValuePair<string, Object>> m_assets = new List<KeyValuePair<string, Object>>();
+
+        public static AssetBundle LoadFromStream(Stream stream)
+        {
+            if (stream == null) return null;
+            string text;
+            using (var reader = new StreamReader(stream))
+            {
+                text = reader.ReadToEnd();
+            }
+            var bundle = new AssetBundle();
+            var holder = new GameObject("AssetBundle templates");
+            holder.SetActive(false);
+            int lineNumber = 0;
+            foreach (string rawLine in text.Split('\n'))
+            {
+                lineNumber++;
+                string line = rawLine.Trim();
+                int comment = line.IndexOf('#');
+                if (comment >= 0) line = line.Substring(0, comment).Trim();
+                if (line.Length == 0) continue;
+                string[] parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length < 2) throw new FormatException("Asset manifest line " + lineNumber + ": expected '<kind> <name>'.");
+                string kind = parts[0];
+                string assetName = parts[1];
+                switch (kind)
+                {
+                    case "bundle":
+                        bundle.name = assetName;
+                        break;
+                    case "prefab":
+                        var prefab = new GameObject(assetName);
+                        prefab.transform.SetParent(holder.transform, false);
+                        for (int i = 2; i < parts.Length; i++) prefab.AddComponent(ResolveComponent(parts[i], lineNumber));
+                        bundle.Add("assets/" + assetName.ToLowerInvariant() + ".prefab", prefab);
+                        break;
+                    case "clip":
+                        bundle.Add("assets/" + assetName.ToLowerInvariant() + ".anim", new AnimationClip { name = assetName });
+                        break;
+                    case "audio":
+                        bundle.Add("assets/" + assetName.ToLowerInvariant() + ".wav", new AudioClip { name = assetName });
+                        break;
+                    case "texture":
+                        bundle.Add("assets/" + assetName.ToLowerInvariant() + ".png", new Texture2D(2, 2) { name = assetName });
+                        break;
+                    default:
+                        throw new FormatException("Asset manifest line " + lineNumber + ": unknown kind '" + kind + "'.");
+                }
+            }
+            s_loaded.Add(bundle);
+            return bundle;
+        }
+
+        private void Add(string path, Object asset)
+        {
+            m_assets.Add(new KeyValuePair<string, Object>(path, asset));
+        }
+
+        private static Type ResolveComponent(string typeName, int lineNumber)
+        {
+            Type fallback = null;
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type[] types;
+                try
+                {
+                    types = assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    types = e.Types;
+                }
+                foreach (Type type in types)
+                {
+                    if (type == null || !typeof(Component).IsAssignableFrom(type)) continue;
+                    if (type.FullName == typeName) return type;
+                    if (type.Name != typeName) continue;
+                    if (string.IsNullOrEmpty(type.Namespace)) return type;
+                    if (fallback == null || type.Namespace.StartsWith("UnityEngine", StringComparison.Ordinal)) fallback = type;
+                }
+            }
+            if (fallback != null) return fallback;
+            throw new FormatException("Asset manifest line " + lineNumber + ": no component type named '" + typeName + "'.");
+        }
+
+        // An asset is found by its name or its path, ignoring case, as in the engine.
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            foreach (KeyValuePair<string, Object> asset in m_assets)
+            {
+                if (!(asset.Value is T typed) || !typed) continue;
+                if (string.Equals(asset.Key, name, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(asset.Value.name, name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return typed;
+                }
+            }
+            return null;
+        }
+
+        public T[] LoadAllAssets<T>() where T : Object
+        {
+            var result = new List<T>();
+            foreach (KeyValuePair<string, Object> asset in m_assets)
+            {
+                if (asset.Value is T typed && typed) result.Add(typed);
+            }
+            return result.ToArray();
+        }
+
+        public string[] GetAllAssetNames()
+        {
+            var names = new string[m_assets.Count];
+            for (int i = 0; i < names.Length; i++) names[i] = m_assets[i].Key;
+            return names;
+        }
+
+        public static AssetBundle[] GetAllLoadedAssetBundles()
+        {
+            s_loaded.RemoveAll(b => !b);
+            return s_loaded.ToArray();
+        }
+    }
+}
