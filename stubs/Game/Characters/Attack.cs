@@ -68,7 +68,7 @@ public class Attack
         Vector3 center = m_character.transform.position + m_character.transform.forward * m_attackRange * 0.5f + Vector3.up * m_attackHeight;
         foreach (Character target in Character.GetAllCharacters().ToArray())
         {
-            if (target == null || target == m_character || target.IsDead())
+            if (target == null || target == m_character || target.IsDead() || (!m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, target)))
             {
                 continue;
             }

@@ -108,7 +108,7 @@ public class Player : Humanoid
         }
     }
 
-    // Per frame for the local player: food timers, regen, teleport, swimming stops running, E interacts with the hovered object.
+    // Per frame for the local player: food timers, regen, teleport, queued equip actions, swimming stops running, E interacts with the hovered object.
     public void Update()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || IsDead())
@@ -119,6 +119,7 @@ public class Player : Humanoid
         UpdateFood(dt);
         UpdateStats(dt);
         UpdateTeleport(dt);
+        UpdateActionQueue();
         if (IsSwimming())
         {
             m_run = false;
@@ -269,12 +270,24 @@ public class Player : Humanoid
         m_knownTexts.Clear();
     }
 
+    // Equipping takes a moment: the item waits in the queue and Update equips or unequips it on the next frame.
     public void QueueEquipAction(ItemDrop.ItemData item)
     {
-        if (item == null)
+        if (item == null || m_actionQueue.Contains(item))
         {
             return;
         }
+        m_actionQueue.Add(item);
+    }
+
+    public void UpdateActionQueue()
+    {
+        if (m_actionQueue.Count == 0)
+        {
+            return;
+        }
+        ItemDrop.ItemData item = m_actionQueue[0];
+        m_actionQueue.RemoveAt(0);
         if (IsItemEquiped(item))
         {
             UnequipItem(item, true);

@@ -23,7 +23,7 @@ public class SEMan
         m_nview = nview;
     }
 
-    // Adds a copy of the effect (each character gets its own); an effect already present is kept and may be reset.
+    // Adds a copy of the effect (each character gets its own); an effect already present is kept, and with resetTime it restarts with the given effect's duration.
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int worldLevel = 0)
     {
         if (statusEffect == null)
@@ -35,6 +35,10 @@ public class SEMan
         {
             if (resetTime)
             {
+                if (existing != statusEffect)
+                {
+                    existing.m_ttl = statusEffect.m_ttl;
+                }
                 existing.ResetTime();
                 existing.SetLevel(itemLevel, skillLevel);
             }
