@@ -132,6 +132,7 @@ public class Character : MonoBehaviour, IDestructible
         UpdateGroundTilt(dt);
         UpdateSwimming(dt);
         UpdateWalking(dt);
+        UpdateMotion(dt);
         if (m_zanim != null)
         {
             m_zanim.SetBool(s_onGround, IsOnGround());
@@ -140,6 +141,35 @@ public class Character : MonoBehaviour, IDestructible
             m_zanim.SetFloat("forward_speed", Vector3.Dot(m_currentVel, transform.forward));
             m_zanim.SetFloat("sideway_speed", Vector3.Dot(m_currentVel, transform.right));
         }
+    }
+
+    // The stand-in's own plain physics (the physics engine stand-in moves nothing): velocity moves the
+    // character, gravity pulls it down to the terrain, and a swimmer floats just below the surface.
+    public void UpdateMotion(float dt)
+    {
+        Vector3 pos = transform.position;
+        bool swimming = IsSwimming();
+        if (swimming)
+        {
+            m_currentVel.y = 0f;
+            pos.y = Mathf.MoveTowards(pos.y, m_liquidLevel - m_swimDepth - 0.05f, 2f * dt);
+        }
+        else if (!IsOnGround())
+        {
+            m_currentVel.y -= 20f * dt;
+        }
+        pos += m_currentVel * dt;
+        float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(pos) : pos.y;
+        if (pos.y <= ground)
+        {
+            pos.y = ground;
+            if (m_currentVel.y < 0f)
+            {
+                m_currentVel.y = 0f;
+            }
+            m_groundContact = true;
+        }
+        transform.position = pos;
     }
 
     public static List<Character> GetAllCharacters()

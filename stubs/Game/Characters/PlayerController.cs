@@ -28,6 +28,7 @@ public class PlayerController : MonoBehaviour
         if (Input.GetKey(KeyCode.DownArrow)) move -= Vector3.forward;
         if (Input.GetKey(KeyCode.LeftArrow)) move -= Vector3.right;
         if (Input.GetKey(KeyCode.RightArrow)) move += Vector3.right;
+        move = m_character.transform.rotation * move;
         bool attack = Input.GetMouseButtonDown(0);
         bool secondary = Input.GetMouseButtonDown(2);
         bool block = Input.GetMouseButton(1);

@@ -147,6 +147,10 @@ public class SEMan
         foreach (StatusEffect effect in m_statusEffects.ToArray())
         {
             effect.OnDamaged(hit, attacker);
+            if (effect.IsDone())
+            {
+                RemoveStatusEffect(effect.NameHash(), false);
+            }
         }
     }
 
