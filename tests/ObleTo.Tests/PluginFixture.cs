@@ -15,6 +15,12 @@ namespace ObleTo.Tests
 
         public PluginFixture()
         {
+            // An earlier version's file and leftovers, for the start to reset and delete (J5).
+            string config = Path.Combine(Root, "config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "Norvalio.ObleTo.cfg"), "[01 - General]\nConfiguration Version = 1.0.7\nEnable Debug Logs = true\n");
+            File.WriteAllText(Path.Combine(config, "ObleTo.General.cfg"), "");
+            File.WriteAllText(Path.Combine(config, "Norvalio.ObleTo.cfg.bak"), "");
             Plugin = Host.Program.Start(Root);
         }
     }

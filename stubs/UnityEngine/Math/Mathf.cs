@@ -24,8 +24,6 @@ namespace UnityEngine
 
         public static float Abs(float f) => Math.Abs(f);
 
-        public static int Abs(int value) => Math.Abs(value);
-
         public static float Min(float a, float b) => a < b ? a : b;
 
         public static int Min(int a, int b) => a < b ? a : b;
