@@ -6,7 +6,7 @@ namespace ObleTo
 {
     // Niflborn frost core: a 0-100 frost reserve per player that feeds Heart of Niflheim (frost
     // burst and Ice Armor) and Breath of Winter. Values grow with the Niflborn's boss progression.
-    internal static class LNE_NiflbornPermafrostSystem
+    internal static partial class LNE_NiflbornPermafrostSystem
     {
         private const string VisualRpcName = "LNE_Niflborn_Fx_V1";
         private const float MaxFrost = 100f;
@@ -53,6 +53,12 @@ namespace ObleTo
         internal static void HandleRemoteVisual(Player player, string payload)
         {
             if (player == null || string.IsNullOrWhiteSpace(payload)) return;
+            // "H|seconds": the Heart's Ice Armor shows at once for its duration.
+            if (payload.StartsWith("H|", System.StringComparison.Ordinal))
+            {
+                SpawnShieldVisual(player, float.TryParse(payload.Substring(2), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float seconds) ? seconds : 0f);
+                return;
+            }
             ScheduledBreath[player] = payload;
             player.gameObject.AddComponent<LNE_NiflbornDelayedBreathVisual>().Initialize(player, 0.25f);
         }

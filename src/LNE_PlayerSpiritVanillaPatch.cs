@@ -111,6 +111,23 @@ namespace ObleTo
             }
         }
 
+        [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+        private static class Character_Damage_PlayerSpiritPatch
+        {
+            /// <summary>
+            /// Spirit damage that reaches a player follows the two combat settings: switched off it
+            /// deals nothing, switched on it is scaled by the multiplier. The hit itself, and so its
+            /// effects, stays as it was.
+            /// </summary>
+            private static void Prefix(Character __instance, HitData hit)
+            {
+                if (!(__instance is Player) || hit == null || hit.m_damage.m_spirit <= 0f) return;
+                bool enabled = LNE_RaceServerConfig.EnableSpiritDamageToPlayers?.Value ?? true;
+                float multiplier = LNE_RaceServerConfig.SpiritDamageToPlayerMultiplier?.Value ?? 1f;
+                hit.m_damage.m_spirit = enabled ? hit.m_damage.m_spirit * multiplier : 0f;
+            }
+        }
+
         [HarmonyPatch(typeof(Player), "Awake")]
         private static class Player_Awake_SpiritPatch
         {

@@ -319,7 +319,7 @@ namespace ObleTo.UI
             return fallback ?? "";
         }
 
-        private static string BuildStatusEffectText(string prefabName, string fallback)
+        internal static string BuildStatusEffectText(string prefabName, string fallback)
         {
             // A non-blank fallback is returned with its tags stripped before ObjectDB is
             // consulted.

@@ -566,6 +566,12 @@ public class Character : MonoBehaviour, IDestructible
 
     public void UpdateWalking(float dt)
     {
+        // The rigidbody carries the horizontal velocity between steps: what was set on it since the last step goes on from here.
+        if (m_body != null)
+        {
+            m_currentVel.x = m_body.velocity.x;
+            m_currentVel.z = m_body.velocity.z;
+        }
         float speed = m_run ? m_runSpeed * GetRunSpeedFactor() : m_speed * GetJogSpeedFactor();
         if (IsSwimming())
         {

@@ -11,10 +11,13 @@ public class ObjectDB : MonoBehaviour
     public List<Recipe> m_recipes = new List<Recipe>();
     public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
+    private static GameObject s_builtInItems;
+
     public virtual void Awake()
     {
         instance = this;
         AddBuiltInStatusEffects();
+        AddBuiltInItems();
         UpdateRegisters();
     }
 
@@ -30,6 +33,45 @@ public class ObjectDB : MonoBehaviour
         AddBuiltIn<SE_Stats>("Wet", "$se_wet_name", 60f).m_staminaRegenMultiplier = 0.85f;
         AddBuiltIn<SE_Stats>("Tared", "$se_tared_name", 5f).m_speedModifier = -0.5f;
         AddBuiltIn<SE_Shield>("Staff_shield", "$se_shield", 120f).m_absorbDamage = 100f;
+    }
+
+    // Likewise the game's own items: the few ones the plug-in names (build and recipe costs, and the Hammer with its piece table).
+    public void AddBuiltInItems()
+    {
+        foreach (string name in new[] { "Wood", "Stone", "NeckTail", "Dandelion", "Ooze", "Guck", "Bilebag" })
+        {
+            AddBuiltInItem(name, ItemDrop.ItemData.ItemType.Material);
+        }
+        GameObject hammer = AddBuiltInItem("Hammer", ItemDrop.ItemData.ItemType.Tool);
+        ItemDrop.ItemData.SharedData shared = hammer.GetComponent<ItemDrop>().m_itemData.m_shared;
+        if (shared.m_buildPieces == null)
+        {
+            var table = new GameObject("_HammerPieceTable");
+            table.transform.SetParent(hammer.transform, false);
+            shared.m_buildPieces = table.AddComponent<PieceTable>();
+        }
+    }
+
+    private GameObject AddBuiltInItem(string name, ItemDrop.ItemData.ItemType type)
+    {
+        GameObject existing = m_items.Find(item => item != null && item.name == name);
+        if (existing != null)
+        {
+            return existing;
+        }
+        if (s_builtInItems == null)
+        {
+            s_builtInItems = new GameObject("_GameItems");
+            s_builtInItems.SetActive(false);
+        }
+        var prefab = new GameObject(name);
+        prefab.transform.SetParent(s_builtInItems.transform, false);
+        ItemDrop drop = prefab.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+        drop.m_itemData.m_shared.m_itemType = type;
+        drop.m_itemData.m_dropPrefab = prefab;
+        m_items.Add(prefab);
+        return prefab;
     }
 
     public T AddBuiltIn<T>(string name, string displayName, float ttl) where T : StatusEffect

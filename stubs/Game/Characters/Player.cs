@@ -256,7 +256,8 @@ public class Player : Humanoid
         {
             m_seman.AddStatusEffect(effect, true, item.m_quality, 0f);
         }
-        if (!food && effect == null)
+        // A consumable is drunk even when it carries neither food nor an effect (e.g. a potion whose use is handled elsewhere).
+        if (!food && effect == null && item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable)
         {
             return false;
         }

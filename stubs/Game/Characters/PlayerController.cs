@@ -34,7 +34,9 @@ public class PlayerController : MonoBehaviour
         bool block = Input.GetMouseButton(1);
         bool jump = Input.GetKeyDown(KeyCode.Space);
         bool run = Input.GetKey(KeyCode.LeftShift);
-        m_character.SetControls(move, attack, false, secondary, false, block, block, jump, false, run, false, false);
+        // Crouch (sneak) while Left Ctrl is held.
+        bool crouch = Input.GetKey(KeyCode.LeftControl);
+        m_character.SetControls(move, attack, false, secondary, false, block, block, jump, crouch, run, false, false);
     }
 
     public bool TakeInput()

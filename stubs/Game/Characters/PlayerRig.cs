@@ -42,6 +42,10 @@ public static class PlayerRig
         bodyModel.rootBone = FindBone(armature.transform, "Hips");
         bodyModel.bones = armature.GetComponentsInChildren<Transform>(true);
         bodyModel.sharedMesh = new Mesh { name = "body" };
+        // Bind poses: each bone's rest pose seen from the body.
+        Matrix4x4[] bindposes = new Matrix4x4[bodyModel.bones.Length];
+        for (int i = 0; i < bindposes.Length; i++) bindposes[i] = bodyModel.bones[i].localToWorldMatrix.inverse * body.transform.localToWorldMatrix;
+        bodyModel.sharedMesh.bindposes = bindposes;
         Shader shader = Shader.Find("Standard");
         if (shader != null)
         {
@@ -75,6 +79,10 @@ public static class PlayerRig
         player.m_name = name;
         player.m_playerName = name;
         player.m_playerID = ownerPeer * 1000 + Player.s_players.Count + 1;
+        // The game's player takes no spirit damage (spirit hurts the undead).
+        player.m_damageModifiers.m_spirit = HitData.DamageModifier.Immune;
+        // Players, unlike most creatures, choke in smoke.
+        player.m_tolerateSmoke = false;
         root.AddComponent<PlayerController>();
 
         root.SetActive(true);

@@ -1,6 +1,6 @@
 // Stands in for the game's damageable world objects WearNTear (building part), Destructible, TreeBase, MineRock and MineRock5
 // (plain stand-ins, not the real thing): a hit is sent to the object's owner as an RPC, which takes the hit's total damage off the
-// health kept in the ZDO (per hit area for rocks) and removes what reaches zero.
+// health kept in the ZDO (per hit area for rocks) and removes what reaches zero; a broken MineRock5 area drops from the rock's drop table.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -160,6 +160,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
     }
 
     public float m_health = 2f;
+    public DropTable m_dropItems = new DropTable();
     public ZNetView m_nview;
 
     private List<HitArea> m_hitAreas;
@@ -228,6 +229,11 @@ public class MineRock5 : MonoBehaviour, IDestructible
         if (area.m_health > 0f)
         {
             return;
+        }
+        // A broken area drops its share of the rock's drop table where it stood.
+        foreach (GameObject drop in m_dropItems.GetDropList())
+        {
+            Object.Instantiate(drop, area.m_collider.bounds.center, Quaternion.identity);
         }
         area.m_collider.gameObject.SetActive(false);
         foreach (HitArea other in m_hitAreas)

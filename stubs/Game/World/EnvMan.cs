@@ -80,6 +80,13 @@ public class EnvMan : MonoBehaviour
         return (float)(((time / m_dayLengthSec) + 0.3) % 1.0);
     }
 
+    // The world day: whole day lengths of network time, the same for every peer.
+    public int GetCurrentDay()
+    {
+        double time = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
+        return (int)(time / m_dayLengthSec);
+    }
+
     public Vector3 GetSunDirection()
     {
         float elevation = (GetDayFraction() - 0.25f) * 2f * Mathf.PI;

@@ -25,6 +25,47 @@ public class FejdStartup : MonoBehaviour
         }
     }
 
+    // New character: the creator panel opens on a preview body made from the player prefab (with no network object, as in the menu).
+    public void OnNewCharacter()
+    {
+        if (m_newCharacterPanel != null)
+        {
+            m_newCharacterPanel.SetActive(true);
+        }
+        SetupCharacterPreview();
+    }
+
+    public void SetupCharacterPreview()
+    {
+        if (m_playerInstance != null)
+        {
+            Destroy(m_playerInstance);
+        }
+        ZNetView.m_forceDisableInit = true;
+        try
+        {
+            m_playerInstance = Instantiate(m_playerPrefab, transform.position, Quaternion.identity);
+        }
+        finally
+        {
+            ZNetView.m_forceDisableInit = false;
+        }
+    }
+
+    // The creator's Done: the new character is made from the preview, the panel closes and the preview goes.
+    public void OnNewCharacterDone()
+    {
+        if (m_newCharacterPanel != null)
+        {
+            m_newCharacterPanel.SetActive(false);
+        }
+        if (m_playerInstance != null)
+        {
+            Destroy(m_playerInstance);
+            m_playerInstance = null;
+        }
+    }
+
     public void LateUpdate()
     {
         UpdateCamera(Time.deltaTime);

@@ -30,7 +30,11 @@ public static class GameStandIn
         AddTo<ZNet>(main, "_NetworkManager");
         GameObject sceneObject = Inactive("_ZNetScene");
         sceneObject.transform.SetParent(main.transform, false);
-        sceneObject.AddComponent<ZNetScene>().m_prefabs.Add(s_playerPrefab);
+        ZNetScene scene = sceneObject.AddComponent<ZNetScene>();
+        scene.m_prefabs.Add(s_playerPrefab);
+        // The game's crafting stations that the plug-in's recipes and build piece name.
+        scene.m_prefabs.Add(CraftingStationPrefab(prefabs.transform, "piece_workbench", "$piece_workbench"));
+        scene.m_prefabs.Add(CraftingStationPrefab(prefabs.transform, "piece_cauldron", "$piece_cauldron"));
         sceneObject.SetActive(true);
         AddTo<ObjectDB>(main, "_ObjectDB");
         AddTo<MaterialMan>(main, "_MaterialMan");
@@ -89,6 +93,17 @@ public static class GameStandIn
         return player;
     }
 
+    // The peer leaves: its player goes and so does its entry in the peer list.
+    public static void RemoveRemotePlayer(Player player)
+    {
+        ZNetPeer peer = ZNet.instance.GetPeers().Find(p => p.m_characterID == player.GetZDOID());
+        if (peer != null)
+        {
+            ZNet.instance.RemovePeer(peer);
+        }
+        UnityEngine.Object.DestroyImmediate(player.gameObject);
+    }
+
     public static void RunConsole(string line)
     {
         Console.instance.TryRunCommand(line);
@@ -142,6 +157,14 @@ public static class GameStandIn
         GameObject prefab = UnityEngine.Object.Instantiate(rig.gameObject, holder);
         prefab.name = "Player";
         UnityEngine.Object.DestroyImmediate(rig.gameObject);
+        return prefab;
+    }
+
+    private static GameObject CraftingStationPrefab(Transform holder, string name, string displayName)
+    {
+        var prefab = new GameObject(name);
+        prefab.transform.SetParent(holder, false);
+        prefab.AddComponent<CraftingStation>().m_name = displayName;
         return prefab;
     }
 

@@ -1,6 +1,6 @@
 // Stands in for the game's InventoryGui (the inventory and crafting screen), InventoryGrid, UITooltip and StoreGui (plain stand-ins, not the real thing): it opens and closes,
 // lists the recipes of the craft tab (or the player's upgradable items in the upgrade tab) as rows, keeps the selected recipe and
-// crafts it from the player's inventory. Rows are plain GameObjects with a name Text; nothing is drawn.
+// crafts it from the player's inventory, counting the crafted item type in the profile. Rows are plain GameObjects with a name Text; nothing is drawn.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -216,6 +216,19 @@ public class InventoryGui : MonoBehaviour
         else
         {
             inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
+        }
+        // The profile counts each item type crafted or upgraded.
+        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+        if (profile != null)
+        {
+            if (profile.m_playerStats.Length == 0)
+            {
+                profile.m_playerStats = new[] { new PlayerProfile.PlayerStats() };
+            }
+            Dictionary<string, float> crafts = profile.m_playerStats[0].m_itemCraftStats;
+            string itemName = recipe.m_item.m_itemData.m_shared.m_name;
+            crafts.TryGetValue(itemName, out float crafted);
+            crafts[itemName] = crafted + 1f;
         }
         UpdateCraftingPanel();
     }

@@ -21,6 +21,12 @@ public class ZDOMan
         return s_sessionID;
     }
 
+    // For the RPC stand-in, while this process plays another peer's part.
+    internal static void SetSessionID(long sessionID)
+    {
+        s_sessionID = sessionID;
+    }
+
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++), position);

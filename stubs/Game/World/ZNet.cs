@@ -96,6 +96,11 @@ public class ZNet : MonoBehaviour
         m_peers.Add(peer);
     }
 
+    public void RemovePeer(ZNetPeer peer)
+    {
+        m_peers.Remove(peer);
+    }
+
     private static long NewUID()
     {
         var random = new System.Random();

@@ -72,4 +72,9 @@ public class SyncedList
             m_list.Add(s);
         }
     }
+
+    public void Remove(string s)
+    {
+        m_list.Remove(s);
+    }
 }

@@ -11,11 +11,20 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_syncInitialScale;
 
+    // Set while the menu makes its character preview: such an object gets no ZDO and drops its ZNetView.
+    public static bool m_forceDisableInit;
+
     private ZDO m_zdo;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     public void Awake()
     {
+        // A menu preview keeps no network object at all.
+        if (m_forceDisableInit)
+        {
+            Destroy(this);
+            return;
+        }
         if (ZDOMan.instance == null)
         {
             return;

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.AssetBundle (plain stand-in, not the real engine). A "bundle" here is a plain-text manifest, one asset a line:
-//   prefab <Name> [ComponentType ...]   |   clip <Name>   |   audio <Name>   |   texture <Name>   |   bundle <BundleName>
+//   prefab <Name> [ComponentType ...]   |   prefab <Name>/<child>/... [ComponentType ...] (a child object; a SkinnedMeshRenderer beside an
+//   "Armature" child is skinned to its bones; every renderer gets a blank material)   |   clip <Name>   |   audio <Name>   |   texture <Name>   |   bundle <BundleName>
 // Blank lines and '#' comments are ignored. Prefabs are template GameObjects kept under an inactive holder (so they never wake);
 // component types are found by simple name among the loaded assemblies. Clips, sounds and textures are empty objects with that name.
 using System;
@@ -42,6 +43,23 @@ namespace UnityEngine
                     case "bundle":
                         bundle.name = assetName;
                         break;
+                    case "prefab" when assetName.Contains("/"):
+                        // "Prefab/child/grandchild": a child object of a prefab listed above, made on the way down.
+                        string[] path = assetName.Split('/');
+                        Transform parent = bundle.LoadAsset<GameObject>(path[0])?.transform;
+                        if (parent == null) throw new FormatException("Asset manifest line " + lineNumber + ": no prefab '" + path[0] + "' above.");
+                        for (int i = 1; i < path.Length; i++)
+                        {
+                            Transform next = parent.Find(path[i]);
+                            if (next == null)
+                            {
+                                next = new GameObject(path[i]).transform;
+                                next.SetParent(parent, false);
+                            }
+                            parent = next;
+                        }
+                        for (int i = 2; i < parts.Length; i++) parent.gameObject.AddComponent(ResolveComponent(parts[i], lineNumber));
+                        break;
                     case "prefab":
                         var prefab = new GameObject(assetName);
                         prefab.transform.SetParent(holder.transform, false);
@@ -61,8 +79,29 @@ namespace UnityEngine
                         throw new FormatException("Asset manifest line " + lineNumber + ": unknown kind '" + kind + "'.");
                 }
             }
+            foreach (SkinnedMeshRenderer renderer in holder.GetComponentsInChildren<SkinnedMeshRenderer>(true)) SkinToArmature(renderer);
+            // Each renderer carries one blank material of its own name.
+            foreach (Renderer renderer in holder.GetComponentsInChildren<Renderer>(true))
+            {
+                if (renderer.sharedMaterial == null) renderer.sharedMaterial = new Material(Shader.Find("Standard")) { name = renderer.name };
+            }
             s_loaded.Add(bundle);
             return bundle;
+        }
+
+        // A skinned renderer with an "Armature" object beside it is skinned to those bones in their rest pose (a blank mesh that
+        // only carries the bind poses).
+        private static void SkinToArmature(SkinnedMeshRenderer renderer)
+        {
+            Transform armature = renderer.transform.parent != null ? renderer.transform.parent.Find("Armature") : null;
+            if (armature == null || renderer.sharedMesh != null) return;
+            var bones = new List<Transform>(armature.GetComponentsInChildren<Transform>(true));
+            bones.Remove(armature);
+            var bindposes = new Matrix4x4[bones.Count];
+            for (int i = 0; i < bones.Count; i++) bindposes[i] = bones[i].localToWorldMatrix.inverse * renderer.transform.localToWorldMatrix;
+            renderer.bones = bones.ToArray();
+            renderer.rootBone = bones.Count > 0 ? bones[0] : null;
+            renderer.sharedMesh = new Mesh { name = renderer.name, bindposes = bindposes };
         }
 
         private void Add(string path, Object asset)

@@ -53,6 +53,7 @@ namespace UnityEngine
                 foreach (MonoBehaviour mb in list) Tick(mb, m => m.Update);
                 RunCoroutines();
                 foreach (MonoBehaviour mb in s_behaviours.ToArray()) Tick(mb, m => m.LateUpdate);
+                Render();
 
                 RunDestroys();
                 s_behaviours.RemoveAll(mb => mb.m_retired);
@@ -100,6 +101,21 @@ namespace UnityEngine
             if (start == null) return;
             object result = Call(mb, start);
             if (result is IEnumerator routine) mb.StartCoroutine(routine);
+        }
+
+        // Rendering draws nothing: the scripts on each enabled camera only get OnPreCull before the draw and OnPostRender after it.
+        private static void Render()
+        {
+            MonoBehaviour[] list = s_behaviours.ToArray();
+            foreach (string message in new[] { "OnPreCull", "OnPostRender" })
+            {
+                foreach (MonoBehaviour mb in list)
+                {
+                    if (!Eligible(mb)) continue;
+                    Camera camera = mb.GetComponent<Camera>();
+                    if (camera != null && camera.enabled) SendMessage(mb, message);
+                }
+            }
         }
 
         private static void Tick(MonoBehaviour mb, Func<Messages, MethodInfo> pick)

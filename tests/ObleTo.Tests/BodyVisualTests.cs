@@ -1,0 +1,316 @@
+using System;
+using System.Linq;
+using ObleTo;
+using ObleTo.Systems;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace ObleTo.Tests
+{
+    // Body, visuals and movement (J87–J96): race model, scale, gear fit, capes, eyebrows, tail, ragdoll, camera, casts, riding.
+    [Collection("plugin")]
+    public sealed class BodyVisualTests
+    {
+        private readonly PluginFixture _fixture;
+        private readonly ITestOutputHelper _out;
+        public BodyVisualTests(PluginFixture fixture, ITestOutputHelper output) { _fixture = fixture; _out = output; }
+
+        private static Player Local => Player.m_localPlayer;
+
+        private static T Field<T>(object target, string name) => (T)HarmonyLib.AccessTools.Field(target.GetType(), name).GetValue(target);
+        private static readonly int RacePrefabKey = "LNE_CurrentRacePrefab".GetStableHashCode();
+
+        private static GameObject RaceVisual(Player player) =>
+            player.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).FirstOrDefault(g => g.name.StartsWith("LNE_RaceVisual_"));
+
+        /// <summary>Another peer's player, in front of the local one, with the race its owner wrote into the ZDO.</summary>
+        private static Player Remote(string name, long peer, string race)
+        {
+            Player remote = GameStandIn.AddRemotePlayer(name, peer);
+            remote.transform.position = Local.transform.position + Local.transform.forward * 2f;
+            if (race != null) remote.m_nview.GetZDO().Set(RacePrefabKey, race);
+            EngineLoop.Run(3);
+            return remote;
+        }
+
+        // ---------------------------------------------------------------- J87 race model over the base body
+
+        [Fact]
+        public void J87_TheRaceModelIsDrawnOverTheHiddenBaseBodyHereAndOnAnotherPeersPlayer()
+        {
+            Player remote = null;
+            TrollOrcElfDrowTests.AsRace("troll", () =>
+            {
+                GameObject visual = RaceVisual(Local);
+                Assert.NotNull(visual);
+                Assert.Same(Local.m_visEquipment.m_bodyModel.transform.parent, visual.transform.parent);
+                var marker = visual.GetComponent<VisEquipmentPatches.LNE_RaceBodyMarker>();
+                Assert.Equal(new[] { "body" }, marker.BodyRenderers.Select(r => r.name));
+                Assert.Equal(new[] { "Caratroll" }, marker.FaceRenderers.Select(r => r.name));
+                Assert.Same(Local.m_visEquipment.m_bodyModel.rootBone, marker.BodyRenderers[0].rootBone);
+                Assert.False(Local.m_visEquipment.m_bodyModel.enabled);
+
+                // Another peer's troll, female, with the Zandalar skin its owner published.
+                remote = Remote("Zul", 7501L, "LNE_Troll");
+                remote.m_visEquipment.SetModel(1);
+                remote.m_nview.GetZDO().Set("LNE_TrollAppearanceFemale_v1".GetStableHashCode(), 3);
+                EngineLoop.Run(3);
+                GameObject remoteVisual = RaceVisual(remote);
+                Assert.Equal(new[] { "Cuerpotrollfemeninop" }, remoteVisual.GetComponent<VisEquipmentPatches.LNE_RaceBodyMarker>().BodyRenderers.Select(r => r.name));
+                Assert.False(remote.m_visEquipment.m_bodyModel.enabled);
+                var skin = remoteVisual.GetComponent<LNE_TrollTextureState>();
+                Assert.Equal("Trollfemale_body_zandalartroll_02.png", Field<Texture>(skin, "_body").name);
+            });
+            EngineLoop.Run(3);
+            Assert.Null(RaceVisual(Local));
+            Assert.True(Local.m_visEquipment.m_bodyModel.enabled);
+            GameStandIn.RemoveRemotePlayer(remote);
+        }
+
+        // ---------------------------------------------------------------- J88 race scale and collision
+
+        [Fact]
+        public void J88_TheOwnerWritesTheRaceScaleAndEveryPeerAppliesItWithTheCapsule()
+        {
+            Player remote = null;
+            TrollOrcElfDrowTests.AsRace("troll", () =>
+            {
+                Assert.Equal(1.09f, Local.m_nview.GetZDO().GetFloat("LNE_RaceScaleAbs", 0f), 3);
+                Assert.Equal(1.09f, Local.transform.localScale.y, 3);
+                // The raw capsule shrinks by the scale, so the scaled body keeps the game's collision size.
+                Assert.Equal(1.85f / 1.09f, Local.m_collider.height, 3);
+                Assert.Equal(1.85f, Local.GetHeight(), 3);
+
+                remote = Remote("Cairne", 7502L, "LNE_Tauren");
+                remote.m_nview.GetZDO().Set("LNE_RaceScaleAbs", 1.3f);
+                EngineLoop.Run(20);
+                Assert.Equal(1.3f, remote.transform.localScale.x, 3);
+                Assert.Equal(1.85f / 1.3f, remote.m_collider.height, 3);
+            });
+            EngineLoop.Run(3);
+            Assert.Equal(1f, Local.transform.localScale.y, 3);
+            GameStandIn.RemoveRemotePlayer(remote);
+        }
+
+        // ---------------------------------------------------------------- J91 eyebrows and hair colour
+
+        [Fact]
+        public void J91_ADwarfGetsItsEyebrowsOnTheBodyBonesColouredLikeTheHair()
+        {
+            TrollOrcElfDrowTests.AsRace("enano", () =>
+            {
+                VisEquipment vis = Local.m_visEquipment;
+                Transform brows = vis.transform.Find("LNE_Visual_CejasEnano");
+                Assert.NotNull(brows);
+                Assert.Null(brows.GetComponent<ZNetView>());
+                SkinnedMeshRenderer brow = brows.GetComponentInChildren<SkinnedMeshRenderer>(true);
+                Assert.Same(vis.m_bodyModel.rootBone, brow.rootBone);
+                Assert.Same(vis.m_bodyModel.bones.Single(b => b.name == "Head"), brow.bones.Single());
+                Assert.True(brow.enabled);
+
+                vis.SetHairColor(new Vector3(0.8f, 0.3f, 0.1f));
+                var block = new MaterialPropertyBlock();
+                brow.GetPropertyBlock(block, 0);
+                Assert.Equal(new Color(0.8f, 0.3f, 0.1f, 1f), block.GetColor("_Color"));
+                Assert.Equal(new Color(0.8f, 0.3f, 0.1f, 1f), brow.sharedMaterial.color);
+            });
+            EngineLoop.Run(3);
+            Assert.Null(Local.m_visEquipment.transform.Find("LNE_Visual_CejasEnano"));
+        }
+
+        // ---------------------------------------------------------------- J92 tail motion
+
+        [Fact]
+        public void J92_ATaurensTailSwingsOnItsOwnCopyOfTheTailMesh()
+        {
+            // The tail's art: a readable strip of 16 vertices hanging 0.6 m (the bundle's mesh is missing).
+            SkinnedMeshRenderer template = ObjectDB.instance.GetItemPrefab("LNE_Tauren").GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.name == "Cola");
+            var strip = new Mesh { name = "Cola" };
+            strip.vertices = Enumerable.Range(0, 16).Select(i => new Vector3(i % 2 * 0.05f, -0.6f + (i / 2) * 0.6f / 7f, 0f)).ToArray();
+            strip.triangles = Enumerable.Range(0, 7).SelectMany(i => new[] { 2 * i, 2 * i + 1, 2 * i + 2, 2 * i + 1, 2 * i + 3, 2 * i + 2 }).ToArray();
+            template.sharedMesh = strip;
+            try
+            {
+                TrollOrcElfDrowTests.AsRace("tauren", () =>
+                {
+                    SkinnedMeshRenderer tail = RaceVisual(Local).GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.name == "Cola");
+                    Assert.NotNull(tail.GetComponent<LNE_RaceTailMotion>());
+                    Assert.NotSame(strip, tail.sharedMesh);
+                    Vector3[] before = tail.sharedMesh.vertices;
+                    EngineLoop.Run(30);
+                    Assert.NotEqual(before, tail.sharedMesh.vertices);
+                    Assert.Equal(strip.vertices, template.sharedMesh.vertices);
+                });
+            }
+            finally
+            {
+                template.sharedMesh = null;
+            }
+        }
+
+        // ---------------------------------------------------------------- J93 race corpse ragdoll
+
+        [Fact]
+        public void J93_ATrollsCorpseShowsTheTrollBodyFollowingTheRagdollBones()
+        {
+            Ragdoll ragdoll = null;
+            TrollOrcElfDrowTests.AsRace("troll", () =>
+            {
+                try
+                {
+                    var hit = new HitData();
+                    hit.m_damage.m_blunt = 1e6f;
+                    Local.Damage(hit);
+                    Assert.True(Local.IsDead());
+                    EngineLoop.Run(5);
+                    ragdoll = Resources.FindObjectsOfTypeAll<Ragdoll>().Single(r => r.GetComponent<LNE_RaceRagdollVisual>() != null);
+                    Transform corpse = ragdoll.GetComponentsInChildren<Transform>(true).Single(t => t.name == "LNE_RaceRagdoll_LNE_Troll");
+                    Assert.False(ragdoll.m_mainModel.enabled);
+                    Assert.All(corpse.GetComponentsInChildren<SkinnedMeshRenderer>(true), r => Assert.True(r.enabled));
+
+                    Transform physicsHips = ragdoll.GetComponentsInChildren<Transform>(true).First(t => t.name == "Hips" && !t.IsChildOf(corpse));
+                    Transform raceHips = corpse.GetComponentsInChildren<Transform>(true).First(t => t.name == "Hips");
+                    Vector3 rest = raceHips.position;
+                    physicsHips.rotation = Quaternion.Euler(90f, 0f, 0f);
+                    physicsHips.position += Vector3.down * 0.8f;
+                    EngineLoop.Frame();
+                    Assert.True(Quaternion.Angle(physicsHips.rotation, raceHips.rotation) < 0.1f);
+                    Assert.True(Vector3.Distance(rest, raceHips.position) > 0.5f);
+                }
+                finally
+                {
+                    Local.OnSpawned(false);
+                    EngineLoop.Run(2);
+                }
+            });
+            if (ragdoll != null) UnityEngine.Object.Destroy(ragdoll.gameObject);
+            EngineLoop.Run(2);
+        }
+
+        // ---------------------------------------------------------------- J94 adaptive camera
+
+        [Fact]
+        public void J94_UnderALowRoofTheJotunCameraLowersAndCloseUpItHidesTheBody()
+        {
+            var roof = new GameObject("LowRoof");
+            roof.layer = LayerMask.NameToLayer("piece");
+            // A low round ceiling: its underside 2.2 m above the feet.
+            roof.AddComponent<SphereCollider>().radius = 1f;
+            roof.transform.position = Vector3.up * 1000f;
+            GameCamera camera = GameCamera.instance;
+            float distance = camera.m_distance;
+            try
+            {
+                TrollOrcElfDrowTests.AsRace("jotun", () =>
+                {
+                    EngineLoop.Run(10);
+                    var comfort = camera.GetComponent<LNE_RaceCameraComfort>();
+                    Assert.Equal(0f, Field<float>(comfort, "_lowering"));
+                    float eye = Local.GetEyePoint().y;
+                    roof.transform.position = Local.transform.position + Vector3.up * 3.2f;
+                    EngineLoop.Run(60);
+                    // The eye drops to its unscaled height (eye / 1.5), the lowest it may go.
+                    float feet = Local.transform.position.y;
+                    Assert.Equal(feet + (eye - feet) / 1.5f, camera.GetOffsetedEyePos().y, 2);
+
+                    camera.m_distance = 0.3f;
+                    EngineLoop.Run(3);
+                    Assert.True(Field<bool>(comfort, "_bodyClose"));
+                    Assert.False(Local.m_visEquipment.m_bodyModel.forceRenderingOff);
+                });
+            }
+            finally
+            {
+                camera.m_distance = distance;
+                UnityEngine.Object.Destroy(roof);
+                EngineLoop.Run(2);
+            }
+        }
+
+        // ---------------------------------------------------------------- J95 one-shot cast animations
+
+        [Fact]
+        public void J95_ADraeneiGiftOfTheLightPlaysItsUpperBodyCastClip()
+        {
+            Player player = TieflingDraeneiMyrmidonNiflbornTests.GiveRace("draenei");
+            try
+            {
+                GameStandIn.RunConsole("lnefill luz");
+                player.SetHealth(player.GetMaxHealth() * 0.5f);
+                TrollOrcElfDrowTests.Press(KeyCode.V);
+                Assert.True(LNE_RaceOneShotAnimation.IsPlaying(player));
+                TieflingDraeneiMyrmidonNiflbornTests.Wait(5f);
+                Assert.False(LNE_RaceOneShotAnimation.IsPlaying(player));
+            }
+            finally
+            {
+                TieflingDraeneiMyrmidonNiflbornTests.Wait(60f);
+                TieflingDraeneiMyrmidonNiflbornTests.RemoveRace();
+            }
+        }
+
+        // ---------------------------------------------------------------- J96 riding another player
+
+        [Fact]
+        public void J96_UOnALookedAtPlayerMountsTheirSeatAndSlowsThemAndUAgainDismounts()
+        {
+            Player carrier = Remote("Brann", 7503L, null);
+            try
+            {
+                float speed = carrier.GetRunSpeedFactor();
+                Local.m_hoveringCreature = carrier;
+                TrollOrcElfDrowTests.Press(KeyCode.U);
+                Assert.True(carrier.GetPlayerID() == Local.m_nview.GetZDO().GetLong("LNE_MountCarrierID", 0L),
+                    $"inv={InventoryGui.IsVisible()} console={Console.IsVisible()} menu={Menu.IsVisible()} map={Minimap.IsOpen()} panel={ObleTo.UI.LNE_RacePanelGameplayInputBlock.BlocksGameplay} attached={Local.IsAttached()} dead={Local.IsDead()} tele={Local.IsTeleporting()} cut={Local.InCutscene()} race={Local.m_nview.GetZDO().GetString(RacePrefabKey, "")} msgs={string.Join(" | ", GameStandIn.Messages.Skip(Math.Max(0, GameStandIn.Messages.Count - 3)))}");
+                Assert.Contains(GameStandIn.Messages, m => m.Contains("Mounted Brann"));
+                EngineLoop.Run(3);
+                // An unraced rider (75) on an unraced carrier (strength 100): 0.75 × 20% slower.
+                Assert.Equal(0.85f, carrier.GetRunSpeedFactor() / speed, 3);
+                Assert.True(Vector3.Distance(Local.transform.position, carrier.transform.position) < 1f);
+                // The seat follows the carrier.
+                carrier.transform.position += Vector3.right * 3f;
+                EngineLoop.Run(2);
+                Assert.True(Vector3.Distance(Local.transform.position, carrier.transform.position) < 1f);
+                Assert.False(Local.m_body.useGravity);
+
+                TrollOrcElfDrowTests.Press(KeyCode.U);
+                Assert.Equal(0L, Local.m_nview.GetZDO().GetLong("LNE_MountCarrierID", 0L));
+                Assert.True(Local.m_body.useGravity);
+            }
+            finally
+            {
+                Local.m_hoveringCreature = null;
+                GameStandIn.RemoveRemotePlayer(carrier);
+                EngineLoop.Run(2);
+            }
+        }
+        [Theory]
+        [InlineData("troll", 3f, "That race or form is too small to carry you.")]
+        [InlineData(null, 8f, "Too far away to mount.")]
+        public void J96_ARiderTooBigForTheCarrierOrTooFarAwayStaysOnTheGround(string riderRace, float distance, string message)
+        {
+            Player carrier = Remote("Durin", 7504L, null);
+            try
+            {
+                Terminal.m_cheat = true;
+                if (riderRace != null) GameStandIn.RunConsole(riderRace + " me");
+                EngineLoop.Run(2);
+                carrier.transform.position = Local.transform.position + Local.transform.forward * distance;
+                Local.m_hoveringCreature = carrier;
+                int shown = GameStandIn.Messages.Count;
+                TrollOrcElfDrowTests.Press(KeyCode.U);
+                Assert.Contains(GameStandIn.Messages.Skip(shown), m => m.Contains(message));
+                Assert.Equal(0L, Local.m_nview.GetZDO().GetLong("LNE_MountCarrierID", 0L));
+            }
+            finally
+            {
+                Local.m_hoveringCreature = null;
+                if (riderRace != null) GameStandIn.RunConsole("quitarraza me");
+                Terminal.m_cheat = false;
+                GameStandIn.RemoveRemotePlayer(carrier);
+                EngineLoop.Run(2);
+            }
+        }
+    }
+}
