@@ -21,6 +21,8 @@ namespace ObleTo.Tests
             File.WriteAllText(Path.Combine(config, "Norvalio.ObleTo.cfg"), "[01 - General]\nConfiguration Version = 1.0.7\nEnable Debug Logs = true\n");
             File.WriteAllText(Path.Combine(config, "ObleTo.General.cfg"), "");
             File.WriteAllText(Path.Combine(config, "Norvalio.ObleTo.cfg.bak"), "");
+            // One seed, so the random rolls of a run are the same each time.
+            UnityEngine.Random.InitState(1);
             Plugin = Host.Program.Start(Root);
         }
     }
