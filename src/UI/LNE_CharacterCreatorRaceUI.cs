@@ -45,20 +45,7 @@ namespace ObleTo.UI
         /// The lineages the creator offers: an item exists, the lock system takes it, the server
         /// enables it and the new body may wear it (EternalAdmin never: it needs the local admin).
         /// </summary>
-        internal static List<string> CreatorLineages(Player preview)
-        {
-            var list = new List<string>();
-            if (ObjectDB.instance == null) return list;
-            foreach (string prefab in LNE_RacialItems.RacialPrefabs)
-            {
-                if (ObjectDB.instance.GetItemPrefab(prefab) == null) continue;
-                if (!LNE_RaceLockSystem.IsRacePrefab(prefab)) continue;
-                if (!LNE_RaceServerConfig.IsRaceEnabled(prefab) || !LNE_CreatorLineages.IsAvailable(prefab)) continue;
-                if (!LNE_CreatorLineages.CanEquip(preview, prefab)) continue;
-                list.Add(prefab);
-            }
-            return list;
-        }
+        internal static List<string> CreatorLineages(Player preview) => LNE_RaceSelectionUI.Lineages(prefab => LNE_CreatorLineages.CanEquip(preview, prefab));
 
         private static Player PreviewPlayer => _startup != null && _startup.m_playerInstance != null ? _startup.m_playerInstance.GetComponent<Player>() : null;
 

@@ -72,7 +72,13 @@ namespace ObleTo.UI
         /// The lineages offered at the mirror, in the racial item order: an item exists, the
         /// server enables it, the lock system takes it and the mirror may select it.
         /// </summary>
-        internal static List<string> MirrorLineages(Player player)
+        internal static List<string> MirrorLineages(Player player) => Lineages(prefab => LNE_CreatorLineages.CanSelectAtMirror(player, prefab));
+
+        /// <summary>
+        /// Racial items, in their order, that exist, that the lock system and the server take,
+        /// and that the caller's own rule accepts.
+        /// </summary>
+        internal static List<string> Lineages(Func<string, bool> accepts)
         {
             var list = new List<string>();
             if (ObjectDB.instance == null) return list;
@@ -81,8 +87,7 @@ namespace ObleTo.UI
                 if (ObjectDB.instance.GetItemPrefab(prefab) == null) continue;
                 if (!LNE_RaceLockSystem.IsRacePrefab(prefab)) continue;
                 if (!LNE_RaceServerConfig.IsRaceEnabled(prefab) || !LNE_CreatorLineages.IsAvailable(prefab)) continue;
-                if (!LNE_CreatorLineages.CanSelectAtMirror(player, prefab)) continue;
-                list.Add(prefab);
+                if (accepts(prefab)) list.Add(prefab);
             }
             return list;
         }
