@@ -93,6 +93,144 @@ namespace ObleTo.Tests
             GameStandIn.RemoveRemotePlayer(remote);
         }
 
+        // ---------------------------------------------------------------- J89 gear fit, J90 capes
+
+        private static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-4f, "expected " + expected + ", got " + actual);
+
+        /// <summary>
+        /// The local player as a tauren wearing test gear, one item a type: "attach_skin" models (a skinned mesh, a
+        /// cloth one for capes) for armour, "attach" models for the rest. All is taken off and forgotten afterwards.
+        /// </summary>
+        private static void TaurenWearing(Action<VisEquipment> body, params (ItemDrop.ItemData.ItemType Type, Skills.SkillType Skill)[] gear)
+        {
+            var holder = new GameObject("_GearTestItems");
+            holder.SetActive(false);
+            var worn = new System.Collections.Generic.List<ItemDrop.ItemData>();
+            TrollOrcElfDrowTests.AsRace("tauren", () =>
+            {
+                try
+                {
+                    foreach (var (type, skill) in gear)
+                    {
+                        var prefab = new GameObject("LNE_Test" + type);
+                        prefab.transform.SetParent(holder.transform, false);
+                        ItemDrop drop = prefab.AddComponent<ItemDrop>();
+                        drop.m_itemData.m_shared.m_name = "$item_test" + type;
+                        drop.m_itemData.m_shared.m_itemType = type;
+                        drop.m_itemData.m_shared.m_skillType = skill;
+                        drop.m_itemData.m_dropPrefab = prefab;
+                        bool armour = type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Shoulder;
+                        var model = new GameObject(armour ? "attach_skin" : "attach");
+                        model.transform.SetParent(prefab.transform, false);
+                        if (armour)
+                        {
+                            var mesh = new GameObject(type + "Mesh");
+                            mesh.transform.SetParent(model.transform, false);
+                            mesh.AddComponent<SkinnedMeshRenderer>();
+                            if (type == ItemDrop.ItemData.ItemType.Shoulder) mesh.AddComponent<MagicaCloth2.MagicaCloth>();
+                        }
+                        ObjectDB.instance.m_items.Add(prefab);
+                        ObjectDB.instance.UpdateRegisters();
+                        Local.GetInventory().AddItem(prefab, 1);
+                        worn.Add(Local.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == drop.m_itemData.m_shared.m_name));
+                        Local.EquipItem(worn[worn.Count - 1]);
+                    }
+                    EngineLoop.Run(3);
+                    body(Local.m_visEquipment);
+                }
+                finally
+                {
+                    GameStandIn.RunConsole("lnerace reset");
+                    foreach (ItemDrop.ItemData item in worn)
+                    {
+                        Local.UnequipItem(item);
+                        Local.GetInventory().RemoveItem(item);
+                        ObjectDB.instance.m_items.Remove(item.m_dropPrefab);
+                    }
+                    ObjectDB.instance.UpdateRegisters();
+                    EngineLoop.Run(2);
+                }
+            });
+            UnityEngine.Object.DestroyImmediate(holder);
+        }
+
+        private static Transform Bone(string name) => Local.m_visEquipment.m_bodyModel.bones.Single(b => b.name == name);
+
+        [Fact]
+        public void J89_ATaurensArmourWeaponAndHelmetAreFittedToItsBonesWithTheLneraceOverrides()
+        {
+            TaurenWearing(vis =>
+            {
+                // The chest's skin moves from the body's bones onto the tauren's fit bones; Spine2's has the tauren's
+                // chest size, inflated by "armor" (1.04).
+                SkinnedMeshRenderer chest = vis.m_chestItemInstances[0].GetComponentInChildren<SkinnedMeshRenderer>();
+                Assert.All(chest.bones, b => Assert.StartsWith("LNE_ArmorFit_", b.name));
+                Transform spine2 = chest.bones.Single(b => b.name == "LNE_ArmorFit_Spine2");
+                Assert.Same(Bone("Spine2"), spine2.parent);
+                Near(new Vector3(1.541f, 1.375f, 1.7633f) * 1.04f, spine2.localScale);
+
+                // The battleaxe's hand point sits where the tauren's hand fit puts it, with the tauren's great-axe offset.
+                var handFit = Matrix4x4.TRS(new Vector3(-0.0218f, 0.0164f, -0.0194f), new Quaternion(0.0275f, -0.0079f, -0.1365f, 0.9902f), new Vector3(1.9171f, 1.583f, 2.3424f));
+                Near(handFit.MultiplyPoint3x4(new Vector3(-0.00209f, -0.001f, 0.00033f)), vis.m_rightHand.localPosition);
+
+                // The helmet grows with the tauren's size.
+                Assert.NotEqual(1f, Local.transform.localScale.y);
+                Assert.Equal(Local.transform.localScale.y, vis.m_helmetItemInstance.transform.localScale.y, 4);
+
+                // J38's "lnerace chest 0.8": the chest's fit bones thin in width and depth, not in length.
+                GameStandIn.RunConsole("lnerace chest 0.8");
+                EngineLoop.Run(2);
+                Near(new Vector3(1.541f * 0.8f, 1.375f, 1.7633f * 0.8f) * 1.04f, spine2.localScale);
+            }, (ItemDrop.ItemData.ItemType.Chest, Skills.SkillType.None), (ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes),
+               (ItemDrop.ItemData.ItemType.Helmet, Skills.SkillType.None));
+        }
+
+        [Fact]
+        public void J90_ATaurensCapeHangsOnTheCapeRigAndItsClothCollidesWithTheTaurensMovingBody()
+        {
+            TaurenWearing(vis =>
+            {
+                GameObject cape = vis.m_shoulderItemInstances[0];
+                // The cloth was given the tauren's body colliders instead of the character's own (restored afterwards).
+                // (The newest set: an earlier rig's lingers for its cloth's last two seconds.)
+                Transform colliders = Local.transform.Cast<Transform>().Last(t => t.name == "LNE_CapeBodyColliders");
+                Assert.Equal(colliders.GetComponentsInChildren<MagicaCloth2.ColliderComponent>(), cape.GetComponentInChildren<MagicaCloth2.MagicaCloth>().colliderList);
+                Assert.Equal(12, colliders.childCount);
+                Assert.Empty(vis.m_clothColliders);
+                // The cape's skin hangs on the cape rig's copies of the bones.
+                Assert.All(cape.GetComponentInChildren<SkinnedMeshRenderer>().bones, b => Assert.StartsWith("LNE_RaceCapeRig_", b.name));
+
+                // Every frame the colliders follow the body: a raised arm takes its collider along.
+                Transform arm = Bone("LeftArm"), forearm = Bone("LeftForeArm");
+                arm.localRotation = Quaternion.Euler(0f, 0f, -60f) * arm.localRotation;
+                EngineLoop.Frame();
+                Near((arm.position + forearm.position) * 0.5f, colliders.Find("LNE_Cape_LeftUpperArm").position);
+            }, (ItemDrop.ItemData.ItemType.Shoulder, Skills.SkillType.None));
+        }
+
+        [Fact]
+        public void J89_J90_CapeOffAndFitOffPutTheGearBackOnTheBodysOwnBones()
+        {
+            TaurenWearing(vis =>
+            {
+                // "lnerace cape off": the cape is attached again, plain: the body's bones and the character's own colliders.
+                GameStandIn.RunConsole("lnerace cape off");
+                EngineLoop.Run(3);
+                GameObject cape = vis.m_shoulderItemInstances[0];
+                Assert.Equal(vis.m_bodyModel.bones, cape.GetComponentInChildren<SkinnedMeshRenderer>().bones);
+                Assert.Empty(cape.GetComponentInChildren<MagicaCloth2.MagicaCloth>().colliderList);
+
+                // "lnerace off": the chest goes back to the body's bones and the hand point to its rest.
+                SkinnedMeshRenderer chest = vis.m_chestItemInstances[0].GetComponentInChildren<SkinnedMeshRenderer>();
+                Assert.NotEqual(vis.m_bodyModel.bones, chest.bones);
+                GameStandIn.RunConsole("lnerace off");
+                EngineLoop.Run(2);
+                Assert.Equal(vis.m_bodyModel.bones, chest.bones);
+                Assert.Equal(Vector3.zero, vis.m_rightHand.localPosition);
+            }, (ItemDrop.ItemData.ItemType.Chest, Skills.SkillType.None), (ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes),
+               (ItemDrop.ItemData.ItemType.Shoulder, Skills.SkillType.None));
+        }
+
         // ---------------------------------------------------------------- J91 eyebrows and hair colour
 
         [Fact]
@@ -172,10 +310,12 @@ namespace ObleTo.Tests
                     Transform physicsHips = ragdoll.GetComponentsInChildren<Transform>(true).First(t => t.name == "Hips" && !t.IsChildOf(corpse));
                     Transform raceHips = corpse.GetComponentsInChildren<Transform>(true).First(t => t.name == "Hips");
                     Vector3 rest = raceHips.position;
-                    physicsHips.rotation = Quaternion.Euler(90f, 0f, 0f);
+                    Quaternion raceRest = raceHips.rotation, physicsRest = physicsHips.rotation;
+                    physicsHips.rotation = Quaternion.Euler(90f, 0f, 0f) * physicsRest;
                     physicsHips.position += Vector3.down * 0.8f;
                     EngineLoop.Frame();
-                    Assert.True(Quaternion.Angle(physicsHips.rotation, raceHips.rotation) < 0.1f);
+                    // The race hips turn as the physics hips turned from their rest pose.
+                    Assert.True(Quaternion.Angle(Quaternion.Euler(90f, 0f, 0f) * raceRest, raceHips.rotation) < 0.1f);
                     Assert.True(Vector3.Distance(rest, raceHips.position) > 0.5f);
                 }
                 finally

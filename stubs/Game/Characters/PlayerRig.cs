@@ -4,19 +4,38 @@ using UnityEngine;
 
 public static class PlayerRig
 {
-    // Spine, head, arms and legs named after HumanBodyBones, so Animator.GetBoneTransform finds them.
-    private static readonly string[][] Chains =
+    // The game's skeleton: name, parent, rest position in the parent's frame, and the bone's turn in the body's space (Euler
+    // degrees). Each limb bone points its local y along the limb; the positions are the human rest pose the race fit profiles
+    // were authored against. The race models in the placeholder bundle carry the same bones in this order.
+    private static readonly (string Name, string Parent, Vector3 Position, Vector3 Turn)[] Bones =
     {
-        new[] { "Hips", "Spine", "Chest", "UpperChest", "Neck", "Head" },
-        new[] { "UpperChest", "LeftShoulder", "LeftUpperArm", "LeftLowerArm", "LeftHand" },
-        new[] { "UpperChest", "RightShoulder", "RightUpperArm", "RightLowerArm", "RightHand" },
-        new[] { "Hips", "LeftUpperLeg", "LeftLowerLeg", "LeftFoot", "LeftToes" },
-        new[] { "Hips", "RightUpperLeg", "RightLowerLeg", "RightFoot", "RightToes" },
-        new[] { "LeftHand", "LeftIndexProximal", "LeftMiddleProximal" },
-        new[] { "RightHand", "RightIndexProximal", "RightMiddleProximal" },
-        new[] { "Head", "LeftEye" },
-        new[] { "Head", "RightEye" },
-        new[] { "Head", "Jaw" }
+        ("Hips", null, new Vector3(0f, 0.9f, 0f), new Vector3(0f, 180f, 0f)),
+        ("Spine", "Hips", new Vector3(0f, 0.1202f, 0f), new Vector3(0f, 180f, 0f)),
+        ("Spine1", "Spine", new Vector3(0f, 0.3014f, 0f), new Vector3(0f, 180f, 0f)),
+        ("Spine2", "Spine1", new Vector3(0f, 0.1508f, 0f), new Vector3(0f, 180f, 0f)),
+        ("Neck", "Spine2", new Vector3(0f, 0.1649f, 0f), new Vector3(0f, 180f, 0f)),
+        ("Head", "Neck", new Vector3(0f, 0.0788f, 0f), new Vector3(0f, -90f, 0f)),
+        ("Jaw", "Head", new Vector3(0.0537f, 0.0683f, 0f), new Vector3(0f, -90f, 0f)),
+        ("LeftShoulder", "Spine2", new Vector3(0.0765f, 0.1434f, -0.0029f), new Vector3(0f, 0f, 90f)),
+        ("LeftArm", "LeftShoulder", new Vector3(0f, 0.1608f, 0f), new Vector3(0f, 0f, 90f)),
+        ("LeftForeArm", "LeftArm", new Vector3(0f, 0.3347f, 0f), new Vector3(0f, 0f, 90f)),
+        ("LeftHand", "LeftForeArm", new Vector3(0f, 0.2737f, 0f), new Vector3(0f, 0f, 90f)),
+        ("LeftHandIndex1", "LeftHand", new Vector3(-0.0396f, 0.111f, -0.0049f), new Vector3(0f, 0f, 90f)),
+        ("LeftHandMiddle1", "LeftHand", new Vector3(-0.0117f, 0.1193f, -0.0046f), new Vector3(0f, 0f, 90f)),
+        ("RightShoulder", "Spine2", new Vector3(-0.0765f, 0.1434f, -0.0029f), new Vector3(0f, 0f, -90f)),
+        ("RightArm", "RightShoulder", new Vector3(0f, 0.1608f, 0f), new Vector3(0f, 0f, -90f)),
+        ("RightForeArm", "RightArm", new Vector3(0f, 0.3347f, 0f), new Vector3(0f, 0f, -90f)),
+        ("RightHand", "RightForeArm", new Vector3(0f, 0.2737f, 0f), new Vector3(0f, 0f, -90f)),
+        ("RightHandIndex1", "RightHand", new Vector3(0.0396f, 0.111f, -0.0049f), new Vector3(0f, 0f, -90f)),
+        ("RightHandMiddle1", "RightHand", new Vector3(0.0117f, 0.1193f, -0.0046f), new Vector3(0f, 0f, -90f)),
+        ("LeftUpLeg", "Hips", new Vector3(0.1028f, 0.1145f, -0.0053f), new Vector3(0f, 0f, 180f)),
+        ("LeftLeg", "LeftUpLeg", new Vector3(0f, 0.4739f, 0f), new Vector3(0f, 0f, 180f)),
+        ("LeftFoot", "LeftLeg", new Vector3(0f, 0.47f, 0f), new Vector3(90f, 0f, 0f)),
+        ("LeftToeBase", "LeftFoot", new Vector3(0f, 0.2159f, 0f), new Vector3(90f, 0f, 0f)),
+        ("RightUpLeg", "Hips", new Vector3(-0.1028f, 0.1145f, -0.0053f), new Vector3(0f, 0f, 180f)),
+        ("RightLeg", "RightUpLeg", new Vector3(0f, 0.4739f, 0f), new Vector3(0f, 0f, 180f)),
+        ("RightFoot", "RightLeg", new Vector3(0f, 0.47f, 0f), new Vector3(90f, 0f, 0f)),
+        ("RightToeBase", "RightFoot", new Vector3(0f, 0.2159f, 0f), new Vector3(90f, 0f, 0f))
     };
 
     public static Player Create(string name, long ownerPeer)
@@ -31,16 +50,14 @@ public static class PlayerRig
         GameObject armature = new GameObject("Armature");
         armature.transform.SetParent(visual.transform, false);
         BuildBones(armature.transform);
-        Transform head = FindBone(armature.transform, "Head");
-        GameObject eye = new GameObject("EyePos");
-        eye.transform.SetParent(head, false);
-        eye.transform.localPosition = new Vector3(0f, 0.1f, 0.1f);
 
         GameObject body = new GameObject("body");
         body.transform.SetParent(visual.transform, false);
         SkinnedMeshRenderer bodyModel = body.AddComponent<SkinnedMeshRenderer>();
         bodyModel.rootBone = FindBone(armature.transform, "Hips");
-        bodyModel.bones = armature.GetComponentsInChildren<Transform>(true);
+        List<Transform> bones = new List<Transform>(armature.GetComponentsInChildren<Transform>(true));
+        bones.Remove(armature.transform);
+        bodyModel.bones = bones.ToArray();
         bodyModel.sharedMesh = new Mesh { name = "body" };
         // Bind poses: each bone's rest pose seen from the body.
         Matrix4x4[] bindposes = new Matrix4x4[bodyModel.bones.Length];
@@ -52,6 +69,11 @@ public static class PlayerRig
             bodyModel.material = new Material(shader) { name = "PlayerBody" };
         }
         visual.AddComponent<CharacterAnimEvent>();
+        // Not bones of the body: the eye (head frame: x forward) and the hands' item points.
+        Transform head = FindBone(armature.transform, "Head");
+        GameObject eye = new GameObject("EyePos");
+        eye.transform.SetParent(head, false);
+        eye.transform.localPosition = new Vector3(0.1f, 0.1f, 0f);
 
         ZNetView nview = root.AddComponent<ZNetView>();
         Rigidbody rigidbody = root.AddComponent<Rigidbody>();
@@ -65,8 +87,8 @@ public static class PlayerRig
         vis.m_isPlayer = true;
         vis.m_visual = visual;
         vis.m_bodyModel = bodyModel;
-        vis.m_leftHand = FindBone(armature.transform, "LeftHand");
-        vis.m_rightHand = FindBone(armature.transform, "RightHand");
+        vis.m_leftHand = AttachPoint(armature.transform, "LeftHand");
+        vis.m_rightHand = AttachPoint(armature.transform, "RightHand");
         vis.m_helmet = head;
         vis.m_models = new[]
         {
@@ -131,57 +153,20 @@ public static class PlayerRig
 
     private static void BuildBones(Transform armature)
     {
-        foreach (string[] chain in Chains)
+        foreach (var bone in Bones)
         {
-            Transform parent = FindBone(armature, chain[0]);
-            if (parent == null)
-            {
-                parent = new GameObject(chain[0]).transform;
-                parent.SetParent(armature, false);
-                parent.localPosition = new Vector3(0f, 1f, 0f);
-            }
-            for (int i = 1; i < chain.Length; i++)
-            {
-                Transform bone = FindBone(armature, chain[i]);
-                if (bone == null)
-                {
-                    bone = new GameObject(chain[i]).transform;
-                    bone.SetParent(parent, false);
-                    bone.localPosition = Offset(chain[i]);
-                }
-                parent = bone;
-            }
+            Transform t = new GameObject(bone.Name).transform;
+            t.SetParent(bone.Parent != null ? FindBone(armature, bone.Parent) : armature, false);
+            t.localPosition = bone.Position;
+            t.rotation = armature.rotation * Quaternion.Euler(bone.Turn);
         }
     }
 
-    private static Vector3 Offset(string bone)
+    private static Transform AttachPoint(Transform armature, string hand)
     {
-        float side = bone.StartsWith("Left") ? -1f : bone.StartsWith("Right") ? 1f : 0f;
-        if (bone.EndsWith("UpperLeg"))
-        {
-            return new Vector3(0.1f * side, -0.05f, 0f);
-        }
-        if (bone.EndsWith("LowerLeg") || bone.EndsWith("Foot"))
-        {
-            return new Vector3(0f, -0.45f, 0f);
-        }
-        if (bone.EndsWith("Toes"))
-        {
-            return new Vector3(0f, -0.05f, 0.12f);
-        }
-        if (bone.EndsWith("Shoulder"))
-        {
-            return new Vector3(0.05f * side, 0.05f, 0f);
-        }
-        if (bone.EndsWith("UpperArm") || bone.EndsWith("LowerArm") || bone.EndsWith("Hand") || bone.EndsWith("Proximal"))
-        {
-            return new Vector3(0.25f * side, 0f, 0f);
-        }
-        if (bone.EndsWith("Eye"))
-        {
-            return new Vector3(0.03f * side, 0.08f, 0.08f);
-        }
-        return new Vector3(0f, 0.15f, 0f);
+        Transform point = new GameObject(hand + "_Attach").transform;
+        point.SetParent(FindBone(armature, hand), false);
+        return point;
     }
 
     private static Transform FindBone(Transform root, string name)

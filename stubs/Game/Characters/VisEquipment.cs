@@ -449,6 +449,15 @@ public class VisEquipment : MonoBehaviour
                     visual.Setup(variant);
                 }
             }
+            if (jointName == "skin" && m_bodyModel != null)
+            {
+                // Skinned armour deforms with the body: it is bound to the body's bones.
+                foreach (SkinnedMeshRenderer skin in instance.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                {
+                    skin.rootBone = m_bodyModel.rootBone;
+                    skin.bones = m_bodyModel.bones;
+                }
+            }
             SetupCloth(instance);
             CleanupInstance(instance);
             EnableEquippedEffects(instance);
@@ -457,11 +466,12 @@ public class VisEquipment : MonoBehaviour
         return instances;
     }
 
-    // Binds cloth in the attached armour to this character's bones and cloth colliders.
+    // Binds cloth in the attached armour to this character's cloth colliders.
     public void SetupCloth(GameObject instance)
     {
         foreach (MagicaCloth2.MagicaCloth cloth in instance.GetComponentsInChildren<MagicaCloth2.MagicaCloth>(true))
         {
+            cloth.colliderList = new List<MagicaCloth2.ColliderComponent>(m_clothColliders);
             cloth.enabled = true;
         }
     }

@@ -324,13 +324,26 @@ namespace UnityEngine
             foreach (AnimatorLayerState state in m_layers) state.Advance(deltaTime * speed);
         }
 
+        // The avatar as a name map: the game's skeleton names for the humanoid bones whose names differ
+        // (e.g. "LeftUpLeg" for LeftUpperLeg); the others keep their enum name.
+        private static readonly Dictionary<HumanBodyBones, string> SkeletonNames = new Dictionary<HumanBodyBones, string>
+        {
+            { HumanBodyBones.Chest, "Spine1" }, { HumanBodyBones.UpperChest, "Spine2" },
+            { HumanBodyBones.LeftUpperArm, "LeftArm" }, { HumanBodyBones.RightUpperArm, "RightArm" },
+            { HumanBodyBones.LeftLowerArm, "LeftForeArm" }, { HumanBodyBones.RightLowerArm, "RightForeArm" },
+            { HumanBodyBones.LeftUpperLeg, "LeftUpLeg" }, { HumanBodyBones.RightUpperLeg, "RightUpLeg" },
+            { HumanBodyBones.LeftLowerLeg, "LeftLeg" }, { HumanBodyBones.RightLowerLeg, "RightLeg" },
+            { HumanBodyBones.LeftToes, "LeftToeBase" }, { HumanBodyBones.RightToes, "RightToeBase" },
+            { HumanBodyBones.LeftIndexProximal, "LeftHandIndex1" }, { HumanBodyBones.RightIndexProximal, "RightHandIndex1" },
+            { HumanBodyBones.LeftMiddleProximal, "LeftHandMiddle1" }, { HumanBodyBones.RightMiddleProximal, "RightHandMiddle1" }
+        };
+
         // Bones are found by name: the first transform under this animator (itself included, depth
-        // first) whose name equals the bone's enum name, e.g. "Head", "LeftHand", "Hips"; null if
-        // there is none.
+        // first) with the bone's skeleton name; null if there is none.
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {
             Transform root = transform;
-            return root != null ? FindByName(root, humanBoneId.ToString()) : null;
+            return root != null ? FindByName(root, SkeletonNames.TryGetValue(humanBoneId, out string name) ? name : humanBoneId.ToString()) : null;
         }
 
         private static Transform FindByName(Transform t, string name)

@@ -5,6 +5,8 @@ namespace MagicaCloth2
 {
     public class MagicaCloth : MonoBehaviour
     {
+        // The colliders the cloth collides with.
+        public System.Collections.Generic.List<ColliderComponent> colliderList = new System.Collections.Generic.List<ColliderComponent>();
     }
 
     public class ColliderComponent : MonoBehaviour

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.AssetBundle (plain stand-in, not the real engine). A "bundle" here is a plain-text manifest, one asset a line:
-//   prefab <Name> [ComponentType ...]   |   prefab <Name>/<child>/... [ComponentType ...] (a child object; a SkinnedMeshRenderer beside an
-//   "Armature" child is skinned to its bones; every renderer gets a blank material)   |   clip <Name>   |   audio <Name>   |   texture <Name>   |   bundle <BundleName>
+//   prefab <Name> [ComponentType ...]   |   prefab <Name>/<child>/... [ComponentType ...] [pos=x,y,z] [turn=x,y,z] (a child object, its
+//   local position and its rotation in the prefab's space; a SkinnedMeshRenderer beside an "Armature" child is skinned to its bones;
+//   every renderer gets a blank material)   |   clip <Name>   |   audio <Name>   |   texture <Name>   |   bundle <BundleName>
 // Blank lines and '#' comments are ignored. Prefabs are template GameObjects kept under an inactive holder (so they never wake);
 // component types are found by simple name among the loaded assemblies. Clips, sounds and textures are empty objects with that name.
 using System;
@@ -46,7 +47,7 @@ namespace UnityEngine
                     case "prefab" when assetName.Contains("/"):
                         // "Prefab/child/grandchild": a child object of a prefab listed above, made on the way down.
                         string[] path = assetName.Split('/');
-                        Transform parent = bundle.LoadAsset<GameObject>(path[0])?.transform;
+                        Transform prefabRoot = bundle.LoadAsset<GameObject>(path[0])?.transform, parent = prefabRoot;
                         if (parent == null) throw new FormatException("Asset manifest line " + lineNumber + ": no prefab '" + path[0] + "' above.");
                         for (int i = 1; i < path.Length; i++)
                         {
@@ -58,7 +59,13 @@ namespace UnityEngine
                             }
                             parent = next;
                         }
-                        for (int i = 2; i < parts.Length; i++) parent.gameObject.AddComponent(ResolveComponent(parts[i], lineNumber));
+                        for (int i = 2; i < parts.Length; i++)
+                        {
+                            // "pos=x,y,z": local position; "turn=x,y,z": rotation in the prefab's space (Euler degrees).
+                            if (parts[i].StartsWith("pos=")) parent.localPosition = ParseVector(parts[i].Substring(4), lineNumber);
+                            else if (parts[i].StartsWith("turn=")) parent.rotation = prefabRoot.rotation * Quaternion.Euler(ParseVector(parts[i].Substring(5), lineNumber));
+                            else parent.gameObject.AddComponent(ResolveComponent(parts[i], lineNumber));
+                        }
                         break;
                     case "prefab":
                         var prefab = new GameObject(assetName);
@@ -102,6 +109,14 @@ namespace UnityEngine
             renderer.bones = bones.ToArray();
             renderer.rootBone = bones.Count > 0 ? bones[0] : null;
             renderer.sharedMesh = new Mesh { name = renderer.name, bindposes = bindposes };
+        }
+
+        private static Vector3 ParseVector(string text, int lineNumber)
+        {
+            string[] xyz = text.Split(',');
+            if (xyz.Length != 3) throw new FormatException("Asset manifest line " + lineNumber + ": expected x,y,z in '" + text + "'.");
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            return new Vector3(float.Parse(xyz[0], c), float.Parse(xyz[1], c), float.Parse(xyz[2], c));
         }
 
         private void Add(string path, Object asset)
