@@ -50,15 +50,13 @@ namespace ObleTo
         private static Text _hudBreathText;
         private static float _nextHudRefresh;
 
-        // ---------------------------------------------------------------- state read by tests, HUD and patches
+        // ---------------------------------------------------------------- state read by the HUD and patches
 
         internal static bool HasIceArmor(Player player) => player != null && Armors.ContainsKey(player);
 
         internal static float GetIceArmorReserve(Player player) => player != null && Armors.TryGetValue(player, out IceArmor armor) ? armor.Reserve : 0f;
 
         internal static bool IsThawed(Player player) => player != null && ThawUntil.TryGetValue(player, out float until) && Time.time < until;
-
-        internal static bool IsChanneling() => _channeling;
 
         /// <summary>
         /// Night gives its rate; of Mountains, Wet, Cold and Freezing only the strongest is added:

@@ -28,9 +28,6 @@ namespace ObleTo.UI
         private static readonly int[] BodyAppearance = new int[2];
         private static int _taurenAccessories;
 
-        internal static string PreviewRace => _previewRace;
-        internal static string PendingRace => _pendingRace;
-
         /// <summary>
         /// Drops the lineage picked in the creator, so an admin unlock is not undone when the
         /// character enters the world.

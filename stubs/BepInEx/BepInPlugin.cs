@@ -42,8 +42,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
-
         public BaseUnityPlugin Instance { get; set; }
     }
 }

@@ -7,6 +7,7 @@ using ObleTo;
 using ObleTo.UI;
 using UnityEngine;
 using Xunit;
+using static ObleTo.Tests.CommandTests;
 
 namespace ObleTo.Tests
 {
@@ -18,13 +19,6 @@ namespace ObleTo.Tests
         public CommandEditorTests(PluginFixture fixture) { _fixture = fixture; }
 
         private static Player Local => Player.m_localPlayer;
-
-        private static List<string> Type(params string[] lines)
-        {
-            int start = GameStandIn.Messages.Count;
-            foreach (string line in lines) GameStandIn.RunConsole(line);
-            return GameStandIn.Messages.Skip(start).ToList();
-        }
 
         private static List<string> Press(KeyCode key, KeyCode modifier = KeyCode.None)
         {

@@ -19,14 +19,14 @@ namespace ObleTo.Tests
         private static Player Local => Player.m_localPlayer;
 
         /// <summary>Types the lines and returns what the game showed meanwhile.</summary>
-        private static List<string> Type(params string[] lines)
+        internal static List<string> Type(params string[] lines)
         {
             int start = GameStandIn.Messages.Count;
             foreach (string line in lines) GameStandIn.RunConsole(line);
             return GameStandIn.Messages.Skip(start).ToList();
         }
 
-        private static void WithCheats(Action act)
+        internal static void WithCheats(Action act)
         {
             Terminal.m_cheat = true;
             try { act(); }
@@ -40,7 +40,7 @@ namespace ObleTo.Tests
             finally { ZNet.m_isServer = true; }
         }
 
-        private static void WithRemote(string name, long peer, Action<Player> act)
+        internal static void WithRemote(string name, long peer, Action<Player> act)
         {
             Player remote = GameStandIn.AddRemotePlayer(name, peer);
             try { act(remote); }

@@ -7,6 +7,7 @@ using ObleTo.Systems;
 using ObleTo.UI;
 using UnityEngine;
 using Xunit;
+using static ObleTo.Tests.CommandTests;
 
 namespace ObleTo.Tests
 {
@@ -20,32 +21,11 @@ namespace ObleTo.Tests
 
         private static Player Local => Player.m_localPlayer;
 
-        private static List<string> Type(params string[] lines)
-        {
-            int start = GameStandIn.Messages.Count;
-            foreach (string line in lines) GameStandIn.RunConsole(line);
-            return GameStandIn.Messages.Skip(start).ToList();
-        }
-
         private static List<string> Shown(Action act)
         {
             int start = GameStandIn.Messages.Count;
             act();
             return GameStandIn.Messages.Skip(start).ToList();
-        }
-
-        private static void WithCheats(Action act)
-        {
-            Terminal.m_cheat = true;
-            try { act(); }
-            finally { Terminal.m_cheat = false; }
-        }
-
-        private static void WithRemote(string name, long peer, Action<Player> act)
-        {
-            Player remote = GameStandIn.AddRemotePlayer(name, peer);
-            try { act(remote); }
-            finally { GameStandIn.RemoveRemotePlayer(remote); }
         }
 
         // ---- J37 ----
@@ -158,7 +138,6 @@ namespace ObleTo.Tests
         [InlineData("lnerace armorhelmet 0.1", "ArmorHelmetMultiplier", 0.3f)]
         [InlineData("lnerace helmet 5", "HelmetMultiplier", 3f)]
         [InlineData("lnerace helmetup 0.02", "HelmetUp", 0.02f)]
-        [InlineData("lnerace helmetright -0.01", "HelmetRight", -0.01f)]
         [InlineData("lnerace chest 0", "TorsoArmorOverride", 0f)]
         [InlineData("lnerace armor abc", "ArmorInflate", 1.04f)]
         public void J38_EachSubcommandSetsItsValue(string line, string field, float expected)

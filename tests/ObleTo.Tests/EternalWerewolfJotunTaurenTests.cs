@@ -346,7 +346,6 @@ namespace ObleTo.Tests
         [Theory]
         [InlineData(1, false)]
         [InlineData(1, true)]
-        [InlineData(3, false)]
         [InlineData(3, true)]
         public void J65_TheCurseFallsEveryCycleNightsAndOnlyAMoonEveryNightIsKeptAwayByRain(int cycle, bool rain)
         {

@@ -491,17 +491,17 @@ namespace ObleTo.Tests
 
                 Child(picker, "LNE_Troll").GetComponent<Button>().onClick.Invoke();
                 EngineLoop.Frame();
-                Assert.Equal("LNE_Troll", LNE_CharacterCreatorRaceUI.PreviewRace);
+                Assert.Equal("LNE_Troll", AccessTools.Field(typeof(LNE_CharacterCreatorRaceUI), "_previewRace").GetValue(null));
                 Assert.Equal("LNE_Troll".GetStableHashCode(), AccessTools.Field(typeof(LNE_RaceVisualController), "_currentRaceHash").GetValue(startup.m_playerInstance.GetComponent<LNE_RaceVisualController>()));
                 Child(picker, "TrollVariant_3").GetComponent<Button>().onClick.Invoke();
                 EngineLoop.Frame();
 
                 startup.OnNewCharacterDone();
-                Assert.Equal("LNE_Troll", LNE_CharacterCreatorRaceUI.PendingRace);
+                Assert.Equal("LNE_Troll", AccessTools.Field(typeof(LNE_CharacterCreatorRaceUI), "_pendingRace").GetValue(null));
                 Assert.Null(startup.m_playerInstance);
 
                 newcomer = GameStandIn.SpawnLocalPlayer("Newcomer");
-                Assert.Null(LNE_CharacterCreatorRaceUI.PendingRace);
+                Assert.Null(AccessTools.Field(typeof(LNE_CharacterCreatorRaceUI), "_pendingRace").GetValue(null));
                 Assert.Equal("LNE_Troll", LNE_RaceLockSystem.GetLockedRace(newcomer));
                 Assert.Equal("4", newcomer.m_customData["LNE_TrollAppearance_v1"]);
                 Assert.True(newcomer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "LNE_Troll").m_equipped);
@@ -531,9 +531,9 @@ namespace ObleTo.Tests
                 EngineLoop.Frame();
                 LNE_CharacterCreatorRaceUI.Select("LNE_Tauren");
                 startup.OnNewCharacterDone();
-                Assert.Equal("LNE_Tauren", LNE_CharacterCreatorRaceUI.PendingRace);
+                Assert.Equal("LNE_Tauren", AccessTools.Field(typeof(LNE_CharacterCreatorRaceUI), "_pendingRace").GetValue(null));
                 LNE_RaceLockSystem.AdminUnlockLocalRace(Local, true, false);
-                Assert.Null(LNE_CharacterCreatorRaceUI.PendingRace);
+                Assert.Null(AccessTools.Field(typeof(LNE_CharacterCreatorRaceUI), "_pendingRace").GetValue(null));
 
                 startup.OnNewCharacter();
                 EngineLoop.Run(30);

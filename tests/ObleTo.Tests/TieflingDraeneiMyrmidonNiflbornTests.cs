@@ -11,6 +11,8 @@ namespace ObleTo.Tests
     [Collection("plugin")]
     public sealed class TieflingDraeneiMyrmidonNiflbornTests
     {
+        private static bool Channeling => (bool)HarmonyLib.AccessTools.Field(typeof(LNE_NiflbornPermafrostSystem), "_channeling").GetValue(null);
+
         private readonly PluginFixture _fixture;
 
         public TieflingDraeneiMyrmidonNiflbornTests(PluginFixture fixture) => _fixture = fixture;
@@ -122,7 +124,7 @@ namespace ObleTo.Tests
                 Fill();
                 Input.SetKey(KeyCode.H, true);
                 Wait(1f);
-                Assert.True(LNE_NiflbornPermafrostSystem.IsChanneling());
+                Assert.True(Channeling);
                 Assert.Equal(88f, LNE_NiflbornPermafrostSystem.GetFrostForCompendium(player), 0);
                 Assert.True(ahead.GetHealth() < 500f);
                 Assert.Equal(500f, behind.GetHealth());
@@ -130,7 +132,7 @@ namespace ObleTo.Tests
 
                 int since = GameStandIn.Messages.Count;
                 Wait(8f);
-                Assert.False(LNE_NiflbornPermafrostSystem.IsChanneling());
+                Assert.False(Channeling);
                 Assert.Equal(0f, LNE_NiflbornPermafrostSystem.GetFrostForCompendium(player));
                 Assert.True(LNE_NiflbornPermafrostSystem.IsThawed(player));
                 Assert.True(Shown(since, "Thaw: your core is depleted for 10 s."));
@@ -203,7 +205,7 @@ namespace ObleTo.Tests
 
                 TrollOrcElfDrowTests.Press(KeyCode.H, 4);
                 Assert.True(Shown(since, "Breath of Winter unlocks after defeating The Elder."));
-                Assert.False(LNE_NiflbornPermafrostSystem.IsChanneling());
+                Assert.False(Channeling);
             }
             finally
             {

@@ -4,47 +4,20 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class WearNTear : MonoBehaviour, IDestructible
+public class WearNTear : HealthInZdo
 {
-    public float m_health = 100f;
-    public ZNetView m_nview;
-
-    private static readonly int s_health = "health".GetStableHashCode();
-
-    public void Awake()
+    public WearNTear()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.GetZDO() != null)
-        {
-            m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
-        }
-    }
-
-    public void Damage(HitData hit)
-    {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.InvokeRPC("RPC_Damage", hit);
-        }
-    }
-
-    public void RPC_Damage(long sender, HitData hit)
-    {
-        if (!m_nview.IsOwner())
-        {
-            return;
-        }
-        ZDO zdo = m_nview.GetZDO();
-        float health = zdo.GetFloat(s_health, m_health) - hit.GetTotalDamage();
-        zdo.Set(s_health, health);
-        if (health <= 0f)
-        {
-            ZNetScene.instance.Destroy(gameObject);
-        }
+        m_health = 100f;
     }
 }
 
-public class Destructible : MonoBehaviour, IDestructible
+public class Destructible : HealthInZdo
+{
+}
+
+// Stand-in only, with no counterpart in the game: the damage path WearNTear and Destructible share here.
+public abstract class HealthInZdo : MonoBehaviour, IDestructible
 {
     public float m_health = 1f;
     public ZNetView m_nview;

@@ -1,5 +1,5 @@
 // Stands in for the game's Game (the running world session; plain stand-in, not the real thing): the player profile, the player
-// prefab it spawns, pause and logout.
+// prefab it spawns and logout.
 using UnityEngine;
 
 public class Game : MonoBehaviour
@@ -9,8 +9,6 @@ public class Game : MonoBehaviour
     public GameObject m_playerPrefab;
     public PlayerProfile m_playerProfile;
     public bool m_shuttingDown;
-
-    private static bool s_paused;
 
     public void Awake()
     {
@@ -28,21 +26,6 @@ public class Game : MonoBehaviour
     public PlayerProfile GetPlayerProfile()
     {
         return m_playerProfile;
-    }
-
-    public static bool IsPaused()
-    {
-        return s_paused;
-    }
-
-    public static void Pause()
-    {
-        s_paused = true;
-    }
-
-    public static void Unpause()
-    {
-        s_paused = false;
     }
 
     public void Logout()

@@ -47,12 +47,6 @@ public class Heightmap : MonoBehaviour
         return null;
     }
 
-    public static Biome FindBiome(Vector3 point)
-    {
-        Heightmap heightmap = FindHeightmap(point);
-        return heightmap != null ? heightmap.GetBiome(point) : Biome.Meadows;
-    }
-
     public Biome GetBiome(Vector3 point)
     {
         return m_biome;

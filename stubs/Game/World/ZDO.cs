@@ -9,7 +9,6 @@ public class ZDO
 
     private long m_owner;
     private int m_prefab;
-    private Vector3 m_position;
     private bool m_valid = true;
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
@@ -20,10 +19,9 @@ public class ZDO
     private readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
     private readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
 
-    public ZDO(ZDOID uid, Vector3 position)
+    public ZDO(ZDOID uid)
     {
         m_uid = uid;
-        m_position = position;
     }
 
     public bool IsValid()
@@ -64,16 +62,6 @@ public class ZDO
     public void SetPrefab(int prefab)
     {
         m_prefab = prefab;
-    }
-
-    public Vector3 GetPosition()
-    {
-        return m_position;
-    }
-
-    public void SetPosition(Vector3 pos)
-    {
-        m_position = pos;
     }
 
     public void Set(string name, int value)

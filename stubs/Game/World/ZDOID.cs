@@ -15,11 +15,6 @@ public struct ZDOID : IEquatable<ZDOID>
 
     public uint ID { get; }
 
-    public bool IsNone()
-    {
-        return UserID == 0L && ID == 0U;
-    }
-
     public bool Equals(ZDOID other)
     {
         return UserID == other.UserID && ID == other.ID;

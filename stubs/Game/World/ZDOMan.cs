@@ -29,7 +29,7 @@ public class ZDOMan
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
-        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++), position);
+        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++));
         zdo.SetOwner(s_sessionID);
         zdo.SetPrefab(prefabHash);
         m_objectsByID[zdo.m_uid] = zdo;

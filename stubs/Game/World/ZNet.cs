@@ -49,11 +49,6 @@ public class ZNet : MonoBehaviour
         return m_isServer;
     }
 
-    public bool IsDedicated()
-    {
-        return false;
-    }
-
     public double GetTimeSeconds()
     {
         return m_netTime;

@@ -53,11 +53,6 @@ public class ZNetScene : MonoBehaviour
         return view != null ? view.gameObject : null;
     }
 
-    public bool IsAreaReady(Vector3 point)
-    {
-        return true;
-    }
-
     public void Destroy(GameObject go)
     {
         ZNetView view = go.GetComponent<ZNetView>();

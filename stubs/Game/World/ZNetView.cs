@@ -111,11 +111,6 @@ public class ZNetView : MonoBehaviour
         m_functions[name.GetStableHashCode()] = f;
     }
 
-    public void Unregister(string name)
-    {
-        m_functions.Remove(name.GetStableHashCode());
-    }
-
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (IsValid())

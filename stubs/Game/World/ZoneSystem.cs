@@ -34,14 +34,4 @@ public class ZoneSystem : MonoBehaviour
     {
         return m_globalKeys.Contains(name.ToLowerInvariant());
     }
-
-    public void SetGlobalKey(string name)
-    {
-        m_globalKeys.Add(name.ToLowerInvariant());
-    }
-
-    public List<string> GetGlobalKeys()
-    {
-        return new List<string>(m_globalKeys);
-    }
 }

@@ -46,10 +46,5 @@ namespace UnityEngine
         {
             m_active[(int)index] = value;
         }
-
-        public bool GetHumanoidBodyPartActive(AvatarMaskBodyPart index)
-        {
-            return m_active[(int)index];
-        }
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine.EventSystems
 {
     public class EventSystem : MonoBehaviour
     {
-        private GameObject _selected;
-
         // The most recently made event system that is alive, enabled and active.
         public static EventSystem current
         {
@@ -27,14 +25,10 @@ namespace UnityEngine.EventSystems
             }
         }
 
+        // Nothing here selects a UI object.
         public GameObject currentSelectedGameObject
         {
-            get { return _selected != null ? _selected : null; }
-        }
-
-        public void SetSelectedGameObject(GameObject selected)
-        {
-            _selected = selected;
+            get { return null; }
         }
 
         // Hits every raycast-target graphic under an enabled canvas whose rect (and every enclosing
