@@ -42,7 +42,7 @@ namespace ObleTo.Systems
 
         /// <summary>
         /// Poses each attach point where the race's bone puts it, plus the hand offset of the held
-        /// item, then the back item offsets.
+        /// item, then the back item offsets. The hand points take one uniform weapon scale.
         /// </summary>
         private void ApplyAttachPoints()
         {
@@ -53,10 +53,14 @@ namespace ObleTo.Systems
                 Matrix4x4 m = Matrix4x4.TRS(f.T, f.R, f.S) * Matrix4x4.TRS(e.P + offset, e.R, e.S);
                 e.T.localPosition = m.GetColumn(3);
                 e.T.localRotation = m.rotation;
-                e.T.localScale = m.lossyScale;
+                e.T.localScale = e.Kind >= 0 ? e.S * HeldItemScale : m.lossyScale;
             }
             ApplyBackItemOffsets();
         }
+
+        // The live "lnerace weapon" value once moved from its default, else the race's, else the default.
+        private float HeldItemScale => WeaponScale != WeaponScaleDefault ? WeaponScale
+            : _race != null && WeaponScaleRaces.TryGetValue(_race, out float s) ? s : WeaponScale;
 
         private void RestoreAttachPoints()
         {

@@ -172,6 +172,11 @@ namespace ObleTo.Tests
                 // The battleaxe's hand point sits where the tauren's hand fit puts it, with the tauren's great-axe offset.
                 var handFit = Matrix4x4.TRS(new Vector3(-0.0218f, 0.0164f, -0.0194f), new Quaternion(0.0275f, -0.0079f, -0.1365f, 0.9902f), new Vector3(1.9171f, 1.583f, 2.3424f));
                 Near(handFit.MultiplyPoint3x4(new Vector3(-0.00209f, -0.001f, 0.00033f)), vis.m_rightHand.localPosition);
+                // The held item takes one uniform weapon scale, 1.25 unless "lnerace weapon" sets another.
+                Near(Vector3.one * 1.25f, vis.m_rightHand.localScale);
+                GameStandIn.RunConsole("lnerace weapon 2");
+                EngineLoop.Run(2);
+                Near(Vector3.one * 2f, vis.m_rightHand.localScale);
 
                 // The helmet grows with the tauren's size.
                 Assert.NotEqual(1f, Local.transform.localScale.y);
@@ -262,29 +267,18 @@ namespace ObleTo.Tests
         [Fact]
         public void J92_ATaurensTailSwingsOnItsOwnCopyOfTheTailMesh()
         {
-            // The tail's art: a readable strip of 16 vertices hanging 0.6 m (the bundle's mesh is missing).
-            SkinnedMeshRenderer template = ObjectDB.instance.GetItemPrefab("LNE_Tauren").GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.name == "Cola");
-            var strip = new Mesh { name = "Cola" };
-            strip.vertices = Enumerable.Range(0, 16).Select(i => new Vector3(i % 2 * 0.05f, -0.6f + (i / 2) * 0.6f / 7f, 0f)).ToArray();
-            strip.triangles = Enumerable.Range(0, 7).SelectMany(i => new[] { 2 * i, 2 * i + 1, 2 * i + 2, 2 * i + 1, 2 * i + 3, 2 * i + 2 }).ToArray();
-            template.sharedMesh = strip;
-            try
+            Mesh bundled = ObjectDB.instance.GetItemPrefab("LNE_Tauren").GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.name == "Cola").sharedMesh;
+            Vector3[] rest = bundled.vertices;
+            TrollOrcElfDrowTests.AsRace("tauren", () =>
             {
-                TrollOrcElfDrowTests.AsRace("tauren", () =>
-                {
-                    SkinnedMeshRenderer tail = RaceVisual(Local).GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.name == "Cola");
-                    Assert.NotNull(tail.GetComponent<LNE_RaceTailMotion>());
-                    Assert.NotSame(strip, tail.sharedMesh);
-                    Vector3[] before = tail.sharedMesh.vertices;
-                    EngineLoop.Run(30);
-                    Assert.NotEqual(before, tail.sharedMesh.vertices);
-                    Assert.Equal(strip.vertices, template.sharedMesh.vertices);
-                });
-            }
-            finally
-            {
-                template.sharedMesh = null;
-            }
+                SkinnedMeshRenderer tail = RaceVisual(Local).GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.name == "Cola");
+                Assert.NotNull(tail.GetComponent<LNE_RaceTailMotion>());
+                Assert.NotSame(bundled, tail.sharedMesh);
+                Vector3[] before = tail.sharedMesh.vertices;
+                EngineLoop.Run(30);
+                Assert.NotEqual(before, tail.sharedMesh.vertices);
+                Assert.Equal(rest, bundled.vertices);
+            });
         }
 
         // ---------------------------------------------------------------- J93 race corpse ragdoll

@@ -549,6 +549,7 @@ namespace ObleTo.Tests
         public void J66_BjornComesOnVForTwoMinutesAndUlvMustWaitForTheMortalForm()
         {
             GameObject bear = GamePrefab("Bjorn");
+            bear.transform.Find("Visual").gameObject.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             GameObject wolf = GamePrefab("Ulv");
             Player player = GiveRace("ulfbjorn");
             try
@@ -557,6 +558,10 @@ namespace ObleTo.Tests
                 Wait(3f);
                 ZDO zdo = player.m_nview.GetZDO();
                 Assert.True(LNE_UlfbjornTransformSystem.IsFormActive(player));
+                // The bear wears the plug-in's own embedded texture.
+                var block = new MaterialPropertyBlock();
+                player.transform.Find("LNE_UlfbjornFormVisual").GetComponent<Renderer>().GetPropertyBlock(block);
+                Assert.Equal("LNE_Ulfbjorn_Bjornconvert", block.GetTexture("_MainTex").name);
                 Assert.Equal("Bjorn", zdo.GetString("LNE_UlfbjornForm", ""));
                 Assert.InRange(zdo.GetFloat("LNE_UlfbjornFormEnd", 0f) - (float)ZNet.instance.GetTimeSeconds(), 110f, 120f);
 

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.AssetBundle (plain stand-in, not the real engine). A "bundle" here is a plain-text manifest, one asset a line:
-//   prefab <Name> [ComponentType ...]   |   prefab <Name>/<child>/... [ComponentType ...] [pos=x,y,z] [turn=x,y,z] (a child object, its
-//   local position and its rotation in the prefab's space; a SkinnedMeshRenderer beside an "Armature" child is skinned to its bones;
-//   every renderer gets a blank material)   |   clip <Name>   |   audio <Name>   |   texture <Name>   |   bundle <BundleName>
+//   prefab <Name> [ComponentType ...]   |   prefab <Name>/<child>/... [ComponentType ...] [pos=x,y,z] [turn=x,y,z] [strip=L] (a child
+//   object, its local position, its rotation in the prefab's space and, for a SkinnedMeshRenderer, a blank strip mesh hanging L metres;
+//   a SkinnedMeshRenderer beside an "Armature" child is skinned to its bones; every renderer gets a blank material)   |   clip <Name>   |   audio <Name>   |   texture <Name>   |   bundle <BundleName>
 // Blank lines and '#' comments are ignored. Prefabs are template GameObjects kept under an inactive holder (so they never wake);
 // component types are found by simple name among the loaded assemblies. Clips, sounds and textures are empty objects with that name.
 using System;
@@ -64,6 +64,7 @@ namespace UnityEngine
                             // "pos=x,y,z": local position; "turn=x,y,z": rotation in the prefab's space (Euler degrees).
                             if (parts[i].StartsWith("pos=")) parent.localPosition = ParseVector(parts[i].Substring(4), lineNumber);
                             else if (parts[i].StartsWith("turn=")) parent.rotation = prefabRoot.rotation * Quaternion.Euler(ParseVector(parts[i].Substring(5), lineNumber));
+                            else if (parts[i].StartsWith("strip=")) parent.GetComponent<SkinnedMeshRenderer>().sharedMesh = Strip(parent.name, float.Parse(parts[i].Substring(6), System.Globalization.CultureInfo.InvariantCulture));
                             else parent.gameObject.AddComponent(ResolveComponent(parts[i], lineNumber));
                         }
                         break;
@@ -96,19 +97,30 @@ namespace UnityEngine
             return bundle;
         }
 
-        // A skinned renderer with an "Armature" object beside it is skinned to those bones in their rest pose (a blank mesh that
-        // only carries the bind poses).
+        // A skinned renderer with an "Armature" object beside it is skinned to those bones in their rest pose (its strip, or a blank
+        // mesh that only carries the bind poses).
         private static void SkinToArmature(SkinnedMeshRenderer renderer)
         {
             Transform armature = renderer.transform.parent != null ? renderer.transform.parent.Find("Armature") : null;
-            if (armature == null || renderer.sharedMesh != null) return;
+            if (armature == null) return;
             var bones = new List<Transform>(armature.GetComponentsInChildren<Transform>(true));
             bones.Remove(armature);
             var bindposes = new Matrix4x4[bones.Count];
             for (int i = 0; i < bones.Count; i++) bindposes[i] = bones[i].localToWorldMatrix.inverse * renderer.transform.localToWorldMatrix;
             renderer.bones = bones.ToArray();
             renderer.rootBone = bones.Count > 0 ? bones[0] : null;
-            renderer.sharedMesh = new Mesh { name = renderer.name, bindposes = bindposes };
+            renderer.sharedMesh = renderer.sharedMesh ?? new Mesh { name = renderer.name };
+            renderer.sharedMesh.bindposes = bindposes;
+        }
+
+        // A blank strip 0.05 m wide of 8 vertex pairs, from the origin down to -length.
+        private static Mesh Strip(string name, float length)
+        {
+            var vertices = new Vector3[16];
+            var triangles = new List<int>();
+            for (int i = 0; i < 16; i++) vertices[i] = new Vector3(i % 2 * 0.05f, -length * (i / 2) / 7f, 0f);
+            for (int i = 0; i < 14; i += 2) triangles.AddRange(new[] { i, i + 1, i + 2, i + 1, i + 3, i + 2 });
+            return new Mesh { name = name, vertices = vertices, triangles = triangles.ToArray() };
         }
 
         private static Vector3 ParseVector(string text, int lineNumber)
