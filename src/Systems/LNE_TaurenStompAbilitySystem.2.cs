@@ -10,10 +10,6 @@ namespace ObleTo.Systems
     {
         private static readonly int TaurenEffectHash = "SE_RaceTauren".GetStableHashCode();
         private static readonly int MinotaurEffectHash = "SE_RaceMinotaur".GetStableHashCode();
-        private static readonly float[] DefaultDamage = { 25f, 37.5f, 52.5f, 67.5f, 85f, 105f, 127.5f, 152f, 162.5f };
-        private static readonly float[] DefaultStamina = { 50f, 47.5f, 45f, 42.5f, 40f, 37.5f, 35f, 31.5f, 30f };
-        private static readonly float[] DefaultStunChance = { 0.10f, 0.14f, 0.18f, 0.225f, 0.27f, 0.315f, 0.36f, 0.423f, 0.45f };
-        private static readonly float[] DefaultStunDuration = { 1.25f, 1.4f, 1.55f, 1.7f, 1.85f, 2.0f, 2.15f, 2.395f, 2.5f };
 
         internal static bool IsTauren(Player player)
         {
@@ -40,20 +36,20 @@ namespace ObleTo.Systems
         internal static float GetStompDamage(Player player)
         {
             int tier = Mathf.Clamp(GetTaurenBossTier(player), 0, 8);
-            return Tier(LNE_RaceServerConfig.TaurenStompDamageByTier, DefaultDamage, tier) * LNE_RaceProgression.SkillMultiplier(player, Skills.SkillType.Clubs);
+            return Tier(LNE_RaceServerConfig.TaurenStompDamageByTier, tier) * LNE_RaceProgression.SkillMultiplier(player, Skills.SkillType.Clubs);
         }
 
-        internal static float GetStompStaminaCost(Player player) => Tier(LNE_RaceServerConfig.TaurenStompStaminaCostByTier, DefaultStamina, Mathf.Clamp(GetTaurenBossTier(player), 0, 8));
+        internal static float GetStompStaminaCost(Player player) => Tier(LNE_RaceServerConfig.TaurenStompStaminaCostByTier, Mathf.Clamp(GetTaurenBossTier(player), 0, 8));
 
         internal static float GetProgressiveStunChance(Player attacker, bool vsPlayer)
         {
-            float chance = Tier(LNE_RaceServerConfig.TaurenStunChanceByTier, DefaultStunChance, Mathf.Clamp(GetTaurenBossTier(attacker), 0, 8));
+            float chance = Tier(LNE_RaceServerConfig.TaurenStunChanceByTier, Mathf.Clamp(GetTaurenBossTier(attacker), 0, 8));
             return vsPlayer ? Mathf.Min(chance, GetPvpStunChanceCap()) : chance;
         }
 
         internal static float GetProgressiveStunDuration(Player attacker, bool vsPlayer)
         {
-            float duration = Tier(LNE_RaceServerConfig.TaurenStunDurationByTier, DefaultStunDuration, Mathf.Clamp(GetTaurenBossTier(attacker), 0, 8));
+            float duration = Tier(LNE_RaceServerConfig.TaurenStunDurationByTier, Mathf.Clamp(GetTaurenBossTier(attacker), 0, 8));
             return vsPlayer ? Mathf.Min(duration, GetPvpStunDurationCap()) : duration;
         }
 
@@ -62,8 +58,8 @@ namespace ObleTo.Systems
         internal static float GetPvpStunDurationCap() => Value(LNE_RaceServerConfig.TaurenPvpStunDurationCap, 1.25f);
         internal static bool GetStunAffectsBosses() => LNE_RaceServerConfig.TaurenStunAffectsBosses == null || LNE_RaceServerConfig.TaurenStunAffectsBosses.Value;
 
-        private static float Tier(BepInEx.Configuration.ConfigEntry<float>[] entries, float[] defaults, int tier) =>
-            entries != null && tier < entries.Length && entries[tier] != null ? entries[tier].Value : defaults[tier];
+        // The per-stage values LNE_RaceServerConfig binds (nine stages).
+        private static float Tier(BepInEx.Configuration.ConfigEntry<float>[] entries, int tier) => entries[tier].Value;
 
         private static float Value(BepInEx.Configuration.ConfigEntry<float> entry, float fallback) => entry != null ? entry.Value : fallback;
 

@@ -14,8 +14,6 @@ namespace PieceManager
 
         public static bool ConfigurationEnabled = true;
 
-        private float _snapshotLightIntensity;
-
         public BuildPiece(string assetBundleFileName, string prefabName, string folderName = "assets")
         {
             AssetBundle bundle = PrefabManager.RegisterAssetBundle(assetBundleFileName, folderName);
@@ -67,10 +65,9 @@ namespace PieceManager
 
         private Piece Piece => Prefab != null ? Prefab.GetComponent<Piece>() : null;
 
-        // The game would render an icon here; the stand-in draws nothing and only keeps the light intensity asked for.
+        // The game would render an icon here; the stand-in draws nothing.
         public void Snapshot(float lightIntensity = 1.3f)
         {
-            _snapshotLightIntensity = lightIntensity;
         }
 
         private void SetPiece(Action<Piece> set)

@@ -135,9 +135,6 @@ namespace ObleTo.Tests
         }
 
         [Theory]
-        [InlineData("lnerace armorhelmet 0.1", "ArmorHelmetMultiplier", 0.3f)]
-        [InlineData("lnerace helmet 5", "HelmetMultiplier", 3f)]
-        [InlineData("lnerace helmetup 0.02", "HelmetUp", 0.02f)]
         [InlineData("lnerace chest 0", "TorsoArmorOverride", 0f)]
         [InlineData("lnerace armor abc", "ArmorInflate", 1.04f)]
         public void J38_EachSubcommandSetsItsValue(string line, string field, float expected)

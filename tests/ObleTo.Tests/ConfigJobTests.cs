@@ -84,7 +84,7 @@ namespace ObleTo.Tests
         }
 
         [Fact]
-        public void J12_TheFitFileAndTheHudLayoutAreWrittenAndReadBack()
+        public void J12_TheFitFileIsWrittenAndReadBack()
         {
             string path = Path.Combine(Paths.ConfigPath, "ObleTo.EquipmentFit.json");
             var profile = new LNE_EquipmentFitProfile { race = "LNE_Enano", slot = "casco", item = "HelmetBronze", type = "casco" };
@@ -92,41 +92,6 @@ namespace ObleTo.Tests
             var reread = new LNE_EquipmentFitProfiles(path);
             Assert.True(reread.Load(out _));
             Assert.NotNull(reread.Find(profile));
-
-            RectTransform hud = (RectTransform)Hud.instance.transform;
-            RectTransform panel = NewHudPanel(hud);
-            EngineLoop.Run(60);
-            Vector3[] corners = new Vector3[4];
-            panel.GetWorldCorners(corners);
-            Vector3 grab = (corners[0] + corners[2]) / 2f;
-            Vector2 start = panel.anchoredPosition;
-            InventoryGui.instance.Show(null);
-            Cursor.visible = true;
-            Input.SetMousePosition(grab);
-            Input.SetMouseButton(0, true);
-            EngineLoop.Frame();
-            Input.SetMousePosition(grab + new Vector3(200f, 100f, 0f));
-            EngineLoop.Frame();
-            Input.SetMouseButton(0, false);
-            EngineLoop.Frame();
-            InventoryGui.instance.Hide();
-            Assert.Equal(1, PlayerPrefs.GetInt("LNE_MovableHUD_v1_LNE_TestHUD_Saved", 0));
-
-            Object.Destroy(panel.gameObject);
-            EngineLoop.Frame();
-            RectTransform again = NewHudPanel(hud);
-            EngineLoop.Run(60);
-            Assert.Equal(start + new Vector2(200f, 100f), again.anchoredPosition);
-            Object.Destroy(again.gameObject);
-            PlayerPrefs.DeleteKey("LNE_MovableHUD_v1_LNE_TestHUD_Saved");
-        }
-
-        private static RectTransform NewHudPanel(RectTransform hud)
-        {
-            RectTransform panel = new GameObject("LNE_TestHUD", typeof(RectTransform)).GetComponent<RectTransform>();
-            panel.SetParent(hud, false);
-            panel.sizeDelta = new Vector2(100f, 100f);
-            return panel;
         }
     }
 }

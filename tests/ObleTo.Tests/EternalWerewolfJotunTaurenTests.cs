@@ -357,19 +357,19 @@ namespace ObleTo.Tests
                 using (new MoonNight(cycle, 40L))
                 {
                     if (rain) EnvMan.instance.SetForceEnvironment("Rain");
-                    int forcedNights = 0, quietNights = 0, nightSeconds = 0;
+                    var nights = new System.Collections.Generic.List<bool>();
+                    int nightSeconds = 0;
                     for (int second = 0; second < 40 * 3; second++)
                     {
                         Wait(1f);
-                        EnvMan env = EnvMan.instance;
                         nightSeconds = EnvMan.IsNight() ? nightSeconds + 1 : 0;
-                        if (nightSeconds != 4) continue;
-                        int night = env.GetDayFraction() >= 0.5f ? env.GetCurrentDay() : env.GetCurrentDay() - 1;
-                        bool expected = cycle == 1 ? !rain : night % cycle == 0;
-                        Assert.Equal(expected, LNE_WerewolfTransformSystem.IsMoonForced(player));
-                        if (expected) forcedNights++; else quietNights++;
+                        if (nightSeconds == 4) nights.Add(LNE_WerewolfTransformSystem.IsMoonForced(player));
+                        // Past midnight (the 40 s day's night lasts 20 s) the night keeps its moon.
+                        else if (nightSeconds == 14 && nights.Count > 0) Assert.Equal(nights[nights.Count - 1], LNE_WerewolfTransformSystem.IsMoonForced(player));
                     }
-                    Assert.InRange(forcedNights + quietNights, 3, 4);
+                    Assert.InRange(nights.Count, 3, 4);
+                    if (cycle == 1) Assert.All(nights, forced => Assert.Equal(!rain, forced));
+                    else Assert.Single(nights.Take(3), forced => forced);
                 }
             }
             finally

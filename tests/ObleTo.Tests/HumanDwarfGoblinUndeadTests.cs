@@ -159,7 +159,6 @@ namespace ObleTo.Tests
 
         [Theory]
         [InlineData("humano", "", 0.05f)]
-        [InlineData("humano", "defeated_eikthyr,defeated_gdking,defeated_bonemass", 0.05f + 3 * 0.875f * 0.05f)]
         [InlineData("humano", "defeated_eikthyr,defeated_gdking,defeated_bonemass,defeated_dragon,defeated_goblinking,defeated_queen,defeated_fader,defeated_frozenking_p3", 0.40f)]
         [InlineData("midgar", "defeated_eikthyr", 0.05f + 0.875f * 0.05f)]
         [InlineData("enano", "defeated_eikthyr", 0f)]

@@ -159,14 +159,11 @@ namespace ObleTo.Tests
 
         // ---------------------------------------------------------------- J44
 
-        private static RectTransform NewHudPanel(string name, Vector2 position)
+        // A race's HUD panel, once the race has been given and its HUD built.
+        private static RectTransform RaceHud(string name)
         {
-            RectTransform panel = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-            panel.SetParent(Hud.instance.transform, false);
-            panel.sizeDelta = new Vector2(100f, 100f);
-            panel.anchoredPosition = position;
             EngineLoop.Run(60);
-            return panel;
+            return (RectTransform)Hud.instance.transform.Find(name);
         }
 
         private static Vector3 Centre(RectTransform panel)
@@ -193,34 +190,44 @@ namespace ObleTo.Tests
         }
 
         [Fact]
-        public void J44_APanelMovesOnlyWhileTheInventoryIsOpenAndIsSavedAsFractionsOfTheHud()
+        public void J44_ARaceHudMovesOnlyWhileTheInventoryIsOpenIsSavedAsFractionsOfTheHudAndIsBuiltThereAgain()
         {
             bool cursor = Cursor.visible;
-            RectTransform panel = NewHudPanel("LNE_ProgressionTestHUD", new Vector2(-50f, -20f));
+            const string Name = "LNE_TrollFrenzyHUD_Compact";
             try
             {
-                Cursor.visible = true;
-                Drag(Centre(panel), new Vector3(150f, 60f, 0f));
-                Assert.Equal(new Vector2(-50f, -20f), panel.anchoredPosition);
-                Assert.Equal(0, PlayerPrefs.GetInt("LNE_MovableHUD_v1_LNE_ProgressionTestHUD_Saved", 0));
+                Vector2 moved;
+                using (new AsRace("troll"))
+                {
+                    RectTransform panel = RaceHud(Name);
+                    Vector2 start = panel.anchoredPosition;
+                    Cursor.visible = true;
+                    Drag(Centre(panel), new Vector3(150f, 60f, 0f));
+                    Assert.Equal(start, panel.anchoredPosition);
+                    Assert.Equal(0, PlayerPrefs.GetInt("LNE_MovableHUD_v1_" + Name + "_Saved", 0));
 
-                InventoryGui.instance.Show(null);
-                Drag(Centre(panel), new Vector3(150f, 60f, 0f));
-                InventoryGui.instance.Hide();
-                Assert.Equal(new Vector2(100f, 40f), panel.anchoredPosition);
+                    InventoryGui.instance.Show(null);
+                    Drag(Centre(panel), new Vector3(150f, 60f, 0f));
+                    InventoryGui.instance.Hide();
+                    moved = panel.anchoredPosition;
+                    Assert.Equal(start + new Vector2(150f, 60f), moved);
 
-                RectTransform hud = (RectTransform)Hud.instance.transform;
-                Vector3 centre = hud.InverseTransformPoint(Centre(panel));
-                Assert.Equal(Mathf.InverseLerp(hud.rect.xMin, hud.rect.xMax, centre.x), PlayerPrefs.GetFloat("LNE_MovableHUD_v1_LNE_ProgressionTestHUD_X", -1f), 4);
-                Assert.Equal(Mathf.InverseLerp(hud.rect.yMin, hud.rect.yMax, centre.y), PlayerPrefs.GetFloat("LNE_MovableHUD_v1_LNE_ProgressionTestHUD_Y", -1f), 4);
+                    RectTransform hud = (RectTransform)Hud.instance.transform;
+                    Vector3 centre = hud.InverseTransformPoint(Centre(panel));
+                    Assert.Equal(Mathf.InverseLerp(hud.rect.xMin, hud.rect.xMax, centre.x), PlayerPrefs.GetFloat("LNE_MovableHUD_v1_" + Name + "_X", -1f), 4);
+                    Assert.Equal(Mathf.InverseLerp(hud.rect.yMin, hud.rect.yMax, centre.y), PlayerPrefs.GetFloat("LNE_MovableHUD_v1_" + Name + "_Y", -1f), 4);
+                }
+                // J12: the layout is read back when the race's HUD is built again.
+                using (new AsRace("troll"))
+                {
+                    Assert.Equal(moved, RaceHud(Name).anchoredPosition);
+                }
             }
             finally
             {
                 InventoryGui.instance.Hide();
                 Cursor.visible = cursor;
-                UnityEngine.Object.Destroy(panel.gameObject);
-                EngineLoop.Frame();
-                ClearPrefs("LNE_ProgressionTestHUD");
+                ClearPrefs(Name);
             }
         }
 
@@ -228,61 +235,64 @@ namespace ObleTo.Tests
         public void J44_CtrlWheelResizesOnlyCompactPanelsWithinHalfToDoubleAndCtrlRightClickResetsThem()
         {
             bool cursor = Cursor.visible;
-            RectTransform compact = NewHudPanel("LNE_ProgressionTestHUD_Compact", new Vector2(-200f, 0f));
-            RectTransform plain = NewHudPanel("LNE_ProgressionPlainHUD", new Vector2(200f, 0f));
+            const string Name = "LNE_TrollFrenzyHUD_Compact";
             try
             {
                 Cursor.visible = true;
                 InventoryGui.instance.Show(null);
                 Input.SetKey(KeyCode.LeftControl, true);
-
-                Input.SetMousePosition(Centre(plain));
-                Input.SetMouseScrollDelta(new Vector2(0f, 1f));
-                EngineLoop.Frame();
-                Assert.Equal(Vector3.one, plain.localScale);
-
-                Input.SetMousePosition(Centre(compact));
-                Input.SetMouseScrollDelta(new Vector2(0f, 3f));
-                EngineLoop.Frame();
-                Assert.Equal(1.05f, compact.localScale.x, 4);
-                Assert.Equal(1.05f, PlayerPrefs.GetFloat("LNE_MovableHUD_v1_LNE_ProgressionTestHUD_Compact_Scale", 1f), 4);
-                for (int i = 0; i < 30; i++)
+                using (new AsRace("elfooscuro"))
                 {
-                    Input.SetMousePosition(Centre(compact));
+                    RectTransform plain = RaceHud("LNE_DrowPoisonHUD");
+                    Input.SetMousePosition(Centre(plain));
                     Input.SetMouseScrollDelta(new Vector2(0f, 1f));
                     EngineLoop.Frame();
+                    Assert.Equal(Vector3.one, plain.localScale);
                 }
-                Assert.Equal(2f, compact.localScale.x, 4);
-                for (int i = 0; i < 40; i++)
+                using (new AsRace("troll"))
                 {
+                    RectTransform compact = RaceHud(Name);
+                    Vector2 start = compact.anchoredPosition;
                     Input.SetMousePosition(Centre(compact));
-                    Input.SetMouseScrollDelta(new Vector2(0f, -1f));
+                    Input.SetMouseScrollDelta(new Vector2(0f, 3f));
                     EngineLoop.Frame();
-                }
-                Assert.Equal(0.5f, compact.localScale.x, 4);
-                Drag(Centre(compact), new Vector3(0f, 80f, 0f));
-                Assert.Equal(1, PlayerPrefs.GetInt("LNE_MovableHUD_v1_LNE_ProgressionTestHUD_Compact_Saved", 0));
+                    Assert.Equal(1.05f, compact.localScale.x, 4);
+                    Assert.Equal(1.05f, PlayerPrefs.GetFloat("LNE_MovableHUD_v1_" + Name + "_Scale", 1f), 4);
+                    for (int i = 0; i < 30; i++)
+                    {
+                        Input.SetMousePosition(Centre(compact));
+                        Input.SetMouseScrollDelta(new Vector2(0f, 1f));
+                        EngineLoop.Frame();
+                    }
+                    Assert.Equal(2f, compact.localScale.x, 4);
+                    for (int i = 0; i < 40; i++)
+                    {
+                        Input.SetMousePosition(Centre(compact));
+                        Input.SetMouseScrollDelta(new Vector2(0f, -1f));
+                        EngineLoop.Frame();
+                    }
+                    Assert.Equal(0.5f, compact.localScale.x, 4);
+                    Drag(Centre(compact), new Vector3(0f, 80f, 0f));
+                    Assert.Equal(1, PlayerPrefs.GetInt("LNE_MovableHUD_v1_" + Name + "_Saved", 0));
 
-                Input.SetMousePosition(Centre(compact));
-                Input.SetMouseButton(1, true);
-                EngineLoop.Frame();
-                Input.SetMouseButton(1, false);
-                EngineLoop.Frame();
-                Assert.Equal(Vector3.one, compact.localScale);
-                Assert.Equal(new Vector2(-200f, 0f), compact.anchoredPosition);
-                Assert.Equal(0, PlayerPrefs.GetInt("LNE_MovableHUD_v1_LNE_ProgressionTestHUD_Compact_Saved", 0));
-                Assert.Equal(-1f, PlayerPrefs.GetFloat("LNE_MovableHUD_v1_LNE_ProgressionTestHUD_Compact_Scale", -1f));
+                    Input.SetMousePosition(Centre(compact));
+                    Input.SetMouseButton(1, true);
+                    EngineLoop.Frame();
+                    Input.SetMouseButton(1, false);
+                    EngineLoop.Frame();
+                    Assert.Equal(Vector3.one, compact.localScale);
+                    Assert.Equal(start, compact.anchoredPosition);
+                    Assert.Equal(0, PlayerPrefs.GetInt("LNE_MovableHUD_v1_" + Name + "_Saved", 0));
+                    Assert.Equal(-1f, PlayerPrefs.GetFloat("LNE_MovableHUD_v1_" + Name + "_Scale", -1f));
+                }
             }
             finally
             {
                 Input.SetKey(KeyCode.LeftControl, false);
                 InventoryGui.instance.Hide();
                 Cursor.visible = cursor;
-                UnityEngine.Object.Destroy(compact.gameObject);
-                UnityEngine.Object.Destroy(plain.gameObject);
-                EngineLoop.Frame();
-                ClearPrefs("LNE_ProgressionTestHUD_Compact");
-                ClearPrefs("LNE_ProgressionPlainHUD");
+                ClearPrefs(Name);
+                ClearPrefs("LNE_DrowPoisonHUD");
             }
         }
 
@@ -586,30 +596,42 @@ namespace ObleTo.Tests
         [Theory]
         [InlineData(Skills.SkillType.Swords, 0.95f)]
         [InlineData(Skills.SkillType.Bows, 1f)]
-        [InlineData(Skills.SkillType.None, 1f)]
-        public void J50_MeleeStaminaIsCutOnlyDuringAWeaponAttackThatIsNoBowShot(Skills.SkillType weapon, float factor)
+        public void J50_ASwingCostsARaceWithAMeleeCutLessStaminaThanAHumanButABowShotDoesNot(Skills.SkillType weapon, float factor)
         {
+            float human = SwingCost(weapon);
+            Assert.True(human > 0f);
             using (new AsRace("orcoverde"))
             {
-                Player player = Local;
-                Assert.Equal(-0.05f, RaceEffect(player).meleeStaminaCostModifier);
-                if (weapon != Skills.SkillType.None)
-                {
-                    var item = new ItemDrop.ItemData();
-                    item.m_shared.m_skillType = weapon;
-                    player.m_currentAttack = new Attack { m_weapon = item };
-                }
-                try
-                {
-                    player.m_stamina = player.GetMaxStamina();
-                    player.UseStamina(20f);
-                    Assert.Equal(20f * factor, player.GetMaxStamina() - player.m_stamina, 3);
-                }
-                finally
-                {
-                    player.m_currentAttack = null;
-                    player.m_stamina = player.GetMaxStamina();
-                }
+                Assert.Equal(-0.05f, RaceEffect(Local).meleeStaminaCostModifier);
+                Assert.Equal(human * factor, SwingCost(weapon), 3);
+                // Stamina spent outside an attack is not cut.
+                Local.m_stamina = Local.GetMaxStamina();
+                Local.UseStamina(20f);
+                Assert.Equal(20f, Local.GetMaxStamina() - Local.m_stamina, 3);
+                Local.m_stamina = Local.GetMaxStamina();
+            }
+        }
+
+        // The stamina one attack costs: a weapon of that skill in hand, the left button down for one short frame (that runs no
+        // fixed step).
+        private static float SwingCost(Skills.SkillType skill)
+        {
+            ItemDrop.ItemData weapon = TrollOrcElfDrowTests.GiveWeapon(Local, "$item_test_weapon", skill, ItemDrop.ItemData.ItemType.OneHandedWeapon, 10f);
+            try
+            {
+                EngineLoop.Run(60);
+                Local.m_stamina = Local.GetMaxStamina();
+                Input.SetMouseButton(0, true);
+                EngineLoop.Frame(0.001f);
+                Input.SetMouseButton(0, false);
+                EngineLoop.Run(10);
+                return Local.GetMaxStamina() - Local.m_stamina;
+            }
+            finally
+            {
+                TrollOrcElfDrowTests.DropWeapon(Local, weapon);
+                EngineLoop.Run(60);
+                Local.m_stamina = Local.GetMaxStamina();
             }
         }
 

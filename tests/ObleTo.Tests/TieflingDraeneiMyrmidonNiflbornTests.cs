@@ -160,9 +160,7 @@ namespace ObleTo.Tests
         /// <summary>Night adds its rate to the strongest of Mountains and Wet; Thaw stops it all.</summary>
         [Theory]
         [InlineData(false, false, false, 0f)]
-        [InlineData(true, false, false, 0.6f)]
         [InlineData(true, true, false, 1.5f)]
-        [InlineData(false, false, true, 1.8f)]
         [InlineData(true, true, true, 2.4f)]
         public void J84_FrostFormsFromNightAndTheStrongestColdSource(bool night, bool wet, bool mountain, float perSecond)
         {

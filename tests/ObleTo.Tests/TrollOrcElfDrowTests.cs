@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using ObleTo;
 using ObleTo.Systems;
 using UnityEngine;
@@ -407,6 +408,32 @@ namespace ObleTo.Tests
                 {
                     DropWeapon(Local, knife);
                     UnityEngine.Object.Destroy(target.gameObject);
+                }
+            });
+        }
+
+        [Fact]
+        public void J76_ABossKilledOutOfTheDrowsReachCountsOnlyThroughTheWorldKeyWhenWorldProgressIsOn()
+        {
+            AsRace("elfooscuro", () =>
+            {
+                Humanoid boss = SpawnMonster("Eikthyr", new Vector3(0f, 0f, 300f));
+                boss.m_boss = true;
+                boss.m_defeatSetGlobalKey = "defeated_eikthyr";
+                try
+                {
+                    boss.Damage(new HitData { m_damage = { m_blunt = 1000f }, m_point = boss.GetCenterPoint() });
+                    Assert.True(ZoneSystem.instance.GetGlobalKey("defeated_eikthyr"));
+                    Assert.False(Local.m_customData.ContainsKey("LNE_Drow_Eikthyr"));
+                    Assert.Equal(0, LNE_DrowPoisonSystem.GetBossTier(Local));
+                    LNE_RaceServerConfig.DrowUseWorldBossProgress.Value = true;
+                    Assert.Equal(1, LNE_DrowPoisonSystem.GetBossTier(Local));
+                }
+                finally
+                {
+                    LNE_RaceServerConfig.DrowUseWorldBossProgress.Value = false;
+                    ((System.Collections.Generic.HashSet<string>)typeof(ZoneSystem).GetField("m_globalKeys", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .GetValue(ZoneSystem.instance)).Clear();
                 }
             });
         }

@@ -15,6 +15,7 @@ public class Attack
     public float m_time;
     public bool m_hitDone;
     public Humanoid m_character;
+    private float m_stamina = -1f;
     public ItemDrop.ItemData m_weapon;
     public ItemDrop.ItemData m_ammoItem;
 
@@ -35,8 +36,7 @@ public class Attack
         {
             return false;
         }
-        character.UseStamina(stamina);
-        character.UseEitr(m_attackEitr);
+        m_stamina = stamina;
         m_character = character;
         m_weapon = weapon;
         m_time = 0f;
@@ -48,8 +48,15 @@ public class Attack
         return true;
     }
 
+    // The cost checked in Start is spent once the attack is under way, as the attacker's current attack.
     public void Update(float dt)
     {
+        if (m_stamina >= 0f)
+        {
+            m_character.UseStamina(m_stamina);
+            m_character.UseEitr(m_attackEitr);
+            m_stamina = -1f;
+        }
         m_time += dt;
         if (!m_hitDone && m_time >= m_duration * 0.5f)
         {

@@ -30,6 +30,8 @@ public class Character : MonoBehaviour, IDestructible
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
+    // The world key a boss's death sets (set by whoever spawns the boss).
+    public string m_defeatSetGlobalKey = "";
     public bool m_tolerateSmoke = true;
     public float m_health = 10f;
     public float m_maxHealth = 10f;
@@ -435,6 +437,10 @@ public class Character : MonoBehaviour, IDestructible
         m_health = 0f;
         m_deathEffects.Create(transform.position, transform.rotation, transform, 1f, -1);
         SpawnRagdoll();
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null)
+        {
+            ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
+        }
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null)
         {

@@ -32,7 +32,6 @@ public class ObjectDB : MonoBehaviour
         AddBuiltIn<SE_Stats>("Lightning", "$se_lightning_name", 5f);
         AddBuiltIn<SE_Stats>("Wet", "$se_wet_name", 60f).m_staminaRegenMultiplier = 0.85f;
         AddBuiltIn<SE_Stats>("Tared", "$se_tared_name", 5f).m_speedModifier = -0.5f;
-        AddBuiltIn<SE_Shield>("Staff_shield", "$se_shield", 120f).m_absorbDamage = 100f;
     }
 
     // Likewise the game's own items: the few ones the plug-in names (build and recipe costs, and the Hammer with its piece table).

@@ -12,12 +12,28 @@ public class PlayerController : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
     }
 
+    // A click reaches the player at its frame's fixed step; a frame that runs none keeps it for the next one.
+    private bool m_attack, m_secondary;
+    private int m_fixedFrame = -1;
+
+    public void Update()
+    {
+        if (m_fixedFrame != Time.frameCount)
+        {
+            m_attack |= Input.GetMouseButtonDown(0);
+            m_secondary |= Input.GetMouseButtonDown(2);
+        }
+    }
+
     public void FixedUpdate()
     {
+        m_fixedFrame = Time.frameCount;
         if (m_character == null || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
         {
             return;
         }
+        bool attack = m_attack || Input.GetMouseButtonDown(0), secondary = m_secondary || Input.GetMouseButtonDown(2);
+        m_attack = m_secondary = false;
         if (!TakeInput())
         {
             m_character.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
@@ -29,8 +45,6 @@ public class PlayerController : MonoBehaviour
         if (Input.GetKey(KeyCode.LeftArrow)) move -= Vector3.right;
         if (Input.GetKey(KeyCode.RightArrow)) move += Vector3.right;
         move = m_character.transform.rotation * move;
-        bool attack = Input.GetMouseButtonDown(0);
-        bool secondary = Input.GetMouseButtonDown(2);
         bool block = Input.GetMouseButton(1);
         bool jump = Input.GetKeyDown(KeyCode.Space);
         bool run = Input.GetKey(KeyCode.LeftShift);

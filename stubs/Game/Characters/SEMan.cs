@@ -203,22 +203,6 @@ public class SEMan
         }
     }
 
-    public void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir)
-    {
-        foreach (StatusEffect effect in m_statusEffects)
-        {
-            effect.ModifyRunStaminaDrain(baseDrain, ref drain, dir);
-        }
-    }
-
-    public void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse)
-    {
-        foreach (StatusEffect effect in m_statusEffects)
-        {
-            effect.ModifyJumpStaminaUsage(baseStaminaUse, ref staminaUse);
-        }
-    }
-
     public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse)
     {
         foreach (StatusEffect effect in m_statusEffects)
@@ -259,19 +243,4 @@ public class SEMan
         }
     }
 
-    public void ModifyFallDamage(float baseDamage, ref float damage)
-    {
-        foreach (StatusEffect effect in m_statusEffects)
-        {
-            effect.ModifyFallDamage(baseDamage, ref damage);
-        }
-    }
-
-    public void ModifyNoise(float baseNoise, ref float noise)
-    {
-        foreach (StatusEffect effect in m_statusEffects)
-        {
-            effect.ModifyNoise(baseNoise, ref noise);
-        }
-    }
 }

@@ -132,14 +132,6 @@ public class StatusEffect : ScriptableObject
     {
     }
 
-    public virtual void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir)
-    {
-    }
-
-    public virtual void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse)
-    {
-    }
-
     public virtual void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse)
     {
     }
@@ -157,14 +149,6 @@ public class StatusEffect : ScriptableObject
     }
 
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData)
-    {
-    }
-
-    public virtual void ModifyFallDamage(float baseDamage, ref float damage)
-    {
-    }
-
-    public virtual void ModifyNoise(float baseNoise, ref float noise)
     {
     }
 

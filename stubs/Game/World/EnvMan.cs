@@ -80,11 +80,11 @@ public class EnvMan : MonoBehaviour
         return (float)(((time / m_dayLengthSec) + 0.3) % 1.0);
     }
 
-    // The world day: whole day lengths of network time, the same for every peer.
+    // The world day: whole day lengths of network time, the same for every peer; it turns at midnight (day fraction 0).
     public int GetCurrentDay()
     {
         double time = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
-        return (int)(time / m_dayLengthSec);
+        return (int)((time / m_dayLengthSec) + 0.3);
     }
 
     public Vector3 GetSunDirection()

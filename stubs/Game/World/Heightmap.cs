@@ -1,4 +1,4 @@
-// Stands in for the game's Heightmap terrain tile (plain stand-in, not the real thing): a flat square of one biome at the tile's height.
+// Stands in for the game's Heightmap terrain tile (plain stand-in, not the real thing): a flat square at the tile's height; its Biome names the game's biomes.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -23,7 +23,6 @@ public class Heightmap : MonoBehaviour
 
     public int m_width = 32;
     public float m_scale = 1f;
-    public Biome m_biome = Biome.Meadows;
 
     public void Awake()
     {
@@ -45,11 +44,6 @@ public class Heightmap : MonoBehaviour
             }
         }
         return null;
-    }
-
-    public Biome GetBiome(Vector3 point)
-    {
-        return m_biome;
     }
 
     public bool GetHeight(Vector3 worldPos, out float height)

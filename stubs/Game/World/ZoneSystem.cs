@@ -30,6 +30,11 @@ public class ZoneSystem : MonoBehaviour
         return heightmap != null && heightmap.GetHeight(p, out float height) ? height : 0f;
     }
 
+    public void SetGlobalKey(string name)
+    {
+        m_globalKeys.Add(name.ToLowerInvariant());
+    }
+
     public bool GetGlobalKey(string name)
     {
         return m_globalKeys.Contains(name.ToLowerInvariant());
