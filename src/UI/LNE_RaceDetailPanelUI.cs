@@ -417,7 +417,7 @@ namespace ObleTo.UI
         /// Children are anchored and pivoted at the panel's top-left corner, so x grows rightward
         /// and negative y moves down.
         /// </summary>
-        private static Image MakeImage(Transform parent, string name, Sprite sprite, float x, float y, float w, float h, bool preserveAspect)
+        internal static Image MakeImage(Transform parent, string name, Sprite sprite, float x, float y, float w, float h, bool preserveAspect)
         {
             GameObject go = new GameObject(name);
             go.transform.SetParent(parent, false);
@@ -453,7 +453,7 @@ namespace ObleTo.UI
             return image;
         }
 
-        private static Text MakeText(Transform parent, string name, string text, int size, Color color, float x, float y, float w, float h, TextAnchor anchor, Font font, bool outline, bool shadow)
+        internal static Text MakeText(Transform parent, string name, string text, int size, Color color, float x, float y, float w, float h, TextAnchor anchor, Font font, bool outline, bool shadow)
         {
             GameObject go = new GameObject(name);
             go.transform.SetParent(parent, false);

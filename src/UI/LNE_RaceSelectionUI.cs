@@ -229,25 +229,9 @@ namespace ObleTo.UI
 
         private static string T(string spanish, string english) => LNE_Localization.Select(spanish, english);
 
-        private static Text MakeText(Transform parent, string name, string text, int size, float x, float y, float w, float h, TextAnchor anchor)
-        {
-            GameObject go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            RectTransform rt = go.AddComponent<RectTransform>();
-            rt.anchorMin = new Vector2(0f, 1f);
-            rt.anchorMax = new Vector2(0f, 1f);
-            rt.pivot = new Vector2(0f, 1f);
-            rt.anchoredPosition = new Vector2(x, y);
-            rt.sizeDelta = new Vector2(w, h);
-            Text t = go.AddComponent<Text>();
-            t.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
-            t.fontSize = size;
-            t.color = new Color(1f, 0.60f, 0.12f, 1f);
-            t.alignment = anchor;
-            t.text = text;
-            t.raycastTarget = false;
-            return t;
-        }
+        // The detail panel's text, in the list's font and colour.
+        private static Text MakeText(Transform parent, string name, string text, int size, float x, float y, float w, float h, TextAnchor anchor) =>
+            LNE_RaceDetailPanelUI.MakeText(parent, name, text, size, new Color(1f, 0.60f, 0.12f, 1f), x, y, w, h, anchor, Resources.GetBuiltinResource<Font>("Arial.ttf"), false, false);
 
         private static Button MakeButton(Transform parent, string name, string label, float x, float y, float w, float h, Sprite icon, UnityEngine.Events.UnityAction onClick)
         {
@@ -269,18 +253,7 @@ namespace ObleTo.UI
             float textX = 8f;
             if (icon != null)
             {
-                GameObject iconGo = new GameObject("Icon");
-                iconGo.transform.SetParent(go.transform, false);
-                RectTransform iconRt = iconGo.AddComponent<RectTransform>();
-                iconRt.anchorMin = new Vector2(0f, 1f);
-                iconRt.anchorMax = new Vector2(0f, 1f);
-                iconRt.pivot = new Vector2(0f, 1f);
-                iconRt.anchoredPosition = new Vector2(4f, -4f);
-                iconRt.sizeDelta = new Vector2(h - 8f, h - 8f);
-                Image image = iconGo.AddComponent<Image>();
-                image.sprite = icon;
-                image.preserveAspect = true;
-                image.raycastTarget = false;
+                LNE_RaceDetailPanelUI.MakeImage(go.transform, "Icon", icon, 4f, -4f, h - 8f, h - 8f, true);
                 textX = h;
             }
             MakeText(go.transform, "Label", label, 15, textX, 0f, w - textX - 4f, h, TextAnchor.MiddleLeft);
