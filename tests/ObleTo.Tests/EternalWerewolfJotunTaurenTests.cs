@@ -53,22 +53,6 @@ namespace ObleTo.Tests
             return hit;
         }
 
-        /// <summary>A prefab the game ships (here a bare rig with its Visual child), put in the scene's prefab table.</summary>
-        private static GameObject GamePrefab(string name)
-        {
-            var prefab = new GameObject(name);
-            prefab.SetActive(false);
-            new GameObject("Visual").transform.SetParent(prefab.transform, false);
-            ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = prefab;
-            return prefab;
-        }
-
-        private static void DropPrefab(GameObject prefab)
-        {
-            ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-            UnityEngine.Object.DestroyImmediate(prefab);
-        }
-
         private static bool Shown(int since, string text) => GameStandIn.Messages.Skip(since).Any(m => m.Contains(text));
 
         // ---------------------------------------------------------------- J62 Ethereal Form
@@ -76,12 +60,13 @@ namespace ObleTo.Tests
         [Fact]
         public void J62_EtherealFormDropsHitsAndTicksAndLeavesSoulExhaustion()
         {
-            GameObject ghost = GamePrefab("Ghost");
             try
             {
                 Player player = GiveRace("eterno");
                 Press(KeyCode.H);
                 Assert.True(LNE_EternalEtherealSystem.IsFormActive(player));
+                // The form wears a copy of the game's Ghost.
+                Assert.Equal("Ghost", player.transform.Find("LNE_EternalEtherealVisual").GetComponentInChildren<Renderer>().sharedMaterial.name);
 
                 float health = player.GetHealth();
                 player.Damage(Blunt(10f));
@@ -99,14 +84,12 @@ namespace ObleTo.Tests
             {
                 Wait(310f);
                 RemoveRace();
-                DropPrefab(ghost);
             }
         }
 
         [Fact]
         public void J62_DeepNorthMasteryGivesThirtySecondsAndAHundredFiftyCooldown()
         {
-            GameObject ghost = GamePrefab("Ghost");
             Player player = GiveRace("eterno");
             string[] keys = { "LNE_Eternal_Eikthyr", "LNE_Eternal_Elder", "LNE_Eternal_Bonemass", "LNE_Eternal_Moder", "LNE_Eternal_Yagluth", "LNE_Eternal_Queen", "LNE_Eternal_Fader", "LNE_Eternal_DeepNorth" };
             try
@@ -130,7 +113,6 @@ namespace ObleTo.Tests
                 foreach (string key in keys) player.m_customData.Remove(key);
                 Wait(160f);
                 RemoveRace();
-                DropPrefab(ghost);
             }
         }
 
@@ -384,18 +366,8 @@ namespace ObleTo.Tests
         public void J65_TheForcedBeastFeastsOnRawMeatAndRefusesCookedFood()
         {
             Player player = GiveRace("hombrelobo");
-            var db = ObjectDB.instance;
-            GameObject meat = new GameObject("RawMeat");
-            meat.SetActive(false);
-            ItemDrop meatDrop = meat.AddComponent<ItemDrop>();
-            meatDrop.m_itemData.m_shared.m_name = "$item_meat_raw";
-            meatDrop.m_itemData.m_dropPrefab = meat;
-            GameObject bread = new GameObject("Bread");
-            bread.SetActive(false);
-            ItemDrop breadDrop = bread.AddComponent<ItemDrop>();
-            breadDrop.m_itemData.m_shared.m_name = "$item_bread";
-            breadDrop.m_itemData.m_shared.m_food = 20f;
-            breadDrop.m_itemData.m_dropPrefab = bread;
+            GameObject meat = ObjectDB.instance.GetItemPrefab("RawMeat");
+            GameObject cooked = ObjectDB.instance.GetItemPrefab("CookedDeerMeat");
             try
             {
                 using (new MoonNight(1))
@@ -403,31 +375,34 @@ namespace ObleTo.Tests
                     SetNight(true);
                     Wait(3f);
                     player.GetInventory().AddItem(meat, 2);
-                    player.GetInventory().AddItem(bread, 1);
+                    player.GetInventory().AddItem(cooked, 1);
+                    player.m_foods.Clear();
                     player.SetHealth(10f);
                     player.m_stamina = 0f;
-                    ItemDrop.ItemData raw = player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_meat_raw");
+                    ItemDrop.ItemData raw = player.GetInventory().GetAllItems().First(i => i.m_dropPrefab == meat);
                     Assert.True(player.ConsumeItem(player.GetInventory(), raw));
-                    Assert.Equal(1, player.GetInventory().CountItems("$item_meat_raw"));
+                    Assert.Equal(1, player.GetInventory().CountItems(raw.m_shared.m_name));
                     Assert.True(player.GetHealth() >= 10f + LNE_RaceServerConfig.WerewolfRawMeatHeal.Value - 0.01f);
                     Assert.True(player.m_stamina >= LNE_RaceServerConfig.WerewolfRawMeatStamina.Value - 0.01f);
                     Assert.True(player.GetSEMan().HaveStatusEffect("SE_LNE_WerewolfFeralFeast".GetStableHashCode()));
+                    // The raw cut feeds like its cooked dish, which takes the same food slot: a second one is refused.
+                    Assert.Equal("CookedMeat", Assert.Single(player.m_foods).m_name);
+                    Assert.False(player.ConsumeItem(player.GetInventory(), raw));
 
-                    ItemDrop.ItemData cookedFood = player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_bread");
+                    ItemDrop.ItemData cookedFood = player.GetInventory().GetAllItems().First(i => i.m_dropPrefab == cooked);
                     Assert.False(player.ConsumeItem(player.GetInventory(), cookedFood));
-                    Assert.Equal(1, player.GetInventory().CountItems("$item_bread"));
+                    Assert.Equal(1, player.GetInventory().CountItems(cookedFood.m_shared.m_name));
                     SetNight(false);
                     Wait(2f);
                 }
             }
             finally
             {
-                player.GetInventory().RemoveItem("$item_meat_raw", 10);
-                player.GetInventory().RemoveItem("$item_bread", 10);
+                foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab == meat || i.m_dropPrefab == cooked).ToList())
+                    player.GetInventory().RemoveItem(item);
                 player.GetSEMan().RemoveStatusEffect("SE_LNE_WerewolfFeralFeast".GetStableHashCode(), true);
+                player.m_foods.Clear();
                 player.SetHealth(player.GetMaxHealth());
-                UnityEngine.Object.DestroyImmediate(meat);
-                UnityEngine.Object.DestroyImmediate(bread);
                 RemoveRace();
             }
         }
@@ -495,14 +470,8 @@ namespace ObleTo.Tests
         public void J65_BloodScentLeadsToWoundedMeatPreyAndAPredatorKillDropsAnExtraHide()
         {
             Player player = GiveRace("hombrelobo");
-            var holder = new GameObject("_TestItems");
-            holder.SetActive(false);
-            GameObject meat = new GameObject("RawMeat");
-            meat.transform.SetParent(holder.transform, false);
-            meat.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_meat_raw";
-            GameObject hide = new GameObject("DeerHide");
-            hide.transform.SetParent(holder.transform, false);
-            hide.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_deerhide";
+            GameObject meat = ObjectDB.instance.GetItemPrefab("RawMeat");
+            GameObject hide = ObjectDB.instance.GetItemPrefab("DeerHide");
             Character deer = SpawnCreature("Deer", player.transform.position + new Vector3(30f, 0f, 0f), 100f);
             CharacterDrop drops = deer.gameObject.AddComponent<CharacterDrop>();
             drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = meat, m_chance = 0f });
@@ -538,7 +507,6 @@ namespace ObleTo.Tests
                 foreach (ItemDrop drop in Resources.FindObjectsOfTypeAll<ItemDrop>().Where(d => d.gameObject.name.StartsWith("DeerHide") && d.transform.parent == null))
                     UnityEngine.Object.Destroy(drop.gameObject);
                 if (deer != null) UnityEngine.Object.Destroy(deer.gameObject);
-                UnityEngine.Object.DestroyImmediate(holder);
                 RemoveRace();
             }
         }
@@ -548,9 +516,6 @@ namespace ObleTo.Tests
         [Fact]
         public void J66_BjornComesOnVForTwoMinutesAndUlvMustWaitForTheMortalForm()
         {
-            GameObject bear = GamePrefab("Bjorn");
-            bear.transform.Find("Visual").gameObject.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            GameObject wolf = GamePrefab("Ulv");
             Player player = GiveRace("ulfbjorn");
             try
             {
@@ -576,8 +541,6 @@ namespace ObleTo.Tests
             {
                 Wait(200f);
                 RemoveRace();
-                DropPrefab(bear);
-                DropPrefab(wolf);
             }
         }
 

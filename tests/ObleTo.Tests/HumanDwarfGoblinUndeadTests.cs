@@ -222,7 +222,7 @@ namespace ObleTo.Tests
         [Fact]
         public void J52_ADwarfPickaxeHitsHarderFindsExtraOreAndAMasterStrokeBreaksTheWholeDeposit()
         {
-            GameObject ore = ItemPrefab("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material);
+            GameObject ore = ObjectDB.instance.GetItemPrefab("CopperOre");
             try
             {
                 AsRace("enano", player =>
@@ -251,7 +251,6 @@ namespace ObleTo.Tests
             {
                 Restore();
                 DestroyCopies("CopperOre");
-                UnityEngine.Object.DestroyImmediate(ore.transform.root.gameObject);
             }
         }
 
@@ -261,7 +260,7 @@ namespace ObleTo.Tests
         [InlineData("enano", Skills.SkillType.Swords, false)]
         public void J52_OnlyADwarfsPickaxeHitGetsTheMiningBonus(string race, Skills.SkillType skill, bool broken)
         {
-            GameObject ore = ItemPrefab("TinOre", "$item_tinore", ItemDrop.ItemData.ItemType.Material);
+            GameObject ore = ObjectDB.instance.GetItemPrefab("TinOre");
             try
             {
                 AsRace(race, player =>
@@ -280,7 +279,6 @@ namespace ObleTo.Tests
             {
                 Restore();
                 DestroyCopies("TinOre");
-                UnityEngine.Object.DestroyImmediate(ore.transform.root.gameObject);
             }
         }
 
@@ -580,20 +578,10 @@ namespace ObleTo.Tests
         [Fact]
         public void J57_ADvergrPaysLessEitrRefinesBonusEitrAndGetsTheTradeNetworkAtHaldor()
         {
-            var prefabs = new List<GameObject>();
-            GameObject Register(string name, string shared)
-            {
-                GameObject prefab = ItemPrefab(name, shared, ItemDrop.ItemData.ItemType.Material);
-                prefabs.Add(prefab);
-                ObjectDB.instance.m_items.Add(prefab);
-                return prefab;
-            }
-            GameObject eitr = Register("Eitr", "Refined eitr");
-            GameObject sap = Register("Sap", "Sap");
-            GameObject soft = Register("Softtissue", "Soft tissue");
-            GameObject wood = Register("Wood", "Wood");
-            GameObject copper = Register("CopperOre", "Copper ore");
-            ObjectDB.instance.UpdateRegisters();
+            GameObject eitr = ObjectDB.instance.GetItemPrefab("Eitr");
+            GameObject sap = ObjectDB.instance.GetItemPrefab("Sap");
+            GameObject soft = ObjectDB.instance.GetItemPrefab("Softtissue");
+            GameObject copper = ObjectDB.instance.GetItemPrefab("CopperOre");
             using var forge = new Forge("StaffOfTest", "Test staff");
             forge.Recipe.m_resources = new[] { new Piece.Requirement { m_resItem = eitr.GetComponent<ItemDrop>(), m_amount = 10 } };
             var refinery = new GameObject("eitrrefinery");
@@ -608,7 +596,7 @@ namespace ObleTo.Tests
                     // Arcane crafting: 10 Eitr cost 8.
                     inventory.AddItem(eitr, 8);
                     forge.Craft(player);
-                    Assert.Equal(0, inventory.CountItems("Refined eitr"));
+                    Assert.Equal(0, inventory.CountItems("$item_eitr"));
 
                     // Refinement: the Dvergr who feeds the refinery is kept in its ZDO and its eitr output gets the bonus.
                     Set(LNE_RaceServerConfig.DvergrRefinedEitrBonusChance, 1f);
@@ -647,12 +635,6 @@ namespace ObleTo.Tests
                 UnityEngine.Object.Destroy(refinery);
                 UnityEngine.Object.Destroy(haldor);
                 DestroyCopies("Eitr");
-                foreach (GameObject prefab in prefabs)
-                {
-                    ObjectDB.instance.m_items.Remove(prefab);
-                    UnityEngine.Object.DestroyImmediate(prefab.transform.root.gameObject);
-                }
-                ObjectDB.instance.UpdateRegisters();
             }
         }
 
@@ -661,18 +643,10 @@ namespace ObleTo.Tests
         [InlineData("humano", 10, false)]
         public void J57_OnlyADvergrsMagicalCostsAreCutAndOnlyADvergrFeederIsCredited(string race, int eitrPaid, bool credited)
         {
-            var prefabs = new List<GameObject>();
-            GameObject Register(string name, string shared)
-            {
-                GameObject prefab = ItemPrefab(name, shared, ItemDrop.ItemData.ItemType.Material);
-                prefabs.Add(prefab);
-                ObjectDB.instance.m_items.Add(prefab);
-                return prefab;
-            }
-            GameObject eitr = Register("Eitr", "Refined eitr");
-            GameObject stone = Register("Grausten", "Grausten");
-            GameObject sap = Register("Sap", "Sap");
-            ObjectDB.instance.UpdateRegisters();
+            GameObject eitr = ObjectDB.instance.GetItemPrefab("Eitr");
+            GameObject stone = ObjectDB.instance.GetItemPrefab("Grausten");
+            GameObject sap = ObjectDB.instance.GetItemPrefab("Sap");
+            GameObject[] prefabs = { eitr, stone, sap };
             using var forge = new Forge("StaffOfTest", "Test staff");
             forge.Recipe.m_resources = new[]
             {
@@ -688,8 +662,8 @@ namespace ObleTo.Tests
                     inventory.AddItem(eitr, 10);
                     inventory.AddItem(stone, 10);
                     forge.Craft(player);
-                    Assert.Equal(10 - eitrPaid, inventory.CountItems("Refined eitr"));
-                    Assert.Equal(0, inventory.CountItems("Grausten"));
+                    Assert.Equal(10 - eitrPaid, inventory.CountItems("$item_eitr"));
+                    Assert.Equal(0, inventory.CountItems("$item_grausten"));
                     // Outside crafting the amount is the recipe's own.
                     Assert.Equal(10, forge.Recipe.m_resources[0].GetAmount(1));
 
@@ -708,12 +682,6 @@ namespace ObleTo.Tests
             finally
             {
                 UnityEngine.Object.Destroy(refinery);
-                foreach (GameObject prefab in prefabs)
-                {
-                    ObjectDB.instance.m_items.Remove(prefab);
-                    UnityEngine.Object.DestroyImmediate(prefab.transform.root.gameObject);
-                }
-                ObjectDB.instance.UpdateRegisters();
             }
         }
 
@@ -721,16 +689,8 @@ namespace ObleTo.Tests
 
         private sealed class Loot : IDisposable
         {
-            internal readonly GameObject Coins = Registered("Coins", "Coins");
-            internal readonly GameObject Scraps = Registered("LeatherScraps", "Leather scraps");
-
-            private static GameObject Registered(string name, string shared)
-            {
-                GameObject prefab = ItemPrefab(name, shared, ItemDrop.ItemData.ItemType.Material, s => s.m_maxStackSize = 999);
-                ObjectDB.instance.m_items.Add(prefab);
-                ObjectDB.instance.UpdateRegisters();
-                return prefab;
-            }
+            internal readonly GameObject Coins = ObjectDB.instance.GetItemPrefab("Coins");
+            internal readonly GameObject Scraps = ObjectDB.instance.GetItemPrefab("LeatherScraps");
 
             public void Dispose()
             {
@@ -738,11 +698,8 @@ namespace ObleTo.Tests
                 foreach (GameObject prefab in new[] { Coins, Scraps })
                 {
                     foreach (ItemDrop.ItemData item in inventory.GetAllItems().Where(i => i.m_dropPrefab == prefab).ToList()) inventory.RemoveItem(item);
-                    ObjectDB.instance.m_items.Remove(prefab);
                     DestroyCopies(prefab.name);
-                    UnityEngine.Object.DestroyImmediate(prefab.transform.root.gameObject);
                 }
-                ObjectDB.instance.UpdateRegisters();
             }
         }
 
@@ -781,13 +738,21 @@ namespace ObleTo.Tests
 
                     PressUse(player, boar.gameObject, crouch: true);
                     Assert.Equal(1, Count(player, loot.Scraps));
-                    Assert.Contains(GameStandIn.Messages, m => m.Contains("Quick Hands: stole 1x Leather scraps"));
+                    Assert.Contains(GameStandIn.Messages, m => m.Contains("Quick Hands: stole 1x [item_leatherscraps]"));
                     Assert.True(boar.m_nview.GetZDO().GetBool("LNE_GoblinPickpocketAttempted"));
 
                     PressUse(player, boar.gameObject, crouch: true);
                     Assert.Equal(1, Count(player, loot.Scraps));
                     Assert.Contains(GameStandIn.Messages, m => m.Contains("Someone already tried to pickpocket this creature."));
                     UnityEngine.Object.Destroy(boar.gameObject);
+
+                    // A creature whose drops can't be stolen (here a tool) pays a few of the game's coins instead.
+                    Character bare = SpawnCreature("Boar", player.transform.position + Vector3.forward * 1.5f, drop: ObjectDB.instance.GetItemPrefab("Hammer"));
+                    PressUse(player, bare.gameObject, crouch: true);
+                    int coins = Count(player, loot.Coins);
+                    Assert.InRange(coins, 1, 3);
+                    Assert.Contains(GameStandIn.Messages, m => m.Contains("Quick Hands: stole " + coins + " Coins"));
+                    UnityEngine.Object.Destroy(bare.gameObject);
                 });
             }
             finally { Restore(); }
@@ -929,7 +894,17 @@ namespace ObleTo.Tests
                 float stamina = player.m_stamina;
 
                 AudioSource bite = null;
-                FeastOnABoar(player, () => bite = player.GetComponentsInChildren<AudioSource>(true).FirstOrDefault(a => a.gameObject.name == "LNE_UndeadCannibalizeAudio"));
+                MeshFilter bloodbag = null;
+                Mesh bloodbagMesh = null;
+                FeastOnABoar(player, () =>
+                {
+                    bite = player.GetComponentsInChildren<AudioSource>(true).FirstOrDefault(a => a.gameObject.name == "LNE_UndeadCannibalizeAudio");
+                    // The corpse is marked with a copy of the game's Bloodbag until it is spent.
+                    bloodbag = Resources.FindObjectsOfTypeAll<MeshFilter>().FirstOrDefault(f => f.name == "bloodbag_LNEVisual");
+                    bloodbagMesh = bloodbag?.sharedMesh;
+                });
+                Assert.Equal("bloodbag", bloodbagMesh?.name);
+                Assert.True(bloodbag == null);
 
                 Assert.Contains(GameStandIn.Messages, m => m.Contains("[E] Devour Boar  [4/5]"));
                 Assert.Contains(GameStandIn.Messages, m => m.Contains("Devouring corpse..."));

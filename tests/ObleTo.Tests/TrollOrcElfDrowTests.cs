@@ -333,6 +333,9 @@ namespace ObleTo.Tests
                     float health = Local.GetHealth();
                     Local.Damage(Hit(target, Skills.SkillType.None, slash: 10f));
                     Assert.Equal(health, Local.GetHealth());
+                    // Once the cast lands, the barrier wears the game's staff shield bubble.
+                    EngineLoop.Run(180);
+                    Assert.Contains(Local.GetComponentsInChildren<MeshRenderer>(true), r => r.name.StartsWith("Staff_shield_bubble"));
                 }
                 finally
                 {
@@ -367,6 +370,8 @@ namespace ObleTo.Tests
                     Hold(KeyCode.V);
                     EngineLoop.Run(90);
                     Assert.True(target.GetHealth() < 500f);
+                    // The roots around the target are copies of the game's staff model.
+                    Assert.Contains(Resources.FindObjectsOfTypeAll<MeshFilter>(), f => f.sharedMesh.name == "Visual" && f.transform.parent?.name == "LNE_DarkElfVineRoots");
                     Press(KeyCode.H);
                     Assert.Contains(GameStandIn.Messages.Skip(shown), m => m.Contains("Lunar Arrows: "));
                     Press(KeyCode.B);

@@ -13,6 +13,24 @@ public class ObjectDB : MonoBehaviour
 
     private static GameObject s_builtInItems;
 
+    // The Dvergr trader's stock, the raw meats the werewolf feeds on and the soft tissue of the refinery, by the names the plug-in looks up.
+    private static readonly string[] s_materials =
+    {
+        "Flint", "Resin", "DeerHide", "LeatherScraps", "CopperOre", "TinOre", "RoundLog", "FineWood", "SurtlingCore", "Thistle",
+        "GreydwarfEye", "ScrapIron", "ElderBark", "Bloodbag", "Entrails", "Chain", "SilverOre", "Obsidian", "Crystal", "FreezeGland",
+        "WolfPelt", "WolfFang", "BlackMetalScrap", "Tar", "Needle", "LoxPelt", "Flax", "Barley", "Cloudberry", "YggdrasilWood", "Sap",
+        "BlackMarble", "Carapace", "BlackCore", "Eitr", "RoyalJelly", "FlametalNew", "Grausten", "CharredBone", "ProustitePowder",
+        "MorgenSinew", "CelestialFeather", "AskHide", "Blackwood", "Softtissue", "RawMeat", "DeerMeat", "WolfMeat", "LoxMeat",
+        "SerpentMeat", "BugMeat", "HareMeat", "ChickenMeat", "AsksvinMeat", "VoltureMeat", "BoneMawSerpentMeat"
+    };
+
+    // The cooked dishes whose food values the werewolf's raw meat and the Myrmidon's raw fish take.
+    private static readonly string[] s_dishes =
+    {
+        "CookedMeat", "CookedDeerMeat", "NeckTailGrilled", "CookedWolfMeat", "CookedLoxMeat", "SerpentMeatCooked", "CookedBugMeat",
+        "CookedHareMeat", "CookedChickenMeat", "CookedAsksvinMeat", "CookedVoltureMeat", "CookedBoneMawSerpentMeat", "FishCooked"
+    };
+
     public virtual void Awake()
     {
         instance = this;
@@ -32,15 +50,36 @@ public class ObjectDB : MonoBehaviour
         AddBuiltIn<SE_Stats>("Lightning", "$se_lightning_name", 5f);
         AddBuiltIn<SE_Stats>("Wet", "$se_wet_name", 60f).m_staminaRegenMultiplier = 0.85f;
         AddBuiltIn<SE_Stats>("Tared", "$se_tared_name", 5f).m_speedModifier = -0.5f;
+        // The staff's shield, with a blank bubble that follows the character and blank hit and break effects.
+        SE_Shield shield = AddBuiltIn<SE_Shield>("Staff_shield", "$se_shield", 120f);
+        shield.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = GameStandIn.BlankMesh(Holder(), "Staff_shield_bubble", Vector3.one), m_attach = true } };
+        shield.m_hitEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = GameStandIn.BlankMesh(Holder(), "Staff_shield_hit", Vector3.one) } };
+        shield.m_breakEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = GameStandIn.BlankMesh(Holder(), "Staff_shield_break", Vector3.one) } };
     }
 
-    // Likewise the game's own items: the few ones the plug-in names (build and recipe costs, and the Hammer with its piece table).
+    // Likewise the game's own items that the plug-in names (build and recipe costs, trade stock, food, coins, the Hammer with its piece
+    // table), as blank placeholders with only the values and models the plug-in reads from them.
     public void AddBuiltInItems()
     {
         foreach (string name in new[] { "Wood", "Stone", "NeckTail", "Dandelion", "Ooze", "Guck", "Bilebag" })
         {
             AddBuiltInItem(name, ItemDrop.ItemData.ItemType.Material);
         }
+        foreach (string name in s_materials)
+        {
+            AddBuiltInItem(name, ItemDrop.ItemData.ItemType.Material);
+        }
+        foreach (string name in s_dishes)
+        {
+            ItemDrop.ItemData.SharedData dish = AddBuiltInItem(name, ItemDrop.ItemData.ItemType.Consumable).GetComponent<ItemDrop>().m_itemData.m_shared;
+            dish.m_food = 30f;
+            dish.m_foodStamina = 10f;
+            dish.m_foodRegen = 2f;
+            dish.m_foodBurnTime = 1200f;
+        }
+        AddBuiltInItem("Coins", ItemDrop.ItemData.ItemType.Material).GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 999;
+        GameStandIn.BlankMesh(AddBuiltInItem("Bloodbag", ItemDrop.ItemData.ItemType.Material).transform, "bloodbag", new Vector3(0.3f, 0.2f, 0.3f));
+        GameStandIn.BlankMesh(AddBuiltInItem("Hair3", ItemDrop.ItemData.ItemType.Customization).transform, "hair", new Vector3(0.3f, 0.3f, 0.3f));
         GameObject hammer = AddBuiltInItem("Hammer", ItemDrop.ItemData.ItemType.Tool);
         ItemDrop.ItemData.SharedData shared = hammer.GetComponent<ItemDrop>().m_itemData.m_shared;
         if (shared.m_buildPieces == null)
@@ -58,19 +97,24 @@ public class ObjectDB : MonoBehaviour
         {
             return existing;
         }
-        if (s_builtInItems == null)
-        {
-            s_builtInItems = new GameObject("_GameItems");
-            s_builtInItems.SetActive(false);
-        }
         var prefab = new GameObject(name);
-        prefab.transform.SetParent(s_builtInItems.transform, false);
+        prefab.transform.SetParent(Holder(), false);
         ItemDrop drop = prefab.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
         drop.m_itemData.m_shared.m_itemType = type;
         drop.m_itemData.m_dropPrefab = prefab;
         m_items.Add(prefab);
         return prefab;
+    }
+
+    private static Transform Holder()
+    {
+        if (s_builtInItems == null)
+        {
+            s_builtInItems = new GameObject("_GameItems");
+            s_builtInItems.SetActive(false);
+        }
+        return s_builtInItems.transform;
     }
 
     public T AddBuiltIn<T>(string name, string displayName, float ttl) where T : StatusEffect

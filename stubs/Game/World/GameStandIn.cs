@@ -35,6 +35,7 @@ public static class GameStandIn
         // The game's crafting stations that the plug-in's recipes and build piece name.
         scene.m_prefabs.Add(CraftingStationPrefab(prefabs.transform, "piece_workbench", "$piece_workbench"));
         scene.m_prefabs.Add(CraftingStationPrefab(prefabs.transform, "piece_cauldron", "$piece_cauldron"));
+        AddGamePrefabs(scene, prefabs.transform);
         sceneObject.SetActive(true);
         AddTo<ObjectDB>(main, "_ObjectDB");
         AddTo<MaterialMan>(main, "_MaterialMan");
@@ -158,6 +159,48 @@ public static class GameStandIn
         prefab.name = "Player";
         UnityEngine.Object.DestroyImmediate(rig.gameObject);
         return prefab;
+    }
+
+    // The game's own prefabs that the plug-in looks up by name, as blank placeholders with only the parts it reads: the creatures whose
+    // Visual the plug-in copies, the staff whose roots it copies, the rocks it throws and the cultist whose attack clip it plays.
+    private static void AddGamePrefabs(ZNetScene scene, Transform holder)
+    {
+        foreach (string name in new[] { "Ghost", "Bjorn", "Ulv" })
+        {
+            var creature = new GameObject(name);
+            creature.transform.SetParent(holder, false);
+            var visual = new GameObject("Visual");
+            visual.transform.SetParent(creature.transform, false);
+            visual.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
+            scene.m_prefabs.Add(creature);
+        }
+        var staff = new GameObject("staff_greenroots_tentaroot");
+        staff.transform.SetParent(holder, false);
+        BlankMesh(staff.transform, "Visual", new Vector3(0.2f, 1.6f, 0.2f));
+        scene.m_prefabs.Add(staff);
+        foreach (string place in new[] { "mountain", "coast" })
+        {
+            for (int i = 1; i <= 4; i++)
+            {
+                scene.m_prefabs.Add(BlankMesh(holder, "rock" + i + "_" + place, Vector3.one * i));
+            }
+        }
+        var cultist = new GameObject("Fenring_Cultist");
+        cultist.transform.SetParent(holder, false);
+        var controller = new RuntimeAnimatorController { name = "Fenring_Cultist" };
+        controller.animationClips = new[] { new AnimationClip { name = "attack_nova", length = 1.5f } };
+        cultist.AddComponent<Animator>().runtimeAnimatorController = controller;
+        scene.m_prefabs.Add(cultist);
+    }
+
+    // A blank model: a child with a mesh of the given size (no vertices) and a renderer with a blank material, both under its name.
+    internal static GameObject BlankMesh(Transform parent, string name, Vector3 size)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(new Vector3(0f, size.y / 2f, 0f), size) };
+        go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
+        return go;
     }
 
     private static GameObject CraftingStationPrefab(Transform holder, string name, string displayName)
