@@ -627,6 +627,8 @@ namespace ObleTo.Tests
                     var offers = trader.GetAvailableItems().Select(i => i.m_prefab.name + ":" + i.m_price).ToList();
                     Assert.Equal("CopperOre:87", offers[0]);
                     Assert.Contains("Wood:26", offers);
+                    // Rank 1 opens the first rank of the stock and nothing of the next.
+                    Assert.Equal(new[] { "CopperOre", "Wood", "Stone", "Flint", "Resin", "DeerHide", "LeatherScraps" }, offers.Select(o => o.Split(':')[0]));
                 }, "LNE_Dvergr_Eikthyr");
             }
             finally
