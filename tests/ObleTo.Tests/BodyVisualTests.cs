@@ -66,6 +66,22 @@ namespace ObleTo.Tests
             Assert.Null(RaceVisual(Local));
             Assert.True(Local.m_visEquipment.m_bodyModel.enabled);
             GameStandIn.RemoveRemotePlayer(remote);
+
+            // A Tiefling peer wears its own body on the game's bones, and its tail, which runs along z, swings.
+            remote = Remote("Kael", 7503L, "LNE_Tiefling");
+            try
+            {
+                var tiefling = RaceVisual(remote).GetComponent<VisEquipmentPatches.LNE_RaceBodyMarker>();
+                Assert.Equal(new[] { "body" }, tiefling.BodyRenderers.Select(r => r.name));
+                Assert.Same(remote.m_visEquipment.m_bodyModel.bones[0], tiefling.BodyRenderers[0].bones[0]);
+                Assert.False(remote.m_visEquipment.m_bodyModel.enabled);
+                SkinnedMeshRenderer tail = RaceVisual(remote).GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.name == "ColaHombre");
+                Assert.NotNull(tail.GetComponent<LNE_RaceTailMotion>());
+                Vector3[] before = tail.sharedMesh.vertices;
+                EngineLoop.Run(30);
+                Assert.NotEqual(before, tail.sharedMesh.vertices);
+            }
+            finally { GameStandIn.RemoveRemotePlayer(remote); }
         }
 
         // ---------------------------------------------------------------- J88 race scale and collision
@@ -284,7 +300,7 @@ namespace ObleTo.Tests
         // ---------------------------------------------------------------- J93 race corpse ragdoll
 
         [Fact]
-        public void J93_ATrollsCorpseShowsTheTrollBodyFollowingTheRagdollBones()
+        public void J93_ATrollsCorpseShowsTheTrollBodyFollowingTheRagdollBonesAndAnUndeadsItsOwnBody()
         {
             Ragdoll ragdoll = null;
             TrollOrcElfDrowTests.AsRace("troll", () =>
@@ -311,6 +327,31 @@ namespace ObleTo.Tests
                     // The race hips turn as the physics hips turned from their rest pose.
                     Assert.True(Quaternion.Angle(Quaternion.Euler(90f, 0f, 0f) * raceRest, raceHips.rotation) < 0.1f);
                     Assert.True(Vector3.Distance(rest, raceHips.position) > 0.5f);
+                }
+                finally
+                {
+                    Local.OnSpawned(false);
+                    EngineLoop.Run(2);
+                }
+            });
+            if (ragdoll != null) UnityEngine.Object.Destroy(ragdoll.gameObject);
+            EngineLoop.Run(2);
+
+            // An Undead's corpse is laid with the Undead's own body.
+            ragdoll = null;
+            TrollOrcElfDrowTests.AsRace("nomuerto", () =>
+            {
+                try
+                {
+                    var hit = new HitData();
+                    hit.m_damage.m_blunt = 1e6f;
+                    Local.Damage(hit);
+                    EngineLoop.Run(5);
+                    ragdoll = Resources.FindObjectsOfTypeAll<Ragdoll>().Single(r => r.GetComponent<LNE_RaceRagdollVisual>() != null);
+                    Transform corpse = ragdoll.GetComponentsInChildren<Transform>(true).Single(t => t.name == "LNE_RaceRagdoll_LNE_Nomuerto");
+                    Assert.Equal("body", ragdoll.GetComponent<LNE_RaceRagdollVisual>().RaceBodySkin.name);
+                    Assert.True(ragdoll.GetComponent<LNE_RaceRagdollVisual>().RaceBodySkin.transform.IsChildOf(corpse));
+                    Assert.False(ragdoll.m_mainModel.enabled);
                 }
                 finally
                 {

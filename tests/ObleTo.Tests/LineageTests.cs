@@ -89,6 +89,19 @@ namespace ObleTo.Tests
             Local.m_hovering = null;
         }
 
+        /// <summary>The detail panel's picker row with this title.</summary>
+        private static GameObject PickerRow(string title) =>
+            Static(typeof(LNE_RaceDetailPanelUI), "_root").GetComponentsInChildren<Text>(true).First(t => t.name == "Title" && t.text == title).transform.parent.gameObject;
+
+        /// <summary>Presses a picker row's right arrow and lets the panel rebuild.</summary>
+        private static void ChooseNext(GameObject row)
+        {
+            row.GetComponentsInChildren<Button>()[1].onClick.Invoke();
+            EngineLoop.Frame();
+        }
+
+        private static GameObject PreviewPiece(string name) => Child(Static(typeof(LNE_RacePanelPreview), "_model"), name);
+
         private static void PressEscape()
         {
             Input.SetKey(KeyCode.Escape, true);
@@ -401,6 +414,26 @@ namespace ObleTo.Tests
             {
                 UseMirror(mirror);
                 GameObject list = Static(typeof(LNE_RaceSelectionUI), "_root");
+                // The tauren's pickers offer its model's horns and nose rings; the next of each shows on the preview.
+                Child(list, "LNE_Tauren").GetComponent<Button>().onClick.Invoke();
+                EngineLoop.Frame();
+                ChooseNext(PickerRow("Horns"));
+                ChooseNext(PickerRow("Nose ring"));
+                Assert.Equal("02", Child(PickerRow("Horns"), "Value").GetComponent<Text>().text);
+                Assert.True(PreviewPiece("tauren_horn_02").activeSelf);
+                Assert.False(PreviewPiece("tauren_horn_01").activeSelf);
+                Assert.True(PreviewPiece("nosering_001").activeSelf);
+                Assert.False(PreviewPiece("nosering_002").activeSelf);
+                // A Krigen's preview is its own model, with the chosen horn.
+                Child(Static(typeof(LNE_RaceDetailPanelUI), "_root"), "BackHitbox").GetComponent<Button>().onClick.Invoke();
+                Child(list, "LNE_Krigen").GetComponent<Button>().onClick.Invoke();
+                EngineLoop.Frame();
+                Assert.NotNull(Child(Static(typeof(LNE_RaceDetailPanelUI), "_root"), "RacePreview").GetComponent<RawImage>().texture);
+                Assert.Equal("LNE_RacePreviewModel_LNE_Krigen", Static(typeof(LNE_RacePanelPreview), "_model").name);
+                Assert.NotNull(PreviewPiece("body").GetComponent<SkinnedMeshRenderer>());
+                ChooseNext(PickerRow("Horns"));
+                Assert.Equal(new[] { false, true, false }, new[] { "Horn1", "Horn2", "Horn3" }.Select(h => PreviewPiece(h).activeSelf));
+                Child(Static(typeof(LNE_RaceDetailPanelUI), "_root"), "BackHitbox").GetComponent<Button>().onClick.Invoke();
                 Child(list, "LNE_Troll").GetComponent<Button>().onClick.Invoke();
                 EngineLoop.Frame();
 
@@ -413,12 +446,18 @@ namespace ObleTo.Tests
                     Child(panel, "RaceTitle").GetComponent<Text>().text);
                 Assert.Contains(Localization.instance.Localize(EffectRegister.trollRaceEffect.m_name), Child(panel, "EffectsText").GetComponent<Text>().text);
                 Assert.NotNull(Child(panel, "RacePreview").GetComponent<RawImage>());
+                // A bone piercing, shown on the preview and then worn.
+                ChooseNext(Child(panel, "TrollAccessory_1"));
+                Assert.True(PreviewPiece("Bonering").activeSelf);
+                Assert.False(PreviewPiece("Ring").activeSelf);
 
-                Child(panel, "SelectHitbox").GetComponent<Button>().onClick.Invoke();
+                Child(Static(typeof(LNE_RaceDetailPanelUI), "_root"), "SelectHitbox").GetComponent<Button>().onClick.Invoke();
                 EngineLoop.Frame();
                 Assert.False(LNE_RaceDetailPanelUI.IsOpen);
                 Assert.False(LNE_RaceSelectionUI.IsAnyRacePanelOpen);
                 Assert.Equal("LNE_Troll", LNE_RaceLockSystem.GetLockedRace(Local));
+                EngineLoop.Run(2);
+                Assert.True(Local.GetComponentsInChildren<Transform>(true).Single(t => t.name == "Bonering").gameObject.activeSelf);
                 Assert.True(HasEffect("SE_RaceTroll"));
                 Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
             }
