@@ -13,9 +13,11 @@ public class ObjectDB : MonoBehaviour
 
     private static GameObject s_builtInItems;
 
-    // The Dvergr trader's stock, the raw meats the werewolf feeds on and the soft tissue of the refinery, by the names the plug-in looks up.
+    // Build and recipe costs, the Dvergr trader's stock, the raw meats the werewolf feeds on and the refinery's soft tissue, by the
+    // names the plug-in looks up.
     private static readonly string[] s_materials =
     {
+        "Wood", "Stone", "NeckTail", "Dandelion", "Ooze", "Guck", "Bilebag",
         "Flint", "Resin", "DeerHide", "LeatherScraps", "CopperOre", "TinOre", "RoundLog", "FineWood", "SurtlingCore", "Thistle",
         "GreydwarfEye", "ScrapIron", "ElderBark", "Bloodbag", "Entrails", "Chain", "SilverOre", "Obsidian", "Crystal", "FreezeGland",
         "WolfPelt", "WolfFang", "BlackMetalScrap", "Tar", "Needle", "LoxPelt", "Flax", "Barley", "Cloudberry", "YggdrasilWood", "Sap",
@@ -61,10 +63,6 @@ public class ObjectDB : MonoBehaviour
     // table), as blank placeholders with only the values and models the plug-in reads from them.
     public void AddBuiltInItems()
     {
-        foreach (string name in new[] { "Wood", "Stone", "NeckTail", "Dandelion", "Ooze", "Guck", "Bilebag" })
-        {
-            AddBuiltInItem(name, ItemDrop.ItemData.ItemType.Material);
-        }
         foreach (string name in s_materials)
         {
             AddBuiltInItem(name, ItemDrop.ItemData.ItemType.Material);
