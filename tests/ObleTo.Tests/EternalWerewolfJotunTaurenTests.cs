@@ -411,11 +411,6 @@ namespace ObleTo.Tests
         public void J65_OnTheFullMoonTheBeastBitesLeapsAndCannotSleep()
         {
             Player player = GiveRace("hombrelobo");
-            GameObject fists = new GameObject("PlayerUnarmed");
-            fists.SetActive(false);
-            ItemDrop unarmed = fists.AddComponent<ItemDrop>();
-            unarmed.m_itemData.m_shared.m_damages.m_blunt = 10f;
-            player.m_unarmedWeapon = unarmed;
             Character prey = SpawnCreature("Boar", player.transform.position + player.transform.forward * 2f, 500f);
             GameObject bed = new GameObject("bed");
             bed.AddComponent<Bed>();
@@ -457,9 +452,7 @@ namespace ObleTo.Tests
             }
             finally
             {
-                player.m_unarmedWeapon = null;
                 player.m_inBed = false;
-                UnityEngine.Object.DestroyImmediate(fists);
                 UnityEngine.Object.Destroy(bed);
                 if (prey != null) UnityEngine.Object.Destroy(prey.gameObject);
                 RemoveRace();
@@ -517,6 +510,7 @@ namespace ObleTo.Tests
         public void J66_BjornComesOnVForTwoMinutesAndUlvMustWaitForTheMortalForm()
         {
             Player player = GiveRace("ulfbjorn");
+            Character greydwarf = SpawnCreature("Greydwarf", player.transform.position + player.transform.forward * 1.2f, 300f);
             try
             {
                 Press(KeyCode.V);
@@ -529,6 +523,12 @@ namespace ObleTo.Tests
                 Assert.Equal("LNE_Ulfbjorn_Bjornconvert", block.GetTexture("_MainTex").name);
                 Assert.Equal("Bjorn", zdo.GetString("LNE_UlfbjornForm", ""));
                 Assert.InRange(zdo.GetFloat("LNE_UlfbjornFormEnd", 0f) - (float)ZNet.instance.GetTimeSeconds(), 110f, 120f);
+                // A left click is the bear's light attack on what stands in reach.
+                Input.SetMouseButton(0, true);
+                EngineLoop.Frame();
+                Input.SetMouseButton(0, false);
+                Wait(1f);
+                Assert.True(greydwarf.GetHealth() < 300f);
 
                 int since = GameStandIn.Messages.Count;
                 Press(KeyCode.H);
@@ -539,6 +539,7 @@ namespace ObleTo.Tests
             }
             finally
             {
+                UnityEngine.Object.Destroy(greydwarf.gameObject);
                 Wait(200f);
                 RemoveRace();
             }
@@ -761,6 +762,7 @@ namespace ObleTo.Tests
         {
             var go = new GameObject(prefab);
             go.SetActive(false);
+            go.layer = LayerMask.NameToLayer("character");
             go.transform.position = position;
             go.AddComponent<ZNetView>();
             go.AddComponent<CapsuleCollider>();

@@ -233,12 +233,10 @@ namespace ObleTo.Tests
         [Fact]
         public void J84_TheHeartGesturePlaysOnTheAnimatorAndRemoteNiflbornShowTheirArmorAndBreath()
         {
-            var clip = new AnimationClip { name = "HumanM@MagicAttackCall1H01_L", length = 1.2f };
             Player player = GiveRace("niflborn");
             Player remote = GameStandIn.AddRemotePlayer("Ymir", 4242L);
             try
             {
-                Wait(11f); // past any earlier clip look-up that found nothing
                 Fill();
                 Animator animator = LNE_RaceOneShotAnimation.FindAnimator(player);
                 animator.applyRootMotion = true;
@@ -265,7 +263,6 @@ namespace ObleTo.Tests
             finally
             {
                 GameStandIn.RemoveRemotePlayer(remote);
-                UnityEngine.Object.Destroy(clip);
                 Wait(17f);
                 RemoveRace();
             }

@@ -146,7 +146,8 @@ public static class PlayerRig
                 new AnimationClip { name = "Walk", length = 1f },
                 new AnimationClip { name = "Run", length = 0.8f },
                 new AnimationClip { name = "Swim", length = 1.2f },
-                new AnimationClip { name = "Jump", length = 0.6f }
+                new AnimationClip { name = "Jump", length = 0.6f },
+                new AnimationClip { name = "HumanM@MagicAttackCall1H01_L", length = 1.2f }
             }
         };
     }

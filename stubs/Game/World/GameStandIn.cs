@@ -152,17 +152,26 @@ public static class GameStandIn
     }
 
     // The game loads its player prefab from its assets; here it is a copy of the rig, kept under an inactive holder so it never wakes.
+    // Like the game's, it fights bare-handed with a PlayerUnarmed weapon (blank, with a blunt damage).
     private static GameObject BuildPlayerPrefab(Transform holder)
     {
         Player rig = PlayerRig.Create("Player", 0L);
         GameObject prefab = UnityEngine.Object.Instantiate(rig.gameObject, holder);
         prefab.name = "Player";
         UnityEngine.Object.DestroyImmediate(rig.gameObject);
+        var fists = new GameObject("PlayerUnarmed");
+        fists.transform.SetParent(holder, false);
+        ItemDrop unarmed = fists.AddComponent<ItemDrop>();
+        unarmed.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        unarmed.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed;
+        unarmed.m_itemData.m_shared.m_damages.m_blunt = 10f;
+        prefab.GetComponent<Player>().m_unarmedWeapon = unarmed;
         return prefab;
     }
 
     // The game's own prefabs that the plug-in looks up by name, as blank placeholders with only the parts it reads: the creatures whose
-    // Visual the plug-in copies, the staff whose roots it copies, the rocks it throws and the cultist whose attack clip it plays.
+    // Visual (a renderer and an Animator, as a creature rig) the plug-in copies, the staff whose roots it copies, the rocks it throws
+    // and the cultist whose attack clips it plays.
     private static void AddGamePrefabs(ZNetScene scene, Transform holder)
     {
         foreach (string name in new[] { "Ghost", "Bjorn", "Ulv" })
@@ -172,6 +181,7 @@ public static class GameStandIn
             var visual = new GameObject("Visual");
             visual.transform.SetParent(creature.transform, false);
             visual.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
+            visual.AddComponent<Animator>();
             scene.m_prefabs.Add(creature);
         }
         var staff = new GameObject("staff_greenroots_tentaroot");
@@ -188,7 +198,11 @@ public static class GameStandIn
         var cultist = new GameObject("Fenring_Cultist");
         cultist.transform.SetParent(holder, false);
         var controller = new RuntimeAnimatorController { name = "Fenring_Cultist" };
-        controller.animationClips = new[] { new AnimationClip { name = "attack_nova", length = 1.5f } };
+        controller.animationClips = new[]
+        {
+            new AnimationClip { name = "attack_nova", length = 1.5f },
+            new AnimationClip { name = "Fenring Cultist Flame Spell Attack", length = 1.4f }
+        };
         cultist.AddComponent<Animator>().runtimeAnimatorController = controller;
         scene.m_prefabs.Add(cultist);
     }
