@@ -123,7 +123,7 @@ namespace ObleTo.Tests
             try
             {
                 int since = GameStandIn.Messages.Count;
-                Character boss = SpawnCreature("Eikthyr", player.transform.position + new Vector3(10f, 0f, 0f), 100f, boss: true);
+                Character boss = HumanDwarfGoblinUndeadTests.SpawnCreature("Eikthyr", player.transform.position + new Vector3(10f, 0f, 0f), 100f, boss: true);
                 HitData kill = Blunt(1e6f);
                 boss.Damage(kill);
                 Assert.Equal("1", player.m_customData["LNE_Eternal_Eikthyr"]);
@@ -286,7 +286,7 @@ namespace ObleTo.Tests
             sword.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
             player.GetInventory().AddItem(sword);
             player.EquipItem(sword);
-            Character prey = SpawnCreature("Boar", player.transform.position + new Vector3(0f, 0f, 2f), 500f);
+            Character prey = HumanDwarfGoblinUndeadTests.SpawnCreature("Boar", player.transform.position + new Vector3(0f, 0f, 2f), 500f);
             try
             {
                 using (new MoonNight(1))
@@ -411,7 +411,7 @@ namespace ObleTo.Tests
         public void J65_OnTheFullMoonTheBeastBitesLeapsAndCannotSleep()
         {
             Player player = GiveRace("hombrelobo");
-            Character prey = SpawnCreature("Boar", player.transform.position + player.transform.forward * 2f, 500f);
+            Character prey = HumanDwarfGoblinUndeadTests.SpawnCreature("Boar", player.transform.position + player.transform.forward * 2f, 500f);
             GameObject bed = new GameObject("bed");
             bed.AddComponent<Bed>();
             try
@@ -465,7 +465,7 @@ namespace ObleTo.Tests
             Player player = GiveRace("hombrelobo");
             GameObject meat = ObjectDB.instance.GetItemPrefab("RawMeat");
             GameObject hide = ObjectDB.instance.GetItemPrefab("DeerHide");
-            Character deer = SpawnCreature("Deer", player.transform.position + new Vector3(30f, 0f, 0f), 100f);
+            Character deer = HumanDwarfGoblinUndeadTests.SpawnCreature("Deer", player.transform.position + new Vector3(30f, 0f, 0f), 100f);
             CharacterDrop drops = deer.gameObject.AddComponent<CharacterDrop>();
             drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = meat, m_chance = 0f });
             drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = hide, m_chance = 0f });
@@ -510,7 +510,7 @@ namespace ObleTo.Tests
         public void J66_BjornComesOnVForTwoMinutesAndUlvMustWaitForTheMortalForm()
         {
             Player player = GiveRace("ulfbjorn");
-            Character greydwarf = SpawnCreature("Greydwarf", player.transform.position + player.transform.forward * 1.2f, 300f);
+            Character greydwarf = HumanDwarfGoblinUndeadTests.SpawnCreature("Greydwarf", player.transform.position + player.transform.forward * 1.2f, 300f);
             try
             {
                 Press(KeyCode.V);
@@ -552,7 +552,7 @@ namespace ObleTo.Tests
         {
             Player player = GiveRace("jotun");
             // A troll stands some five metres tall, in the crosshair of the camera behind the Jotun.
-            Character target = SpawnCreature("Troll", player.transform.position + player.transform.forward * 8f, 2000f);
+            Character target = HumanDwarfGoblinUndeadTests.SpawnCreature("Troll", player.transform.position + player.transform.forward * 8f, 2000f);
             CapsuleCollider body = target.GetComponent<CapsuleCollider>();
             body.height = 5f;
             body.center = new Vector3(0f, 2.5f, 0f);
@@ -653,8 +653,8 @@ namespace ObleTo.Tests
         public void J68_TheStompCostsStaminaAndHitsEveryFoeAroundAfterItsWindUp()
         {
             Player player = GiveRace("tauren");
-            Character near = SpawnCreature("Greydwarf", player.transform.position + new Vector3(2f, 0f, 0f), 500f);
-            Character far = SpawnCreature("Greydwarf", player.transform.position + new Vector3(12f, 0f, 0f), 500f);
+            Character near = HumanDwarfGoblinUndeadTests.SpawnCreature("Greydwarf", player.transform.position + new Vector3(2f, 0f, 0f), 500f);
+            Character far = HumanDwarfGoblinUndeadTests.SpawnCreature("Greydwarf", player.transform.position + new Vector3(12f, 0f, 0f), 500f);
             try
             {
                 player.m_stamina = 100f;
@@ -682,7 +682,7 @@ namespace ObleTo.Tests
         public void J69_AStompStunsFoesAndThroughTheRpcAPvpPlayerWhoCannotAttackUntilItWearsOff()
         {
             Player player = GiveRace("tauren");
-            Character foe = SpawnCreature("Greydwarf", player.transform.position + new Vector3(2f, 0f, 0f), 500f);
+            Character foe = HumanDwarfGoblinUndeadTests.SpawnCreature("Greydwarf", player.transform.position + new Vector3(2f, 0f, 0f), 500f);
             Player bob = GameStandIn.AddRemotePlayer("Bob", 4242);
             bob.transform.position = player.transform.position + new Vector3(-2f, 0f, 0f);
             try
@@ -731,7 +731,7 @@ namespace ObleTo.Tests
             }
             else
             {
-                target = SpawnCreature("Eikthyr", player.transform.position + new Vector3(2f, 0f, 0f), 5000f, boss);
+                target = HumanDwarfGoblinUndeadTests.SpawnCreature("Eikthyr", player.transform.position + new Vector3(2f, 0f, 0f), 5000f, boss);
             }
             try
             {
@@ -756,24 +756,5 @@ namespace ObleTo.Tests
 
         private static GameObject BloodTrail() =>
             Resources.FindObjectsOfTypeAll<LineRenderer>().Select(line => line.gameObject).FirstOrDefault(go => go.name == "LNE_WerewolfBloodScent");
-
-        /// <summary>A creature as the world spawns it: a ZNetView, a collider, the character and its AI, named as its prefab.</summary>
-        private static Character SpawnCreature(string prefab, Vector3 position, float health = 50f, bool boss = false)
-        {
-            var go = new GameObject(prefab);
-            go.SetActive(false);
-            go.layer = LayerMask.NameToLayer("character");
-            go.transform.position = position;
-            go.AddComponent<ZNetView>();
-            go.AddComponent<CapsuleCollider>();
-            Character character = go.AddComponent<Humanoid>();
-            character.m_name = prefab;
-            character.m_maxHealth = health;
-            character.m_boss = boss;
-            character.m_faction = Character.Faction.ForestMonsters;
-            go.AddComponent<MonsterAI>();
-            go.SetActive(true);
-            return character;
-        }
     }
 }

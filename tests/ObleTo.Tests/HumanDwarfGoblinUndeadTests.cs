@@ -102,11 +102,12 @@ namespace ObleTo.Tests
             }
         }
 
-        /// <summary>A creature as the world spawns it: a ZNetView, the character, its AI; named as its prefab.</summary>
-        private static Character SpawnCreature(string prefab, Vector3 position, float health = 50f, bool boss = false, GameObject drop = null)
+        /// <summary>A creature as the world spawns it: a ZNetView, a collider on the character layer, the character, its AI; named as its prefab.</summary>
+        internal static Character SpawnCreature(string prefab, Vector3 position, float health = 50f, bool boss = false, GameObject drop = null)
         {
             var go = new GameObject(prefab);
             go.SetActive(false);
+            go.layer = LayerMask.NameToLayer("character");
             go.transform.position = position;
             go.AddComponent<ZNetView>();
             go.AddComponent<CapsuleCollider>();
@@ -114,6 +115,7 @@ namespace ObleTo.Tests
             character.m_name = prefab;
             character.m_maxHealth = health;
             character.m_boss = boss;
+            character.m_faction = Character.Faction.ForestMonsters;
             go.AddComponent<MonsterAI>();
             if (drop != null) go.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = drop, m_chance = 0f });
             go.SetActive(true);

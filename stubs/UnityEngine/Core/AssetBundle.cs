@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.AssetBundle (plain stand-in, not the real engine). A "bundle" here is a plain-text manifest, one asset a line:
 //   prefab <Name> [ComponentType ...]   |   prefab <Name>/<child>/... [ComponentType ...] [pos=x,y,z] [turn=x,y,z] [strip=L] (a child
 //   object, its local position, its rotation in the prefab's space and, for a SkinnedMeshRenderer, a blank strip mesh hanging L metres;
-//   a SkinnedMeshRenderer beside an "Armature" child is skinned to its bones; every renderer gets a blank material)   |   clip <Name>   |   audio <Name>   |   texture <Name>   |   bundle <BundleName>
+//   a SkinnedMeshRenderer beside an "Armature" child is skinned to its bones; every renderer gets a blank material)   |   clip <Name>
+//   |   audio <Name>   |   texture <Name>   |   bundle <BundleName>
 //   A child line may also say: strip=L,z (the strip runs L metres along +z instead of hanging down y), skeleton (an "Armature" beside
 //   it holding the game's skeleton at rest, from the bone lines, so its skinned renderers are skinned to that), material=<Name> (its
 //   blank material's name), main=<Texture> and emission=<Texture> (a blank main texture or emission map of that name; %20 in a name
