@@ -503,7 +503,8 @@ namespace ObleTo
 
             try
             {
-                return field.GetValue(this._player) as ItemDrop.ItemData;
+                object value = field.GetValue(this._player);
+                return value is ItemDrop drop ? drop.m_itemData : value as ItemDrop.ItemData;
             }
             catch
             {

@@ -511,6 +511,8 @@ namespace ObleTo.Tests
         {
             Player player = GiveRace("ulfbjorn");
             Character greydwarf = HumanDwarfGoblinUndeadTests.SpawnCreature("Greydwarf", player.transform.position + player.transform.forward * 1.2f, 300f);
+            // A bow is no damage source: the claws fall back to the bare hands.
+            ItemDrop.ItemData bow = TrollOrcElfDrowTests.GiveWeapon(player, "$item_bow", Skills.SkillType.Bows, ItemDrop.ItemData.ItemType.Bow, 20f);
             try
             {
                 Press(KeyCode.V);
@@ -540,6 +542,7 @@ namespace ObleTo.Tests
             finally
             {
                 UnityEngine.Object.Destroy(greydwarf.gameObject);
+                TrollOrcElfDrowTests.DropWeapon(player, bow);
                 Wait(200f);
                 RemoveRace();
             }
