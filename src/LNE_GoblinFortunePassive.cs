@@ -511,7 +511,7 @@ namespace ObleTo
             // death at t=115 but not at t=115.5.
             if (Time.time - credit.Time > killCreditSeconds) return;
 
-            float chance = GetGoblinRaiderCoinChance(credit.Attacker);
+            float chance = GetGoblinRaiderCoinChanceForTier(GetPickpocketTier(credit.Attacker));
             // A zero chance skips the roll; otherwise the roll succeeds only when Random.value <
             // chance.
             if (chance <= 0f || UnityEngine.Random.value >= chance) return;
