@@ -1591,7 +1591,7 @@ namespace ObleTo
                 ProjectileTargets = projectile.PierceTargets,
                 BarrierCost = GetEffectiveAbilityCost(player, BarrierCastEitrCost),
                 BarrierCooldown = BarrierCooldown,
-                BarrierDuration = GetBarrierDuration(tier),
+                BarrierDuration = GetBarrierDuration(Mathf.Max(0, tier - BarrierRequiredBossTier)),
                 BarrierDurability = GetBarrierDurability(player, false),
                 ShareRadius = BarrierShareRadius,
                 AllyDurabilityMultiplier = AllyDurabilityMultiplier,
