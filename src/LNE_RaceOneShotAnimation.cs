@@ -314,7 +314,7 @@ namespace ObleTo
                 animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
 
                 _graph = PlayableGraph.Create("LNE_OneShot_" + clip.name + "_" + GetInstanceID());
-                _graph.SetTimeUpdateMode(DirectorUpdateMode.Manual);
+                _graph.SetTimeUpdateMode(DirectorUpdateMode.GameTime);
 
                 _base = AnimatorControllerPlayable.Create(_graph, animator.runtimeAnimatorController);
                 _clip = AnimationClipPlayable.Create(_graph, clip);
