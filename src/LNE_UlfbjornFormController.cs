@@ -619,9 +619,11 @@ namespace ObleTo
 
                 RaycastHit rayHit;
                 int lineMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece");
-                // Anything on the world layers between the chest point and the target blocks the
-                // hit, so there are no hits through walls or terrain.
-                if (Physics.Linecast(position + Vector3.up * aimHeight, point, out rayHit, lineMask))
+                // Anything on the world layers between the chest point and the target, other than
+                // the target itself, blocks the hit, so there are no hits through walls or terrain.
+                if (Physics.Linecast(position + Vector3.up * aimHeight, point, out rayHit, lineMask)
+                    && rayHit.collider != collider
+                    && !rayHit.collider.transform.IsChildOf(targetObject.transform))
                     continue;
 
                 ItemDrop.ItemData weapon = spec.DamageSource ?? ResolveDamageSource();

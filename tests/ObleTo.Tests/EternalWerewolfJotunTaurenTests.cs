@@ -511,6 +511,12 @@ namespace ObleTo.Tests
         {
             Player player = GiveRace("ulfbjorn");
             Character greydwarf = HumanDwarfGoblinUndeadTests.SpawnCreature("Greydwarf", player.transform.position + player.transform.forward * 1.2f, 300f);
+            // A rock on a world layer beside it: the claws' line of sight ends in its own collider.
+            var rock = new GameObject("rock") { layer = LayerMask.NameToLayer("static_solid") };
+            rock.transform.position = player.transform.position + player.transform.forward * 1.5f + player.transform.right;
+            rock.AddComponent<ZNetView>();
+            rock.AddComponent<SphereCollider>().radius = 0.5f;
+            rock.AddComponent<Destructible>().m_health = 100f;
             // A bow is no damage source: the claws fall back to the bare hands.
             ItemDrop.ItemData bow = TrollOrcElfDrowTests.GiveWeapon(player, "$item_bow", Skills.SkillType.Bows, ItemDrop.ItemData.ItemType.Bow, 20f);
             try
@@ -531,6 +537,7 @@ namespace ObleTo.Tests
                 Input.SetMouseButton(0, false);
                 Wait(1f);
                 Assert.True(greydwarf.GetHealth() < 300f);
+                Assert.True(rock.GetComponent<ZNetView>().GetZDO().GetFloat("health", 100f) < 100f);
 
                 int since = GameStandIn.Messages.Count;
                 Press(KeyCode.H);
@@ -542,6 +549,7 @@ namespace ObleTo.Tests
             finally
             {
                 UnityEngine.Object.Destroy(greydwarf.gameObject);
+                UnityEngine.Object.Destroy(rock);
                 TrollOrcElfDrowTests.DropWeapon(player, bow);
                 Wait(200f);
                 RemoveRace();
