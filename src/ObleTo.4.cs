@@ -189,9 +189,9 @@ namespace ObleTo
                 foreach (StatusEffect effect in Player.m_localPlayer.GetSEMan().GetStatusEffects())
                 {
                     ObleToSE_Stats setStats = effect as ObleToSE_Stats;
-                    // Added flat to the deflection force. It is taken from the local player's
+                    // Scales the deflection force by the fraction. It is taken from the local player's
                     // effects for every item this is called on.
-                    if (setStats != null && setStats.parryBonusModifier > 0f) __result += setStats.parryBonusModifier;
+                    if (setStats != null && setStats.parryBonusModifier > 0f) __result *= (1f + setStats.parryBonusModifier);
                 }
             }
         }

@@ -805,7 +805,7 @@ namespace ObleTo.Tests
                 ObleToSE_Stats stats = RaceEffect(player);
                 stats.physicalDamageTakenModifier = -0.2f;
                 stats.fireResistanceModifier = 0.3f;
-                stats.parryBonusModifier = 15f;
+                stats.parryBonusModifier = 0.75f;
                 stats.staminaRestoreOnParry = 7f;
                 var shield = new ItemDrop.ItemData();
                 shield.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
