@@ -432,7 +432,7 @@ namespace ObleTo.Systems
                 }
             }
             Vector3 adjust = ajustar ? HairAdjustFor(beard) : new Vector3(0, 0, 1f);
-            Vector3 side = _helmetForwardAxis * adjust.x;
+            Vector3 side = _helmetRightAxis * adjust.x;
             Vector3 up = _helmetUpAxis * adjust.y;
             float hairScale = HairScaleFor(_race, _helmetScale, adjust.z);
             if (found != null)
