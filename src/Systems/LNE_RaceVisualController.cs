@@ -120,7 +120,7 @@ namespace ObleTo.Systems
             foreach (GameObject visual in _currentVisuals)
             {
                 LNE_TrollAccessories.Apply(visual, accessories, _vis != null ? _vis.GetModelIndex() : -1);
-                LNE_TrollAppearance.Apply(visual, variant, _vis != null ? _vis.GetModelIndex() : -1, _player == Player.m_localPlayer ? LNE_TrollPaint.ReadAndPublish(_player, female) : female ? _previewTrollFemalePaint ?? LNE_TrollPaint.ReadAndPublish(_player, true) : _previewTrollPaint ?? LNE_TrollPaint.ReadAndPublish(_player, false));
+                LNE_TrollAppearance.Apply(visual, variant, _vis != null ? _vis.GetModelIndex() : -1, _player != null && ReferenceEquals(_player, Player.m_localPlayer) ? LNE_TrollPaint.ReadAndPublish(_player, female) : female ? _previewTrollFemalePaint ?? LNE_TrollPaint.ReadAndPublish(_player, true) : _previewTrollPaint ?? LNE_TrollPaint.ReadAndPublish(_player, false));
             }
         }
 
