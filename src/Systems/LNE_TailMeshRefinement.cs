@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace ObleTo.Systems
 {
@@ -46,6 +47,7 @@ namespace ObleTo.Systems
                     // Three corner triangles plus the centre one, all with the winding of a, b, c.
                     triangles.AddRange(new[] { a, ab, ca, ab, b, bc, ca, bc, c, ab, bc, ca });
                 }
+                if (s.vertices.Count > 65535) mesh.indexFormat = IndexFormat.UInt32;
                 // Vertices go first so that the larger attribute arrays and new triangle indices
                 // match the vertex count.
                 mesh.vertices = s.vertices.ToArray();

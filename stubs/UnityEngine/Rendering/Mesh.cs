@@ -18,6 +18,9 @@ namespace UnityEngine
 
         public Bounds bounds { get; set; }
 
+        // Only kept: indices are plain ints here, whatever the format.
+        public Rendering.IndexFormat indexFormat { get; set; }
+
         public bool isReadable
         {
             get { return true; }

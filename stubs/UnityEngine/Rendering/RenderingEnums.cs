@@ -140,6 +140,12 @@ namespace UnityEngine.Rendering
         OneMinusSrcAlpha = 10
     }
 
+    public enum IndexFormat
+    {
+        UInt16 = 0,
+        UInt32 = 1
+    }
+
     public enum AmbientMode
     {
         Skybox = 0,
