@@ -50,8 +50,8 @@ internal static class LNE_TrollAppearance
         {
             1 => body ? "TrollAmanibodymen.png" : "TrollAmaniothermen.png",
             3 => body ? "TrollZandalarbodymen.png" : "TrollZandalarothermen.png",
-            4 => body ? "TrollUndeadbodymen.png" : "TrollUndeadv1othermen.png",
-            5 => body ? "TrollUndeadv1bodymen.png" : "TrollUndeadothermen.png",
+            4 => body ? "TrollUndeadbodymen.png" : "TrollUndeadothermen.png",
+            5 => body ? "TrollUndeadv1bodymen.png" : "TrollUndeadv1othermen.png",
             6 => body ? "troll_body_darktroll_02.png" : "troll_face_darktroll_02.png",
             7 => body ? "troll_body_foresttroll_03.png" : "troll_face_foresttroll_03.png",
             8 => body ? "troll_body_sandtroll_01.png" : "troll_face_sandtroll_01.png",
