@@ -120,7 +120,7 @@ namespace ObleTo.Systems
                     slot.Renderer.SetPropertyBlock(slot.OriginalBlock.isEmpty ? null : slot.OriginalBlock, slot.Index);
                     continue;
                 }
-                slot.Renderer.GetPropertyBlock(_block);
+                slot.Renderer.GetPropertyBlock(_block, slot.Index);
                 foreach (KeyValuePair<int, Texture> item in slot.Originals)
                 {
                     // With the skin off, paint is drawn over the original texture.
