@@ -59,7 +59,7 @@ internal sealed class LNE_TrollTribalController : MonoBehaviour
     }
     private void Update()
     {
-        Register(); if (!IsLive) { Reset(); return; }
+        Register(); if (!IsLive) { if (!RemoteActive) Reset(); return; }
         if (Time.time >= _nextSweep) { _nextSweep = Time.time + 0.2f; Sweep(); }
         TickHealing(Time.deltaTime);
         TickResource(Time.deltaTime);
