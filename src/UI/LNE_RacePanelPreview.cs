@@ -187,6 +187,7 @@ internal static class LNE_RacePanelPreview
                 _model,
                 value,
                 source.m_visEquipment.GetModelIndex());
+        Dirty = true;
     }
 
     internal static void SetBodyAppearance(string race, int value)
