@@ -45,7 +45,7 @@ namespace ObleTo
         internal void Initialize(Player player)
         {
             // The first player set is kept, and later calls do not rebind it.
-            if ((UnityEngine.Object)_player == (UnityEngine.Object)null) _player = player;
+            if (_player == null) _player = player;
             TryRegister();
         }
 
@@ -64,7 +64,7 @@ namespace ObleTo
 
         private void TryRegister()
         {
-            if (_registered || (UnityEngine.Object)_player == (UnityEngine.Object)null || (UnityEngine.Object)_player.m_nview == (UnityEngine.Object)null || !_player.m_nview.IsValid())
+            if (_registered || _player == null || _player.m_nview == null || !_player.m_nview.IsValid())
                 return;
             try
             {
@@ -86,7 +86,7 @@ namespace ObleTo
 
         private void FlushPendingExplosion()
         {
-            if (!_registered || string.IsNullOrWhiteSpace(_pendingExplosionPayload) || (UnityEngine.Object)_player == (UnityEngine.Object)null || (UnityEngine.Object)_player.m_nview == (UnityEngine.Object)null || !_player.m_nview.IsValid())
+            if (!_registered || string.IsNullOrWhiteSpace(_pendingExplosionPayload) || _player == null || _player.m_nview == null || !_player.m_nview.IsValid())
                 return;
             try
             {
@@ -102,7 +102,7 @@ namespace ObleTo
 
         private void PollExplosionVisualState()
         {
-            if ((UnityEngine.Object)_player == (UnityEngine.Object)null || (UnityEngine.Object)_player == (UnityEngine.Object)Player.m_localPlayer) return;
+            if (_player == null || _player == Player.m_localPlayer) return;
             int nonce;
             Vector3 point;
             if (!LNE_MuspelheimLivingFireSystem.TryReadExplosionState(_player, out nonce, out point))
@@ -127,7 +127,7 @@ namespace ObleTo
 
         private void RPC_Explosion(long sender, string payload)
         {
-            if ((UnityEngine.Object)_player == (UnityEngine.Object)null || (UnityEngine.Object)_player == (UnityEngine.Object)Player.m_localPlayer) return;
+            if (_player == null || _player == Player.m_localPlayer) return;
             Vector3 point;
             if (!LNE_MuspelheimLivingFireSystem.TryDeserializePoint(payload, out point))
                 return;

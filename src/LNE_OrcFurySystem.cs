@@ -522,7 +522,7 @@ namespace ObleTo
                 try { attacker = hit.GetAttacker() as Player; }
                 catch { }
                 // Self-inflicted hits are ignored so an orc cannot feed its own Fury.
-                if (attacker == null || attacker == (UnityEngine.Object)__instance || !IsSupportedOrc(attacker))
+                if (attacker == null || attacker == __instance || !IsSupportedOrc(attacker))
                     return;
 
                 __state.Attacker = attacker;
@@ -578,7 +578,7 @@ namespace ObleTo
                 try { realKill = __state.TargetHealthBefore > 0f && (__instance.IsDead() || __instance.GetHealth() <= 0f); }
                 catch { }
 
-                if (realKill && IsSupportedOrc(attacker) && (UnityEngine.Object)__instance != (UnityEngine.Object)attacker)
+                if (realKill && IsSupportedOrc(attacker) && __instance != attacker)
                 {
                     int targetId = __instance.GetInstanceID();
                     float now = Time.time;
@@ -635,7 +635,7 @@ namespace ObleTo
                         return;
                     // A player hit on an orc with PvP off gives no Fury unless the hit ignores
                     // PvP.
-                    if (attacker != null && (UnityEngine.Object)attacker != (UnityEngine.Object)target
+                    if (attacker != null && attacker != target
                         && attacker.IsPlayer() && !target.IsPVPEnabled() && !hit.m_ignorePVP)
                         return;
                     OrcFuryController controller = GetController(target);

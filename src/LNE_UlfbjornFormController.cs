@@ -103,11 +103,11 @@ namespace ObleTo
         {
             // This runs for every player copy. Only the local player checks input, the HUD and
             // expiry, while remote copies just follow the ZDO through the poll below.
-            if ((UnityEngine.Object)this._player == (UnityEngine.Object)null)
+            if (this._player == null)
                 return;
-            if ((UnityEngine.Object)this._player == (UnityEngine.Object)Player.m_localPlayer)
+            if (this._player == Player.m_localPlayer)
             {
-                if ((double)Time.time >= (double)this._nextRaceEligibilityCheck)
+                if (Time.time >= this._nextRaceEligibilityCheck)
                 {
                     // The race check and boss tier are cached for 0.5s, so input and the HUD do
                     // not query them every frame.
@@ -124,7 +124,7 @@ namespace ObleTo
                 }
                 this.UpdateTransformHud();
             }
-            if ((double)Time.time >= (double)this._nextNetworkPoll)
+            if (Time.time >= this._nextNetworkPoll)
             {
                 // The ZDO is polled every 0.5s while mortal and every 0.1s while in form, so a
                 // remote copy reacts sooner to attacks and to the form ending.
@@ -148,7 +148,7 @@ namespace ObleTo
             }
             else
             {
-                if ((double)Time.time < (double)this._nextRendererSweep)
+                if (Time.time < this._nextRendererSweep)
                     return;
                 this._nextRendererSweep = Time.time + 0.25f;
                 HideNonFormRenderers();
@@ -164,7 +164,7 @@ namespace ObleTo
         {
             // The network form is cleared only by the owning local player and not during
             // application quit. Remote copies never write the ZDO.
-            if (!this._isQuitting && (UnityEngine.Object)this._player != (UnityEngine.Object)null && (UnityEngine.Object)this._player == (UnityEngine.Object)Player.m_localPlayer)
+            if (!this._isQuitting && this._player != null && this._player == Player.m_localPlayer)
             {
                 this.ClearNetworkForm();
             }
@@ -193,7 +193,7 @@ namespace ObleTo
                 // time of 0 never expires.
                 if (!LNE_UlfbjornTransformSystem.HasUlfbjornRace(this._player))
                     this.ReturnToMortal(true, false);
-                else if ((double)this._localEndTime > 0.0 && (double)this.GetNetworkTime() >= (double)this._localEndTime)
+                else if (this._localEndTime > 0f && this.GetNetworkTime() >= this._localEndTime)
                     this.ReturnToMortal(false, true);
             }
         }
@@ -231,7 +231,7 @@ namespace ObleTo
             else
             {
                 float cooldown = Mathf.Max(0f, this._cooldownUntil - Time.time);
-                if ((double)cooldown > 0.0)
+                if (cooldown > 0f)
                 {
                     ShowCenterFormat("$lne_ulfbjorn_form_cooldown", "Transformación en recarga: {0}s", Mathf.CeilToInt(cooldown).ToString());
                 }
@@ -261,7 +261,7 @@ namespace ObleTo
             // The conditions are checked again after the wait, because the player may have died,
             // lost the race or the feature, or been given a form by a sync during the reveal
             // delay.
-            if ((UnityEngine.Object)this._player == (UnityEngine.Object)null
+            if (this._player == null
                 || this._player.IsDead()
                 || !this.FormsEnabled()
                 || !LNE_UlfbjornTransformSystem.HasUlfbjornRace(this._player)
@@ -301,7 +301,7 @@ namespace ObleTo
             }
 
             float heal = GetFormHealthBonus(form);
-            if ((double)heal > 0.0)
+            if (heal > 0f)
                 this._player.Heal(heal, true);
 
             ShowCenter(form == LNE_UlfbjornTransformSystem.Form.Bjorn ? "$lne_ulfbjorn_bear_awaken" : "$lne_ulfbjorn_ulv_awaken",
@@ -325,7 +325,7 @@ namespace ObleTo
             ClearNetworkForm();
             RestoreHiddenRenderers();
             DestroyFormVisual();
-            if (playRevertFx && (UnityEngine.Object)_player != (UnityEngine.Object)null && !_player.IsDead())
+            if (playRevertFx && _player != null && !_player.IsDead())
                 PlayRevertFx(form);
             // The cooldown starts only when the player leaves the form on purpose or it runs out.
             // Death, losing the race or turning the feature off pass false, so the forms are
@@ -341,7 +341,7 @@ namespace ObleTo
 
         private void HandleAttackInput()
         {
-            if (this._activeForm == LNE_UlfbjornTransformSystem.Form.None || (UnityEngine.Object)this._formAnimator == (UnityEngine.Object)null || this._isAttacking || !GameplayInputAllowed())
+            if (this._activeForm == LNE_UlfbjornTransformSystem.Form.None || this._formAnimator == null || this._isAttacking || !GameplayInputAllowed())
                 return;
             AttackSpec spec = null;
             // Left click is always the light attack. Right click is the slash for Ulv and the
@@ -358,13 +358,13 @@ namespace ObleTo
                 return;
             // Stamina is checked and spent once, when the attack starts, no matter how many
             // targets it hits later.
-            if ((double)spec.Stamina > 0.0 && !this._player.HaveStamina(spec.Stamina))
+            if (spec.Stamina > 0f && !this._player.HaveStamina(spec.Stamina))
             {
                 ShowCenter("$lne_ulfbjorn_no_stamina", "No tienes suficiente estamina.");
             }
             else
             {
-                if ((double)spec.Stamina > 0.0)
+                if (spec.Stamina > 0f)
                     this._player.UseStamina(spec.Stamina);
                 this.StartCoroutine(this.AttackRoutine(spec));
             }
@@ -547,7 +547,7 @@ namespace ObleTo
             // damage delay. The hit then lands close to DamageDelay after the click. For the light
             // bear attack, 0.32 minus a 0.016 frame leaves about 0.304s of waiting.
             float remainingDamageDelay = Mathf.Max(0f, spec.DamageDelay - Time.deltaTime);
-            if ((double)remainingDamageDelay > 0.0)
+            if (remainingDamageDelay > 0f)
                 yield return (object)new WaitForSeconds(remainingDamageDelay);
             if (this._activeForm != LNE_UlfbjornTransformSystem.Form.None && !this._player.IsDead())
                 this.ExecuteMeleeDamage(spec);
@@ -555,7 +555,7 @@ namespace ObleTo
             // bear attack that is 0.78 − 0.32 = 0.46s after the damage. If LockDuration is not
             // more than DamageDelay, the attack unlocks right after the hit.
             float remaining = spec.LockDuration - spec.DamageDelay;
-            if ((double)remaining > 0.0)
+            if (remaining > 0f)
                 yield return (object)new WaitForSeconds(remaining);
             if (_activeForm != LNE_UlfbjornTransformSystem.Form.None)
             {
@@ -667,7 +667,7 @@ namespace ObleTo
             {
                 // If the prefab or scene was not ready, a form can be active with no visual. The
                 // build is retried at most once per second instead of every poll.
-                if (form != LNE_UlfbjornTransformSystem.Form.None && (UnityEngine.Object)this._formVisual == (UnityEngine.Object)null && (double)Time.time >= (double)this._nextVisualRetry)
+                if (form != LNE_UlfbjornTransformSystem.Form.None && this._formVisual == null && Time.time >= this._nextVisualRetry)
                 {
                     this._nextVisualRetry = Time.time + 1f;
                     this.BuildFormVisual(form);
@@ -683,7 +683,7 @@ namespace ObleTo
                 this._activeForm = form;
                 this.RestoreHiddenRenderers();
                 this.DestroyFormVisual();
-                if (oldForm != LNE_UlfbjornTransformSystem.Form.None && (UnityEngine.Object)this._player != (UnityEngine.Object)null && !this._player.IsDead())
+                if (oldForm != LNE_UlfbjornTransformSystem.Form.None && this._player != null && !this._player.IsDead())
                 {
                     this.PlayRevertFx(oldForm);
                 }
@@ -692,7 +692,7 @@ namespace ObleTo
             {
                 this._activeForm = form;
                 this.BuildFormVisual(form);
-                if ((UnityEngine.Object)this._player == (UnityEngine.Object)Player.m_localPlayer)
+                if (this._player == Player.m_localPlayer)
                 {
                     // The end time comes from the ZDO on the network clock. A local player whose
                     // component was rebuilt while in form gets the same deadline back. If that
@@ -700,7 +700,7 @@ namespace ObleTo
                     // applied.
                     this._localEndTime = this.ReadZdoFloat("LNE_UlfbjornFormEnd", 0f);
 
-                    if ((double)this._localEndTime > 0.0 && (double)this.GetNetworkTime() >= (double)this._localEndTime)
+                    if (this._localEndTime > 0f && this.GetNetworkTime() >= this._localEndTime)
                         this.ReturnToMortal(true, false);
                 }
             }
@@ -877,16 +877,16 @@ namespace ObleTo
 
         private static Transform FindVisualTransform(Transform root)
         {
-            if ((UnityEngine.Object)root == (UnityEngine.Object)null)
+            if (root == null)
                 return (Transform)null;
             // A direct child named Visual is tried first, then any descendant with that name in
             // any case.
             Transform transform = root.Find("Visual");
-            if ((UnityEngine.Object)transform != (UnityEngine.Object)null)
+            if (transform != null)
                 return transform;
             foreach (Transform child in root.GetComponentsInChildren<Transform>(true))
             {
-                if ((UnityEngine.Object)child != (UnityEngine.Object)null && string.Equals(child.name, "Visual", StringComparison.OrdinalIgnoreCase))
+                if (child != null && string.Equals(child.name, "Visual", StringComparison.OrdinalIgnoreCase))
                     return child;
             }
             return (Transform)null;
@@ -894,37 +894,37 @@ namespace ObleTo
 
         private static void RemoveUnsafeAnimationEvents(GameObject root)
         {
-            if ((UnityEngine.Object)root == (UnityEngine.Object)null)
+            if (root == null)
                 return;
             foreach (MonoBehaviour monoBehaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
             {
-                if ((UnityEngine.Object)monoBehaviour == (UnityEngine.Object)null)
+                if (monoBehaviour == null)
                     continue;
                 string name = monoBehaviour.GetType().Name;
                 if (name.IndexOf("AnimEvent", StringComparison.OrdinalIgnoreCase) >= 0)
-                    UnityEngine.Object.Destroy((UnityEngine.Object)monoBehaviour);
+                    UnityEngine.Object.Destroy(monoBehaviour);
             }
         }
 
         private void DestroyFormVisual()
         {
-            if ((UnityEngine.Object)this._formVisual != (UnityEngine.Object)null)
-                UnityEngine.Object.Destroy((UnityEngine.Object)this._formVisual);
+            if (this._formVisual != null)
+                UnityEngine.Object.Destroy(this._formVisual);
             this._formVisual = (GameObject)null;
-            this._formAnimator = (Animator)null;
+            this._formAnimator = null;
             this._formParameters.Clear();
         }
 
         private void HideNonFormRenderers()
         {
-            if ((UnityEngine.Object)this._player == (UnityEngine.Object)null || (UnityEngine.Object)this._formVisual == (UnityEngine.Object)null)
+            if (this._player == null || this._formVisual == null)
                 return;
             Transform formRoot = this._formVisual.transform;
             int equipmentSignature = GetRendererEquipmentSignature();
             // The list of child renderers is rebuilt when it is empty, when the equipment
             // signature changes, or when a second has passed. Setting _nextRendererCacheRefresh to
             // 0 forces a rebuild on the next sweep, which catches objects spawned by an attack.
-            if (this._rendererSweepCache.Count == 0 || equipmentSignature != this._lastRendererEquipmentSignature || (double)Time.time >= (double)this._nextRendererCacheRefresh)
+            if (this._rendererSweepCache.Count == 0 || equipmentSignature != this._lastRendererEquipmentSignature || Time.time >= this._nextRendererCacheRefresh)
             {
                 this._rendererSweepCache.Clear();
                 this._player.GetComponentsInChildren<Renderer>(true, this._rendererSweepCache);
@@ -934,7 +934,7 @@ namespace ObleTo
             for (int index = 0; index < this._rendererSweepCache.Count; ++index)
             {
                 Renderer renderer = this._rendererSweepCache[index];
-                if ((UnityEngine.Object)renderer == (UnityEngine.Object)null || renderer.transform.IsChildOf(formRoot))
+                if (renderer == null || renderer.transform.IsChildOf(formRoot))
                     continue;
                 // The original state is stored only the first time a renderer is seen. Later
                 // sweeps cannot overwrite it with the hidden state, so the restore puts back what
@@ -983,7 +983,7 @@ namespace ObleTo
         {
             foreach (KeyValuePair<Renderer, RendererState> item in this._hiddenRenderers)
             {
-                if ((UnityEngine.Object)item.Key == (UnityEngine.Object)null)
+                if (item.Key == null)
                     continue;
                 item.Key.enabled = item.Value.Enabled;
                 item.Key.forceRenderingOff = item.Value.ForceRenderingOff;
@@ -996,10 +996,10 @@ namespace ObleTo
 
         private void SyncNativeAnimator()
         {
-            if ((UnityEngine.Object)this._formAnimator == (UnityEngine.Object)null)
+            if (this._formAnimator == null)
                 return;
             this.CachePlayerAnimator();
-            if ((UnityEngine.Object)this._playerAnimator == (UnityEngine.Object)null)
+            if (this._playerAnimator == null)
                 return;
             // If the player animator lacks a parameter, the defaults are used: on ground, not in
             // water, no speed.
@@ -1018,12 +1018,12 @@ namespace ObleTo
             this.SetFloat(this._formAnimator, this._formParameters, SpeedHash, Mathf.Sqrt(forwardSpeed * forwardSpeed + sidewaySpeed * sidewaySpeed));
             this.SetBool(this._formAnimator, this._formParameters, OnGroundHash, onGround);
             this.SetBool(this._formAnimator, this._formParameters, InWaterHash, inWater);
-            this.SetBool(this._formAnimator, this._formParameters, MovingHash, (double)Mathf.Abs(forwardSpeed) + (double)Mathf.Abs(sidewaySpeed) > 0.01f);
+            this.SetBool(this._formAnimator, this._formParameters, MovingHash, Mathf.Abs(forwardSpeed) + Mathf.Abs(sidewaySpeed) > 0.01f);
         }
 
         private void ZeroNativeMotionParameters()
         {
-            if ((UnityEngine.Object)this._formAnimator == (UnityEngine.Object)null)
+            if (this._formAnimator == null)
                 return;
             this.SetFloat(this._formAnimator, this._formParameters, ForwardSpeedHash, 0.0f);
             this.SetFloat(this._formAnimator, this._formParameters, SidewaySpeedHash, 0.0f);
@@ -1035,17 +1035,17 @@ namespace ObleTo
         {
             // The lookup only runs when there is no cached animator. A destroyed animator compares
             // as null, so it is looked up again.
-            if ((UnityEngine.Object)this._playerAnimator != (UnityEngine.Object)null || (UnityEngine.Object)this._player == (UnityEngine.Object)null)
+            if (this._playerAnimator != null || this._player == null)
                 return;
             Transform visual = this._player.transform.Find("Visual");
-            this._playerAnimator = (UnityEngine.Object)visual != (UnityEngine.Object)null ? visual.GetComponent<Animator>() : (Animator)null;
-            if ((UnityEngine.Object)this._playerAnimator != (UnityEngine.Object)null)
+            this._playerAnimator = visual != null ? visual.GetComponent<Animator>() : null;
+            if (this._playerAnimator != null)
                 this.CacheAnimatorParameters(this._playerAnimator, this._playerParameters);
         }
 
         private void TriggerFormAnimation(string[] candidates)
         {
-            if ((UnityEngine.Object)this._formAnimator == (UnityEngine.Object)null || candidates == null)
+            if (this._formAnimator == null || candidates == null)
                 return;
             // The first candidate the controller has is used. This lets one list cover prefabs
             // whose trigger names differ.
@@ -1070,7 +1070,7 @@ namespace ObleTo
             // that was skipped, whether our own or one made while no form was shown, is never
             // replayed later.
             this._lastAttackSequence = seq;
-            if ((UnityEngine.Object)this._player == (UnityEngine.Object)Player.m_localPlayer || this._activeForm == LNE_UlfbjornTransformSystem.Form.None)
+            if (this._player == Player.m_localPlayer || this._activeForm == LNE_UlfbjornTransformSystem.Form.None)
                 return;
             int kind = this.ReadZdoInt("LNE_UlfbjornAttackKind", 0);
             AttackSpec spec = this.AttackSpecFromKind(kind);
@@ -1213,16 +1213,16 @@ namespace ObleTo
         private ZDO GetOwnedZdo()
         {
             // Only the owner writes. On other clients these calls do nothing, and they just read.
-            return !((UnityEngine.Object)((Character)this._player)?.m_nview == (UnityEngine.Object)null)
-                && ((Character)this._player).m_nview.IsValid()
-                && ((Character)this._player).m_nview.IsOwner()
-                ? ((Character)this._player).m_nview.GetZDO()
-                : (ZDO)null;
+            return !(this._player?.m_nview == null)
+                && this._player.m_nview.IsValid()
+                && this._player.m_nview.IsOwner()
+                ? this._player.m_nview.GetZDO()
+                : null;
         }
 
         private ZDO GetZdo()
         {
-            return ((UnityEngine.Object)((Character)this._player)?.m_nview == (UnityEngine.Object)null || !((Character)this._player).m_nview.IsValid()) ? (ZDO)null : ((Character)this._player).m_nview.GetZDO();
+            return (this._player?.m_nview == null || !this._player.m_nview.IsValid()) ? null : this._player.m_nview.GetZDO();
         }
 
         private string ReadZdoString(string key, string fallback)
@@ -1246,7 +1246,7 @@ namespace ObleTo
         private void ApplyFormStatus(LNE_UlfbjornTransformSystem.Form form, float duration)
         {
             StatusEffect template = form == LNE_UlfbjornTransformSystem.Form.Bjorn ? EffectRegister.ulfbjornBearFormEffect : EffectRegister.ulfbjornUlvFormEffect;
-            SEMan seMan = ((Character)this._player)?.GetSEMan();
+            SEMan seMan = this._player?.GetSEMan();
             if (template == null || seMan == null)
                 return;
             float previousTtl = template.m_ttl;
@@ -1267,13 +1267,13 @@ namespace ObleTo
                 // again.
                 template.m_ttl = previousTtl;
             }
-            if ((UnityEngine.Object)effect != (UnityEngine.Object)null)
+            if (effect != null)
                 effect.m_ttl = duration;
         }
 
         private void RemoveFormStatuses()
         {
-            SEMan seMan = ((Character)this._player)?.GetSEMan();
+            SEMan seMan = this._player?.GetSEMan();
             if (seMan == null)
                 return;
             // Both form effects are removed by the stable hash of their names, whichever form was
@@ -1317,12 +1317,12 @@ namespace ObleTo
         /// </summary>
         private void PlayFirstAvailableEffect(string[] names)
         {
-            if (names == null || ZNetScene.instance == null || (UnityEngine.Object)this._player == (UnityEngine.Object)null)
+            if (names == null || ZNetScene.instance == null || this._player == null)
                 return;
             foreach (string name in names)
             {
                 GameObject prefab = ZNetScene.instance.GetPrefab(name);
-                if (!((UnityEngine.Object)prefab == (UnityEngine.Object)null))
+                if (prefab != null)
                 {
                     UnityEngine.Object.Instantiate<GameObject>(prefab, this._player.transform.position, Quaternion.identity);
                     break;
@@ -1332,7 +1332,7 @@ namespace ObleTo
 
         private void LogAnimatorDiagnostics(string prefabName)
         {
-            if ((UnityEngine.Object)this._formAnimator == (UnityEngine.Object)null)
+            if (this._formAnimator == null)
             {
                 LNE_Logger.Debug("[LNE Ulfbjorn] " + prefabName + " no tiene Animator en Visual.");
             }
@@ -1376,8 +1376,8 @@ namespace ObleTo
 
         private void UpdateTransformHud()
         {
-            if ((UnityEngine.Object)this._player == (UnityEngine.Object)null
-                || (UnityEngine.Object)this._player != (UnityEngine.Object)Player.m_localPlayer
+            if (this._player == null
+                || this._player != Player.m_localPlayer
                 || this._player.IsDead()
                 || !this._cachedHasUlfbjornRace
                 || !this.FormsEnabled())
@@ -1387,13 +1387,13 @@ namespace ObleTo
             }
 
             this.EnsureTransformHud();
-            if ((UnityEngine.Object)this._hudRoot == (UnityEngine.Object)null)
+            if (this._hudRoot == null)
                 return;
             if (!this._hudRoot.activeSelf)
                 this._hudRoot.SetActive(true);
 
             // The HUD shows MAX only when there is no end time and the tier is permanent.
-            bool activePermanent = this._activeForm != LNE_UlfbjornTransformSystem.Form.None && (double)this._localEndTime <= 0.0 && this._cachedBossTier >= 8;
+            bool activePermanent = this._activeForm != LNE_UlfbjornTransformSystem.Form.None && this._localEndTime <= 0f && this._cachedBossTier >= 8;
             // The end time is on the network clock, while the cooldown uses local Time.time. The
             // cooldown only lives in this component and is never written to the ZDO.
             float activeRemaining = (this._activeForm == LNE_UlfbjornTransformSystem.Form.None || activePermanent) ? 0f : Mathf.Max(0f, this._localEndTime - this.GetNetworkTime());
@@ -1405,7 +1405,7 @@ namespace ObleTo
 
         private void EnsureTransformHud()
         {
-            if ((UnityEngine.Object)this._hudRoot != (UnityEngine.Object)null || (UnityEngine.Object)Hud.instance == (UnityEngine.Object)null)
+            if (this._hudRoot != null || Hud.instance == null)
                 return;
 
             this._hudRoot = new GameObject("LNE_UlfbjornFormsHUD");
@@ -1501,7 +1501,7 @@ namespace ObleTo
         /// </summary>
         private static void ConfigureHudText(Text text, int fontSize, TextAnchor alignment)
         {
-            if ((UnityEngine.Object)text == (UnityEngine.Object)null)
+            if (text == null)
                 return;
             text.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
             text.fontSize = fontSize;
@@ -1522,12 +1522,12 @@ namespace ObleTo
             bool active = this._activeForm == form;
             // While one form is active, the other slot is greyed out to show it cannot be used.
             bool inactiveAlternative = this._activeForm != LNE_UlfbjornTransformSystem.Form.None && !active;
-            if ((UnityEngine.Object)slot.Icon != (UnityEngine.Object)null)
+            if (slot.Icon != null)
             {
                 slot.Icon.color = inactiveAlternative ? new Color(0.42f, 0.42f, 0.42f, 0.72f) : Color.white;
             }
 
-            if ((UnityEngine.Object)slot.ActiveOverlay != (UnityEngine.Object)null)
+            if (slot.ActiveOverlay != null)
             {
                 slot.ActiveOverlay.enabled = active && (activePermanent || activeRemaining > 0f);
                 // The fill is the remaining share of the full time. With 60s left of 120s it is
@@ -1535,12 +1535,12 @@ namespace ObleTo
                 slot.ActiveOverlay.fillAmount = !active ? 0f : (activePermanent ? 1f : (activeRemaining > 0f ? Mathf.Clamp01(activeRemaining / Mathf.Max(0.1f, GetFormDuration())) : 0f));
             }
 
-            if ((UnityEngine.Object)slot.CooldownOverlay != (UnityEngine.Object)null)
+            if (slot.CooldownOverlay != null)
             {
                 slot.CooldownOverlay.fillAmount = cooldownRemaining > 0f ? Mathf.Clamp01(cooldownRemaining / Mathf.Max(0.1f, GetFormCooldown())) : 0f;
             }
 
-            if ((UnityEngine.Object)slot.TimerText != (UnityEngine.Object)null)
+            if (slot.TimerText != null)
             {
                 int seconds = active && activePermanent
                     ? -1
@@ -1563,7 +1563,7 @@ namespace ObleTo
             KeyCode key = shortcut != null ? shortcut.Value.MainKey : fallback;
             // The key label is written only when the key changes. The first write happens as soon
             // as the key is anything other than KeyCode 0.
-            if ((UnityEngine.Object)slot.KeyText != (UnityEngine.Object)null && slot.LastKey != key)
+            if (slot.KeyText != null && slot.LastKey != key)
             {
                 slot.LastKey = key;
                 string label = GetShortcutLabel(key);
@@ -1583,14 +1583,14 @@ namespace ObleTo
 
         private void HideTransformHud()
         {
-            if ((UnityEngine.Object)this._hudRoot != (UnityEngine.Object)null && this._hudRoot.activeSelf)
+            if (this._hudRoot != null && this._hudRoot.activeSelf)
                 this._hudRoot.SetActive(false);
         }
 
         private void DestroyTransformHud()
         {
-            if ((UnityEngine.Object)this._hudRoot != (UnityEngine.Object)null)
-                UnityEngine.Object.Destroy((UnityEngine.Object)this._hudRoot);
+            if (this._hudRoot != null)
+                UnityEngine.Object.Destroy(this._hudRoot);
             this._hudRoot = null;
             this._bearHud = null;
             this._ulvHud = null;
@@ -1602,11 +1602,11 @@ namespace ObleTo
         /// </summary>
         private static bool GameplayInputAllowed()
         {
-            if ((UnityEngine.Object)Chat.instance != (UnityEngine.Object)null && Chat.instance.HasFocus())
+            if (Chat.instance != null && Chat.instance.HasFocus())
                 return false;
             if (Console.IsVisible() || Menu.IsVisible())
                 return false;
-            if ((UnityEngine.Object)InventoryGui.instance != (UnityEngine.Object)null && InventoryGui.IsVisible())
+            if (InventoryGui.instance != null && InventoryGui.IsVisible())
                 return false;
             if (LNE_RaceSelectionUI.IsOpen || LNE_RaceDetailPanelUI.IsOpen)
                 return false;
@@ -1660,7 +1660,7 @@ namespace ObleTo
         {
             // Without ZNet the local clock is used, so end times then only make sense on this
             // client.
-            return (UnityEngine.Object)ZNet.instance != (UnityEngine.Object)null ? (float)ZNet.instance.GetTimeSeconds() : Time.time;
+            return ZNet.instance != null ? (float)ZNet.instance.GetTimeSeconds() : Time.time;
         }
 
         /// <summary>
@@ -1674,7 +1674,7 @@ namespace ObleTo
         private void CacheAnimatorParameters(Animator animator, Dictionary<int, AnimatorControllerParameterType> target)
         {
             target.Clear();
-            if ((UnityEngine.Object)animator == (UnityEngine.Object)null)
+            if (animator == null)
                 return;
             foreach (AnimatorControllerParameter parameter in animator.parameters)
                 target[parameter.nameHash] = parameter.type;
@@ -1688,7 +1688,7 @@ namespace ObleTo
 
         private string FindParameter(Animator animator, string name, AnimatorControllerParameterType type)
         {
-            if ((UnityEngine.Object)animator == (UnityEngine.Object)null || string.IsNullOrWhiteSpace(name))
+            if (animator == null || string.IsNullOrWhiteSpace(name))
                 return null;
             foreach (AnimatorControllerParameter parameter in animator.parameters)
             {
@@ -1701,23 +1701,23 @@ namespace ObleTo
 
         private float GetFloat(Animator animator, Dictionary<int, AnimatorControllerParameterType> parameters, int hash, float fallback)
         {
-            return (UnityEngine.Object)animator != (UnityEngine.Object)null && this.HasParameter(parameters, hash, AnimatorControllerParameterType.Float) ? animator.GetFloat(hash) : fallback;
+            return animator != null && this.HasParameter(parameters, hash, AnimatorControllerParameterType.Float) ? animator.GetFloat(hash) : fallback;
         }
 
         private bool GetBool(Animator animator, Dictionary<int, AnimatorControllerParameterType> parameters, int hash, bool fallback)
         {
-            return (UnityEngine.Object)animator != (UnityEngine.Object)null && this.HasParameter(parameters, hash, AnimatorControllerParameterType.Bool) ? animator.GetBool(hash) : fallback;
+            return animator != null && this.HasParameter(parameters, hash, AnimatorControllerParameterType.Bool) ? animator.GetBool(hash) : fallback;
         }
 
         private void SetFloat(Animator animator, Dictionary<int, AnimatorControllerParameterType> parameters, int hash, float value)
         {
-            if ((UnityEngine.Object)animator != (UnityEngine.Object)null && this.HasParameter(parameters, hash, AnimatorControllerParameterType.Float))
+            if (animator != null && this.HasParameter(parameters, hash, AnimatorControllerParameterType.Float))
                 animator.SetFloat(hash, value);
         }
 
         private void SetBool(Animator animator, Dictionary<int, AnimatorControllerParameterType> parameters, int hash, bool value)
         {
-            if ((UnityEngine.Object)animator != (UnityEngine.Object)null && this.HasParameter(parameters, hash, AnimatorControllerParameterType.Bool))
+            if (animator != null && this.HasParameter(parameters, hash, AnimatorControllerParameterType.Bool))
                 animator.SetBool(hash, value);
         }
 
@@ -1739,7 +1739,7 @@ namespace ObleTo
 
         private static void ShowCenter(string key, string fallback)
         {
-            if ((UnityEngine.Object)MessageHud.instance != (UnityEngine.Object)null)
+            if (MessageHud.instance != null)
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, Localize(key, fallback), 0, (Sprite)null, false, true);
         }
 
