@@ -444,7 +444,7 @@ namespace ObleTo
                 player.GetSEMan().RemoveStatusEffect(WerewolfFormHash, true);
 
             ZNetView view = player.m_nview;
-            if (view != null && view.IsValid())
+            if (view != null && view.IsValid() && view.IsOwner())
             {
                 ZDO zdo = view.GetZDO();
                 if (zdo != null)
@@ -1765,6 +1765,9 @@ namespace ObleTo
 
         private static bool WasTransformKeyPressed()
         {
+            if ((Chat.instance != null && Chat.instance.HasFocus()) || Console.IsVisible() || TextInput.IsVisible())
+                return false;
+
             if (LNE_RaceServerConfig.WerewolfTransformKey != null)
                 return LNE_RaceServerConfig.WerewolfTransformKey.Value.IsDown();
 

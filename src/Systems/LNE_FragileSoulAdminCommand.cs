@@ -148,7 +148,7 @@ namespace ObleTo.Systems
             }
         }
 
-        private static bool IsAdminSender(long sender)
+        internal static bool IsAdminSender(long sender)
         {
             ZNet znet = ZNet.instance;
             if (znet == null || !znet.IsServer()) return false;

@@ -553,7 +553,7 @@ namespace ObleTo.Systems
             if (owner == 0L)
                 return false;
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(owner, RpcEquipRace, race.PrefabName, race.DisplayName, lockPlayer);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), RpcEquipRace, race.PrefabName, race.DisplayName, lockPlayer, owner);
             return true;
         }
 
@@ -576,7 +576,7 @@ namespace ObleTo.Systems
             if (owner == 0L)
                 return false;
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(owner, RpcRemoveRace, unlockPlayer);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), RpcRemoveRace, unlockPlayer, owner);
             return true;
         }
 
@@ -595,26 +595,36 @@ namespace ObleTo.Systems
             if (ReferenceEquals(instance, _registeredRpc))
                 return;
 
-            instance.Register<string, string, bool>(RpcEquipRace, RPC_EquipRace);
-            instance.Register<bool>(RpcRemoveRace, RPC_RemoveRace);
+            instance.Register<string, string, bool, long>(RpcEquipRace, RPC_EquipRace);
+            instance.Register<bool, long>(RpcRemoveRace, RPC_RemoveRace);
             _registeredRpc = instance;
         }
 
         /// <summary>
-        /// RPC recibido en el cliente dueño del jugador. Lo invocan los admins vía SendEquipRaceRpc
-        /// para aplicar la raza indicada en el target.
+        /// RPC que los admins envían al servidor vía SendEquipRaceRpc. El servidor comprueba que el emisor es admin
+        /// y lo reenvía al cliente dueño del jugador, que sólo lo aplica si llega del servidor.
         /// </summary>
-        private static void RPC_EquipRace(long sender, string prefabName, string displayName, bool lockPlayer)
+        private static void RPC_EquipRace(long sender, string prefabName, string displayName, bool lockPlayer, long owner)
         {
-            EquipRaceLocal(prefabName, displayName, lockPlayer);
+            if (!LNE_FragileSoulAdminCommand.IsAdminSender(sender) && sender != ZRoutedRpc.instance.GetServerPeerID())
+                return;
+            if (owner != ZNet.GetUID())
+                ZRoutedRpc.instance.InvokeRoutedRPC(owner, RpcEquipRace, prefabName, displayName, lockPlayer, owner);
+            else
+                EquipRaceLocal(prefabName, displayName, lockPlayer);
         }
 
         /// <summary>
         /// RPC reactivo para quitar raza (borrar bloqueo + remover todos los items raciales del inventario).
         /// </summary>
-        private static void RPC_RemoveRace(long sender, bool unlockPlayer)
+        private static void RPC_RemoveRace(long sender, bool unlockPlayer, long owner)
         {
-            RemoveRaceLocal(unlockPlayer);
+            if (!LNE_FragileSoulAdminCommand.IsAdminSender(sender) && sender != ZRoutedRpc.instance.GetServerPeerID())
+                return;
+            if (owner != ZNet.GetUID())
+                ZRoutedRpc.instance.InvokeRoutedRPC(owner, RpcRemoveRace, unlockPlayer, owner);
+            else
+                RemoveRaceLocal(unlockPlayer);
         }
 
         /// <summary>

@@ -148,9 +148,32 @@ namespace ObleTo.Tests
         public void J31_TheReceivingClientAlsoRefusesADisabledRace()
         {
             int start = GameStandIn.Messages.Count;
-            GameStandIn.InvokeRoutedRPCFrom(4245L, "LNE_RaceCommand_EquipRace", "LNE_nightfeeder", "Nightfeeder", true);
+            GameStandIn.InvokeRoutedRPCFrom(ZNet.GetUID(), "LNE_RaceCommand_EquipRace", "LNE_nightfeeder", "Nightfeeder", true, ZNet.GetUID());
             Assert.Contains("[Center] The race Nightfeeder is blocked by the server configuration.", GameStandIn.Messages.Skip(start));
             Assert.False(LNE_RaceLockSystem.HasLockedRace(Local));
+        }
+
+        [Fact]
+        public void J31_OnlyAnAdminsRaceCallsPassTheServerToTheTargetsOwner()
+        {
+            WithRemote("Bob", 4246L, bob => WithRemote("Eve", 4247L, eve =>
+            {
+                WithCheats(() => Type("troll me"));
+                GameStandIn.InvokeRoutedRPCFrom(4247L, "LNE_RaceCommand_EquipRace", "LNE_Enano", "Enano", true, 4246L);
+                GameStandIn.InvokeRoutedRPCFrom(4247L, "LNE_RaceCommand_RemoveRace", true, ZNet.GetUID());
+                Assert.False(LNE_RaceLockSystem.HasLockedRace(bob));
+                Assert.Equal("LNE_Troll", LNE_RaceLockSystem.GetLockedRace(Local));
+
+                ZNet.instance.m_adminList.Add("Eve");
+                try
+                {
+                    GameStandIn.InvokeRoutedRPCFrom(4247L, "LNE_RaceCommand_EquipRace", "LNE_Enano", "Enano", true, 4246L);
+                    GameStandIn.InvokeRoutedRPCFrom(4247L, "LNE_RaceCommand_RemoveRace", true, ZNet.GetUID());
+                    Assert.Equal("LNE_Enano", LNE_RaceLockSystem.GetLockedRace(bob));
+                    Assert.False(LNE_RaceLockSystem.HasLockedRace(Local));
+                }
+                finally { ZNet.instance.m_adminList.Remove("Eve"); WithCheats(() => Type("quitarraza me", "quitarraza Bob")); }
+            }));
         }
 
         [Fact]

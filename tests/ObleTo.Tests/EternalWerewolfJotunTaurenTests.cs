@@ -224,6 +224,41 @@ namespace ObleTo.Tests
         }
 
         [Fact]
+        public void J64_TheTransformKeyTypedIntoTheChatWakesNothing()
+        {
+            SetNight(false);
+            Player player = GiveRace("hombrelobo");
+            try
+            {
+                int since = GameStandIn.Messages.Count;
+                Chat.instance.m_focused = true;
+                try { Press(KeyCode.V); Wait(1f); }
+                finally { Chat.instance.m_focused = false; }
+                Assert.False(IsBeast(player));
+                Assert.False(Shown(since, "The curse awakens."));
+            }
+            finally
+            {
+                EnvMan.instance.m_debugTimeOfDay = false;
+                RemoveRace();
+            }
+        }
+
+        [Fact]
+        public void J64_ARemoteBeastSeenDyingKeepsTheFormItsOwnerWrote()
+        {
+            Player bob = GameStandIn.AddRemotePlayer("Bob", 4248L);
+            try
+            {
+                bob.m_nview.GetZDO().Set("LNE_IsWerewolf", true);
+                bob.SetHealth(0f);
+                EngineLoop.Frame();
+                Assert.True(IsBeast(bob));
+            }
+            finally { GameStandIn.RemoveRemotePlayer(bob); }
+        }
+
+        [Fact]
         public void J65_EachForsakenAddsFiftyTwoAndAHalfSecondsToTheVoluntaryForm()
         {
             SetNight(false);
