@@ -200,7 +200,14 @@ namespace ObleTo.Tests
             Player player = GiveRace("hombrelobo");
             try
             {
+                // The key typed into the chat wakes nothing.
                 int since = GameStandIn.Messages.Count;
+                Chat.instance.m_focused = true;
+                try { Press(KeyCode.V); Wait(1f); }
+                finally { Chat.instance.m_focused = false; }
+                Assert.False(IsBeast(player));
+                Assert.False(Shown(since, "The curse awakens."));
+
                 Press(KeyCode.V);
                 Assert.False(IsBeast(player));
                 Assert.True(Shown(since, "The curse awakens."));
@@ -218,27 +225,6 @@ namespace ObleTo.Tests
             finally
             {
                 Wait(180f);
-                EnvMan.instance.m_debugTimeOfDay = false;
-                RemoveRace();
-            }
-        }
-
-        [Fact]
-        public void J64_TheTransformKeyTypedIntoTheChatWakesNothing()
-        {
-            SetNight(false);
-            Player player = GiveRace("hombrelobo");
-            try
-            {
-                int since = GameStandIn.Messages.Count;
-                Chat.instance.m_focused = true;
-                try { Press(KeyCode.V); Wait(1f); }
-                finally { Chat.instance.m_focused = false; }
-                Assert.False(IsBeast(player));
-                Assert.False(Shown(since, "The curse awakens."));
-            }
-            finally
-            {
                 EnvMan.instance.m_debugTimeOfDay = false;
                 RemoveRace();
             }
